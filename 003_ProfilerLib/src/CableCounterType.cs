@@ -1,0 +1,11 @@
+namespace ProfilerLib
+{
+    /// <summary>
+    /// None is 0, so an unset field reads as None.
+    /// </summary>
+    public enum CableCounterType
+    {
+        None,
+        OnBoard
+    }
+}

@@ -1,0 +1,12 @@
+using ProfilerLib.Device;
+using ProfilerLib.DualProfiler.AcousticModules;
+
+namespace ProfilerLib.DualProfiler
+{
+    /// <summary>
+    /// Adds nothing, so a dual-head setup uses HardwareConfiguration's settings unchanged.
+    /// </summary>
+    public class DualProfilerConfiguration : HardwareConfiguration
+    {
+    }
+}

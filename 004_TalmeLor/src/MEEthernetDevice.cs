@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using SharpPcap.WinPcap;
+using SharpPcap;
+
+
+namespace TalmeLor
+{
+    public class MEEthernetDevice : ICommDevice
+    {
+
+        EthernetProtocolDevice activeDevice;
+
+        public event EventHandler<IOReportEventArgs> IOReport;
+
+        public event EventHandler DeviceFound;
+
+        protected virtual void OnDeviceFound()
+        {
+            DeviceFound?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected virtual void OnIOReport(IOReportEventArgs args)
+        {
+            IOReport?.Invoke(this, args);
+        }
+
+        public bool DeviceConnected
+        {
+            get
+            {
+                if (activeDevice != null)
+                {
+                    return true;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+        }
+
+        public ulong Errors
+        {
+            get
+            {
+                if (activeDevice != null)
+                {
+                    return activeDevice.Errors;
+                }
+                else
+                {
+                    return 0;
+                }
+            }
+        }
+
+        public string Identifier { get; set; }
+
+        string connectedDeviceID = "";
+        public string ConnectedDeviceID
+        {
+            get { return connectedDeviceID; }
+        }
+
+        public bool LegacyVersionCommand { get; set; }
+
+        public int ReceiveBufferSize { get; set; }
+
+        int searchingThreads = 0;
+
+        public MEEthernetDevice()
+        {
+            Identifier = " ";
+            ReceiveBufferSize = 65000000;
+        }
+
+        #region ICommDevice Members
+        public void Close()
+        {
+            if (activeDevice != null)
+            {
+                activeDevice.PacketReceived -= new EventHandler<PacketEventArgs>(ethernet_PacketReceived);
+                activeDevice.PacketSent -= new EventHandler<PacketEventArgs>(ethernet_PacketSent);
+                activeDevice.Close();
+                activeDevice = null;
+            }
+        }
+
+        public void ScanForDevice()
+        {
+            if (searchingThreads == 0)
+            {
+                WinPcapDeviceList devices = WinPcapDeviceList.Instance;
+                searchingThreads = devices.Count;
+                foreach (WinPcapDevice device in devices)
+                {
+                    DetectDeviceDelegate checkDevice = new DetectDeviceDelegate(CheckDevice);
+                    checkDevice.BeginInvoke(device, new AsyncCallback(CheckDeviceComplete), checkDevice);
+                }
+            }
+        }
+
+        public CommResult GetFirmwareVersion(out string firmwareVersion)
+        {
+            if (activeDevice != null)
+            {
+                return activeDevice.GetFirmwareVersion(out firmwareVersion);
+            }
+            else
+            {
+                firmwareVersion = "";
+                return CommResult.Failed;
+            }
+        }
+
+        public CommResult ReceivePacket(int timeout, out byte[] receivedPacket)
+        {
+            if (activeDevice != null)
+            {
+                return activeDevice.ReceivePacket(timeout, out receivedPacket);
+            }
+            else
+            {
+                receivedPacket = null;
+                return CommResult.Failed;
+            }
+        }
+
+        public CommResult ReceivePackets(int expected, int timeout, out List<byte[]> receivedPackets)
+        {
+            if (activeDevice != null)
+            {
+                return activeDevice.ReceivePackets(expected, timeout, out receivedPackets);
+            }
+            else
+            {
+                receivedPackets = null;
+                return CommResult.Failed;
+            }
+        }
+
+        public CommResult SendCommand(byte[] datagram, int timeout, out byte[] receivedMessage)
+        {
+            if (activeDevice != null)
+            {
+                return activeDevice.SendCommand(datagram, timeout, out receivedMessage);
+            }
+            else
+            {
+                receivedMessage = null;
+                return CommResult.Failed;
+            }
+        }
+
+        public void SendCommandNoResponse(byte[] datagram)
+        {
+        }
+
+        public void SendOverrideCommand(byte[] datagram)
+        {
+            if (activeDevice != null)
+            {
+                activeDevice.SendPacket(datagram);
+            }
+
+        }
+        #endregion
+
+        void CheckDevice(WinPcapDevice device)
+        {
+            EthernetProtocolDevice tempDevice = new EthernetProtocolDevice(device);
+            tempDevice.KernelBufferSize = (uint)ReceiveBufferSize;
+            tempDevice.Open();
+            string version;
+            if (tempDevice.GetFirmwareVersion(out version) == CommResult.Success)
+            {
+                bool accepted = false;
+                if (Identifier == "")
+                {
+                    accepted = true;
+                    connectedDeviceID = version.Substring(0, 2);
+                }
+                else if (version.Contains(Identifier))
+                {
+                    accepted = true;
+                    connectedDeviceID = Identifier;
+                }
+                if (accepted)
+                {
+                    if (activeDevice == null)
+                    {
+                        activeDevice = tempDevice;
+                        tempDevice.PacketReceived += new EventHandler<PacketEventArgs>(ethernet_PacketReceived);
+                        tempDevice.PacketSent += new EventHandler<PacketEventArgs>(ethernet_PacketSent);
+                        OnDeviceFound();
+                    }
+                    return;
+                }
+            }
+            tempDevice.Close();
+        }
+
+        private void ethernet_PacketSent(object sender, PacketEventArgs e)
+        {
+            OnIOReport(new IOReportEventArgs(IOType.Output, PortType.Ethernet, e.SourceMacAddress.ToString(), e.PacketBytes));
+        }
+
+        private void ethernet_PacketReceived(object sender, PacketEventArgs e)
+        {
+            OnIOReport(new IOReportEventArgs(IOType.Input, PortType.Ethernet, e.SourceMacAddress.ToString(), e.PacketBytes));
+        }
+
+        private void CheckDeviceComplete(IAsyncResult result)
+        {
+            ((DetectDeviceDelegate)result.AsyncState).EndInvoke(result);
+            searchingThreads--;
+        }
+    }
+}

@@ -1,0 +1,1103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.IO;
+using System.Security.Cryptography;
+using System.Net.Sockets;
+using System.Threading;
+using System.IO.Ports;
+
+
+namespace TalmeLor
+{
+  public class SerialDevice : ICommDevice
+  {
+    #region Declarations
+
+    SerialPort serialPort;
+    IStreamProtocol streamProtocol;
+    /// <summary>
+    /// Only ScanForDevice sets this true, and only Close sets it false.
+    /// </summary>
+    bool deviceConnected = false;
+    Parity parity = Parity.None;
+    bool rtsEnable = false;
+    Timer timer = new Timer();
+    ulong errorCounter = 0;
+    int baudRate = 128000;
+    StopBits stopBits = StopBits.One;
+    int dataBits = 8;
+    List<CommErrorEventArgs> errors = new List<CommErrorEventArgs>();
+    /// <summary>
+    /// This value is in seconds, since MinimumDelay multiplies it by 1000 for a millisecond wait,
+    /// so 0.004 is 4 ms.
+    /// </summary>
+    double txRxSpacing = 0.004;
+    Timer spacingTimer = new Timer();
+    string connectedDeviceID = "";
+
+    #endregion Declarations
+
+    #region Events and event handlers
+
+    public event EventHandler DeviceFound;
+    public event EventHandler DeviceLost;
+    public event EventHandler<CommErrorEventArgs> CommError;
+    public event EventHandler<IOReportEventArgs> IOReport;
+
+    protected virtual void OnDeviceFound()
+    {
+      if (DeviceFound != null)
+        DeviceFound(this, EventArgs.Empty);
+    }
+
+    protected virtual void OnDeviceLost()
+    {
+      if (DeviceLost != null)
+        DeviceLost(this, EventArgs.Empty);
+    }
+
+    protected virtual void OnCommError(CommErrorEventArgs e)
+    {
+      if (CommError != null)
+      {
+        CommError(this, e);
+      }
+    }
+
+    protected virtual void OnIOReport(IOReportEventArgs e)
+    {
+      if (IOReport != null)
+        IOReport(this, e);
+    }
+
+    #endregion Events and event handlers
+
+    #region Properties
+
+    public string ConnectedDeviceID
+    {
+      get { return connectedDeviceID; }
+    }
+
+    public int BaudRate
+    {
+      get { return baudRate; }
+      set { baudRate = value; }
+    }
+
+    public int DataBits
+    {
+      get { return dataBits; }
+      set { dataBits = value; }
+    }
+
+    public bool DeviceConnected
+    {
+      get { return deviceConnected; }
+    }
+
+    /// <summary>
+    /// Don't add any errors to the error log.  This is appropriate for applications where
+    /// communications may not work properly initially, and the errors are expected.
+    /// </summary>
+    public bool DiscardErrors { get; set; }
+
+    public ulong ErrorCounter
+    {
+      get { return errorCounter; }
+    }
+
+    public List<CommErrorEventArgs> Errors
+    {
+      get { return errors; }
+    }
+
+    public string Identifier { get; set; }
+
+    /// <summary>
+    /// Set this property to true before searching for devices to have the RF Link probe
+    /// search for the 'old' Identify Firmware message.  Use this if you are attempting
+    /// to communicate with radios or older 'serial links'.  This must be used in conjunction
+    /// with a Serial Identification String that can be found in the old User Manual.
+    /// </summary>
+    public bool LegacyVersionCommand { get; set; }
+
+    public Parity Parity
+    {
+      get { return parity; }
+      set { parity = value; }
+    }
+
+    /// <summary>
+    /// Set this < 4096 and > 255 to change the size of the Receive buffer.  This is useful when
+    /// streaming large packets out the serial port
+    /// </summary>
+    public int ReceiveBufferSize { get; set; }
+
+    public bool RTSEnable
+    {
+      get { return rtsEnable; }
+      set { rtsEnable = value; }
+    }
+
+    public StopBits StopBits
+    {
+      get { return stopBits; }
+      set { stopBits = value; }
+    }
+
+    #endregion Properties
+
+    public SerialDevice(IStreamProtocol streamProtocol)
+    {
+      DiscardErrors = false;
+      this.streamProtocol = streamProtocol;
+      Identifier = " ";  // a single non-null (space) character simplifies the Identifier processing
+      LegacyVersionCommand = false;
+      ReceiveBufferSize = 4096;
+    }
+
+    /// <summary>
+    /// Send a Datagram out the radio interface (when used in a radio).   Do NOT add any protocol
+    /// to the Datagram before sending it.   The function will add protocol before sending.  The 
+    /// radio will strip the protocol before sending out the air.   When you send a Datagram that 
+    /// doesn't require any response, the timeout parameter is ignored.
+    /// For Serial connections
+    /// </summary>
+    /// <param name="datagram">Datagram to be sent</param>
+    /// <param name="timeout">Amount of time in ms to wait for a response</param>
+    /// <param name="?">The received packet</param>
+    public CommResult SendCommandNoChecksum(byte[] datagram, int timeout, out byte[] receivedMessage)
+    {
+      receivedMessage = null;       // initialize received packet to null
+      CommResult result = CommResult.Failed;
+
+      // encapsulate the datagram in a standard protocol packet
+      byte[] message = streamProtocol.WrapProtocol(datagram);
+
+      // clear rx buffers so we don't misinterpret old data
+      streamProtocol.ClearPacketBuffer();
+      streamProtocol.ClearRxBuffer();
+
+      try
+      {        
+        serialPort.Write(message, 0, message.Length);
+        result = CommResult.Success;
+
+        OnIOReport(new IOReportEventArgs(IOType.Output, PortType.Serial, serialPort.PortName, message));
+      }
+      catch (InvalidOperationException ioe)
+      {
+        // specified port is not open
+      }
+      catch (NullReferenceException ne)
+      {
+        // specified port is not open or in use
+      }
+      catch (UnauthorizedAccessException uae)
+      {
+        // some other application is using this port.  On a base station
+        // this probably means there is another instance of this program running
+      }
+
+      if (result == CommResult.Success)
+      {
+        result = streamProtocol.ReceivePacketNoChecksum(timeout, out receivedMessage);
+      }
+
+      if (result != CommResult.Success)
+      {
+        errorCounter++;
+        if ((DiscardErrors == false) || (CommError != null))
+        {
+          // datagram is the unwrapped command, and receivedMessage may be null, or a raw frame
+          // after a bad checksum.
+          CommErrorEventArgs newError = new CommErrorEventArgs(result, datagram, receivedMessage);
+          if (DiscardErrors == false) errors.Add(newError);
+          OnCommError(newError);
+        }
+
+        // Need to pause for response timeout in case there is a retry
+        // or the application requires this
+        System.Threading.AutoResetEvent timeoutEvent = new System.Threading.AutoResetEvent(false);
+        timeoutEvent.WaitOne(timeout);
+        timeoutEvent.Close();
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// call this when you have finished using the device
+    /// </summary>
+    public void Close()
+    {
+      // Only a port from a successful scan is closed here. Ports rejected during the scan are
+      // closed in ScanForDevice.
+      if (serialPort != null && deviceConnected)
+      {
+        serialPort.DataReceived -= serialPort_DataReceived;
+        serialPort.Close();
+        serialPort = null;
+        deviceConnected = false;
+      }
+    }
+
+    /// <summary>
+    /// Search for a device using the current settings.  If found, the DeviceFound event
+    /// will be generated
+    /// </summary>
+    public void ScanForDevice()
+    {
+      // disconnect the current device, if any
+      Close();
+
+      string[] possiblePorts = SerialPort.GetPortNames();
+
+      for (int i = 0; i < possiblePorts.Length; i++)
+      {
+        bool portUsable = false;
+        try
+        {
+          serialPort = new SerialPort(possiblePorts[i]);
+          serialPort.StopBits = stopBits;
+      
+          serialPort.RtsEnable = rtsEnable;
+          serialPort.BaudRate = baudRate;
+          serialPort.DataBits = dataBits;
+          serialPort.Parity = parity;
+          // Buffer sizes have to be set before Open.
+          serialPort.ReadBufferSize = this.ReceiveBufferSize;
+        }
+        catch (System.IO.IOException)
+        {
+          // An IOException while setting up one port ends the whole scan, not just this port.
+          break;
+        }
+
+        try
+        {
+          serialPort.Open();
+          portUsable = true;
+        }
+        catch (UnauthorizedAccessException)
+        { /* this is a port that Windows is using so we can't use it */  }
+        catch (ArgumentOutOfRangeException)
+        { /* port name isn't valid for our system */ }
+        catch (ArgumentException)
+        { /* port name is invalid */ }
+        catch (System.IO.IOException)
+        { /* I/O error */ }
+        catch (InvalidOperationException)
+        { /* port is already open */ }
+
+        if (portUsable && serialPort != null)
+        {
+          // this looks like a potential serial port to use so let's check
+          // whether a device is on it
+          serialPort.DataReceived += serialPort_DataReceived;
+
+          // ask for the firmware version, this is the quickest way
+          // to tell whether there's a device here
+          string firmwareVersion;
+          CommResult result = GetFirmwareVersion(out firmwareVersion);
+          if (result == CommResult.Success)
+          {
+            // An empty Identifier accepts the first device that answers, and its ID becomes the
+            // first two characters of its version string. The default single space instead
+            // requires the version string to contain a space.
+            if (Identifier == "")
+            {  // there's no unique identifier string so we accept this as a device
+              deviceConnected = true;
+              connectedDeviceID = firmwareVersion.Substring(0,2);
+              OnDeviceFound();
+              // The port stays open and attached. Close releases it.
+              return;          // this should be the one we want to interact with
+            }
+            else
+            {
+              if (firmwareVersion.Contains(Identifier))
+              {
+                deviceConnected = true;
+                connectedDeviceID = Identifier;
+                OnDeviceFound();
+                return;
+              }
+            }
+          }
+
+          // wasn't a radio with the right Identifier string, close the port
+          serialPort.DataReceived -= serialPort_DataReceived;
+
+          // closing may throw an exception if the port is already closed
+          try
+          {
+            serialPort.Close();
+          }
+          catch (IOException)
+          {
+          }
+          serialPort = null;
+        }
+      }
+    }
+
+    /// <summary>
+    /// Returns the version string for the firmware.  Not all devices support this
+    /// so check return result for success.  This one supports the 'slim stx' protocol
+    /// and should be used whenever you determine there's a device connected
+    /// </summary>
+    /// <param name="firmwareVersion">string</param>
+    public CommResult GetFirmwareVersion(out string firmwareVersion)
+    {
+      byte[] command;
+
+      if (LegacyVersionCommand)
+      {
+        command = new byte[] { 0x4d, 0x45, 0x0F, 0x00, 0x00, 0x00, 0x00, 0x00 };
+      }
+      else
+      {
+        command = new byte[] { 0x4d, 0x45, 0x53, 0x56, 0x00, 0x00, 0x00, 0x00 };
+      }
+
+      byte[] response;
+      // Replies get 100 ms, the time each port is given during a scan.
+      CommResult result = SendCommand(command, 100, out response);
+      if (response != null)
+      {
+        if (response.Length > 0)
+        {
+          firmwareVersion = Encoding.ASCII.GetString(response, 0, response.Length);
+          result = CommResult.Success;
+        }
+        else
+        {
+          // A reply with an empty payload counts as no version.
+          result = CommResult.InvalidResponse;
+          firmwareVersion = "";
+        }
+      }
+      else
+      {
+        firmwareVersion = "";
+      }
+
+      return result;
+    }
+    
+    public CommResult ReceivePacket(int timeout, out byte[] receivedPacket)
+    {
+      CommResult result = streamProtocol.ReceivePacket(timeout, out receivedPacket);
+      if (result != CommResult.Success)
+      {
+        errorCounter++;
+        if ((DiscardErrors == false) || (CommError != null))
+        {
+          CommErrorEventArgs newError = new CommErrorEventArgs(result, null, receivedPacket);
+          if (DiscardErrors == false) errors.Add(newError);
+          OnCommError(newError);
+
+          // Need to pause for response timeout in case there is a retry
+          // or the application requires this
+          System.Threading.AutoResetEvent timeoutEvent = new System.Threading.AutoResetEvent(false);
+          timeoutEvent.WaitOne(timeout);
+          timeoutEvent.Close();
+        }
+      }
+      return result;
+    }
+
+    public CommResult ReceivePackets(int expected, int timeout, out List<byte[]> receivedPackets)
+    {
+      CommResult result = streamProtocol.ReceivePackets(expected, timeout, out receivedPackets);
+      if (result != CommResult.Success)
+      {
+        errorCounter++;
+        if ((DiscardErrors == false) || (CommError != null))
+        {
+          // No pause follows a failure here, and the packets received before it are not recorded.
+          CommErrorEventArgs newError = new CommErrorEventArgs(result, null, null);
+          if (DiscardErrors == false) errors.Add(newError);
+          OnCommError(newError);
+        }
+      }
+      return result;
+    }
+    
+    /// <summary>
+    /// Send a Datagram out the radio interface (when used in a radio).   Do NOT add any protocol
+    /// to the Datagram before sending it.   The function will add protocol before sending.  The 
+    /// radio will strip the protocol before sending out the air.   When you send a Datagram that 
+    /// doesn't require any response, the timeout parameter is ignored.
+    /// For Serial connections
+    /// </summary>
+    /// <param name="datagram">Datagram to be sent</param>
+    /// <param name="timeout">Amount of time in ms to wait for a response</param>
+    /// <param name="?">The received packet</param>
+    public CommResult SendCommand(byte[] datagram, int timeout, out byte[] receivedMessage)
+    {
+      receivedMessage = null;       // initialize received packet to null
+      CommResult result = CommResult.Failed;
+
+      // encapsulate the datagram in a standard protocol packet
+      byte[] message = streamProtocol.WrapProtocol(datagram);
+
+      // clear rx buffers so we don't misinterpret old data
+      streamProtocol.ClearPacketBuffer();
+      // Both buffers are cleared before the write, so a reply to this command cannot be cleared
+      // with them. The rx-side clear still waits until the rx thread next wakes.
+      streamProtocol.ClearRxBuffer();
+
+      try
+      {
+        serialPort.Write(message, 0, message.Length);
+        result = CommResult.Success;
+
+        OnIOReport(new IOReportEventArgs(IOType.Output, PortType.Serial, serialPort.PortName, message));
+      }
+      catch (InvalidOperationException ioe)
+      {
+        // specified port is not open
+      }
+      catch (NullReferenceException ne)
+      {
+        // specified port is not open or in use
+      }
+      catch (UnauthorizedAccessException uae)
+      {
+        // some other application is using this port.  On a base station
+        // this probably means there is another instance of this program running
+      }
+
+      if (result == CommResult.Success)
+      {
+        result = streamProtocol.ReceivePacket(timeout, out receivedMessage);
+      }
+
+      // Any failure waits the full timeout again. A receive timeout therefore takes about twice
+      // timeout in total.
+      if (result != CommResult.Success)
+      {
+        errorCounter++;
+        // errorCounter always counts, even when nothing is logged or reported. The error args are
+        // built only if they will be stored or someone listens.
+        if ((DiscardErrors == false) || (CommError != null))
+        {
+          CommErrorEventArgs newError = new CommErrorEventArgs(result, datagram, receivedMessage);
+          if (DiscardErrors == false) errors.Add(newError);
+          OnCommError(newError);
+        }
+
+        // Need to pause for response timeout in case there is a retry
+        // or the application requires this
+        System.Threading.AutoResetEvent timeoutEvent = new System.Threading.AutoResetEvent(false);
+        timeoutEvent.WaitOne(timeout);
+        timeoutEvent.Close();
+      }
+      return result;
+    }
+
+    /// <summary>
+    /// The base station protocol defines commands using the standard protocol format.  Many developers
+    /// choose to encapsulate these commands in a higher layer and this function allows the developer to
+    /// control which layer the stx and checksum are added.
+    /// </summary>
+    /// <param name="datagram">command bytes to be sent to base station</param>
+    public void SendOverrideCommand(byte[] datagram)
+    {
+      // encapsulate the datagram in a standard protocol packet
+      byte[] message = streamProtocol.WrapProtocol(datagram);
+
+      try
+      {
+        serialPort.Write(message, 0, message.Length);
+        OnIOReport(new IOReportEventArgs(IOType.Output, PortType.Serial, serialPort.PortName, datagram));
+      }
+      catch (InvalidOperationException ioe)
+      {
+        // specified port is not open
+      }
+      catch (NullReferenceException ne)
+      {
+        // specified port is not open or in use
+      }
+      catch (UnauthorizedAccessException uae)
+      {
+        // some other application is using this port.  On a base station
+        // this probably means there is another instance of this program running
+      }
+    }
+
+    /// <summary>
+    /// Some transceivers including the various radios may not be able to
+    /// respond immediately after receiving a packet due to hardware or radio
+    /// turnaround time issues.  The txRxSpacing value sets the minimum time
+    /// that must pass since the last call before continuing.
+    /// This function could be used to save power in portable units or if there's significant
+    /// hardware turn-around time between transmit/receive/transmit.
+    /// </summary>
+    void MinimumDelay()
+    {
+      double time;
+      spacingTimer.GetTimePeriod(out time);
+
+      if (time < txRxSpacing)
+      {
+        // we haven't waited long enough
+        int delta = (int)((txRxSpacing - time) * 1000)+1;
+        System.Threading.AutoResetEvent delayTimer = new System.Threading.AutoResetEvent(false);
+        delayTimer.WaitOne(delta);
+        delayTimer.Close();
+      }
+      // The reset happens after the wait, so the next spacing counts from when this call returns.
+      spacingTimer.Reset();
+    }
+
+    /// <summary>
+    /// The DataReceived event is fired whenever data is received from the serial port.
+    /// We should be able to stream lots of data out the port.
+    /// </summary>
+    void serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
+    {
+      try
+      {
+        if (serialPort.BytesToRead > 0)
+        {
+          // This handler runs on a SerialPort worker thread. BytesToRead is read again for the
+          // array size, and Read may return fewer bytes than requested.
+          byte[] newData = new byte[serialPort.BytesToRead];
+          serialPort.Read(newData, 0, newData.Length);
+          OnIOReport(new IOReportEventArgs(IOType.Input, PortType.Serial, serialPort.PortName, newData));
+
+          // The protocol has to be able to handle partial packets because there is no guarantee that you'll
+          // get the whole packet at once depending on how the USB or Serial driver forwards data
+          streamProtocol.ProcessReceivedBytes(newData);
+        }
+      }
+      catch (InvalidOperationException ioe)
+      {
+        // specified port is not open
+      }
+      catch (NullReferenceException ne)
+      {
+        // specified port is not open or in use
+      }
+      catch (UnauthorizedAccessException uae)
+      {
+        // some other application is using this port.  On a base station
+        // this probably means there is another instance of this program running
+      }
+    }
+  }
+
+  public class SlimSTXProtocol : IStreamProtocol, IDisposable
+  {
+    #region Declarations
+    Thread processRxThread;
+    List<byte[]> packetBuffer = new List<byte[]>();
+    bool clearRxBuffer = false;
+    Queue<byte[]> rxQueue = new Queue<byte[]>();
+    protected AutoResetEvent processRxEvent = new AutoResetEvent(false);
+    protected AutoResetEvent waitForPacket = new AutoResetEvent(false);
+    #endregion Declarations
+
+    public SlimSTXProtocol()
+    {
+      // kick off a rx thread to get the decoding from the main thread that reads from serial port
+      processRxThread = new Thread(() => ProcessRx());
+      // A background thread does not keep the process alive. ProcessRx loops forever, so this is
+      // the only way the process can exit without stopping it.
+      processRxThread.IsBackground = true;
+      processRxThread.Start();
+    }
+
+    public void ClearPacketBuffer()
+    {
+      lock (packetBuffer)
+      {
+        packetBuffer.Clear();
+      }
+    }
+
+    public void ClearRxBuffer()
+    {
+      this.clearRxBuffer = true;
+    }
+
+    /// <summary>
+    /// Use this function to provide rx data to the protocol.  May be called
+    /// multiple times with partial packets when the DataReceived event of a serialPort is used.
+    /// 
+    /// Store it directly in the buffer.  When the first byte arrives, check
+    /// for the STX.
+    /// - Allow clearing the buffer when there is a buffer overrun or underrun
+    /// 
+    /// </summary>
+    /// <param name="receivedBytes"></param>
+    public void ProcessReceivedBytes(byte[] receivedBytes)
+    {
+      lock (rxQueue)
+      {
+        // The array is queued by reference and decoded later on the rx thread, so the caller must
+        // not reuse it. DataReceived allocates a new one per call.
+        rxQueue.Enqueue(receivedBytes);
+      }
+
+      processRxEvent.Set();
+    }
+
+    /// <summary>
+    /// Attempts to retrieve the next available packet from the packet buffer.
+    /// </summary>
+    /// <param name="timeoutPeriod">Wait timeout in milliseconds</param>
+    /// <param name="receivedPacket">If a correct packet is received, this is the packet data</param>
+    /// <returns>Timeout, BadChecksum, Success</returns>
+    public CommResult ReceivePacket(int timeoutPeriod, out byte[] receivedPacket)
+    {
+      byte[] packet = null;
+      receivedPacket = null;
+      CommResult result;
+      bool timeout = false;
+
+      lock (packetBuffer)
+      {
+        if (packetBuffer.Count > 0)
+        {
+          packet = packetBuffer[0];
+          packetBuffer.RemoveAt(0);
+        }
+        else
+          waitForPacket.Reset();
+      }
+
+      if (packet == null)
+      {
+        // A signalled wait can still find the buffer empty if another reader took the packet
+        // first. That case reports Failed rather than Timeout.
+        timeout = (waitForPacket.WaitOne(timeoutPeriod) == false);
+
+        lock (packetBuffer)
+        {
+          if (packetBuffer.Count > 0)
+          {
+            packet = packetBuffer[0];
+            packetBuffer.RemoveAt(0);
+          }
+        }
+      }
+
+      if (packet != null)
+      {
+        // On a bad checksum the raw frame, with its framing, is handed back so the caller can log
+        // it.
+        if (ChecksumCorrect(packet))  // this one checks for correct STX as well
+        {
+          receivedPacket = StripProtocol(packet);
+          result = CommResult.Success;
+        }
+        else
+        {
+          receivedPacket = packet;
+          result = CommResult.BadChecksum;
+        }
+      }
+      else
+      {
+        if (timeout)
+          result = CommResult.Timeout;
+        else
+          result = CommResult.Failed;
+      }
+
+      return result;
+    }
+
+    /// <summary>
+    /// Attempts to retrieve the next available packet from the packet buffer.
+    /// </summary>
+    /// <param name="timeoutPeriod">Wait timeout in milliseconds</param>
+    /// <param name="receivedPacket">If a correct packet is received, this is the packet data</param>
+    /// <returns>Timeout, BadChecksum, Success</returns>
+    public CommResult ReceivePacketNoChecksum(int timeoutPeriod, out byte[] receivedPacket)
+    {
+      byte[] packet = null;
+      receivedPacket = null;
+      CommResult result;
+      bool timeout = false;
+
+      lock (packetBuffer)
+      {
+        if (packetBuffer.Count > 0)
+        {
+          packet = packetBuffer[0];
+          packetBuffer.RemoveAt(0);
+        }
+        else
+          waitForPacket.Reset();
+      }
+
+      if (packet == null)
+      {
+        timeout = (waitForPacket.WaitOne(timeoutPeriod) == false);
+
+        lock (packetBuffer)
+        {
+          if (packetBuffer.Count > 0)
+          {
+            packet = packetBuffer[0];
+            packetBuffer.RemoveAt(0);
+          }
+        }
+      }
+
+      // No checksum or framing check is made here. The packet is returned whole, with STX, length,
+      // ETX and checksum bytes.
+      if (packet != null)
+      {
+        receivedPacket = packet;
+        result = CommResult.Success;
+      }
+      else
+      {
+        if (timeout)
+          result = CommResult.Timeout;
+        else
+          result = CommResult.Failed;
+      }
+
+      return result;
+    }
+
+    public CommResult ReceivePackets(int expected, int timeoutPeriod, out List<byte[]> receivedPackets)
+    {
+      receivedPackets = new List<byte[]>();
+      int numPackets = 0;
+      bool timeout = false;
+
+      // The timeout applies to each wait, not to the whole call, so the total time can be several
+      // times timeoutPeriod. An expected of 0 returns Success with an empty list.
+      while ((receivedPackets.Count < expected) && (timeout == false))
+      {
+        // always check for any packets already in the buffer
+        lock (packetBuffer)
+        {
+          numPackets = packetBuffer.Count;
+        }
+
+        // if we need more, wait for those to arrive
+        if (numPackets < expected)
+        {
+          timeout = waitForPacket.WaitOne(timeoutPeriod) == false;
+          // The event is reset after every wait so that a signal already consumed is not seen
+          // again on the next loop.
+          waitForPacket.Reset();
+        }
+
+        // lock down the buffer
+        lock (packetBuffer)
+        {
+          numPackets = packetBuffer.Count;
+          if (numPackets > 0)
+          {
+            // clip the range to get our expected number
+            if (numPackets > expected - receivedPackets.Count)
+              numPackets = expected - receivedPackets.Count;
+
+            // Get all the packets for processing
+            List<byte[]> somePackets = packetBuffer.GetRange(0, numPackets);
+            packetBuffer.RemoveRange(0, numPackets);
+
+            // Decode them
+            for (int n = 0; n < somePackets.Count; n++)
+            {
+              // Packets failing the checksum are dropped but still count against the clipped
+              // range, so the loop may need further waits to reach expected.
+              if (ChecksumCorrect(somePackets[n]) == true)
+              {
+                receivedPackets.Add(StripProtocol(somePackets[n]));
+              }
+            }
+          }
+        }
+      }
+
+      if (receivedPackets.Count == expected)
+        return CommResult.Success;
+      else
+      {
+        if (timeout)
+          return CommResult.Timeout;
+        else
+          return CommResult.Failed;
+      }
+    }
+
+    public byte[] WrapProtocol(byte[] message)
+    {
+      // Frame layout is STX (0x02), length high byte, length low byte, payload, ETX (3), then one
+      // checksum byte, so the frame is always 5 bytes longer than the payload. For example,
+      // payload {0x10} becomes 02 00 01 10 03 10.
+      byte[] output = new byte[5 + message.Length];
+      int n = 0;
+      output[n] = (byte)0x02;
+
+      // The checksum is seeded with the STX, so it is the XOR of every byte before it, ETX
+      // included. ChecksumCorrect also starts from byte 0, so both sides must keep covering the
+      // same bytes.
+      byte cksum = output[n++];
+
+      // Only 16 bits of length fit in the header. The byte casts keep the low 16 bits of a longer
+      // payload, so the header no longer matches the bytes sent.
+      output[n] = (byte)(message.Length >> 8);
+      cksum ^= output[n++];
+      output[n] = (byte)message.Length;
+      cksum ^= output[n++];
+
+      for (int i = 0; i < message.Length; i++)
+      {
+        output[n++] = message[i];
+        cksum ^= message[i];
+      }
+
+      output[n] = 3;
+      cksum ^= output[n++];
+
+      output[n++] = cksum;
+
+      return output;
+    }
+
+    #region Private Functions
+
+    void ProcessRx()
+    {
+      List<byte> rxBuffer = new List<byte>();
+
+      while (true)
+      {
+        // The flag is only seen when this thread wakes, which happens after the next
+        // ProcessReceivedBytes call. Chunks already queued are appended after the clear, so they
+        // survive it.
+        if (clearRxBuffer)
+        {
+          rxBuffer.Clear();
+          clearRxBuffer = false;
+        }
+
+        lock (rxQueue)
+        {
+          while (rxQueue.Count > 0)
+          {
+            rxBuffer.AddRange(rxQueue.Dequeue());
+          }
+        }
+
+        byte[] bytes = rxBuffer.ToArray();
+
+        int startPacket = -1;
+        int endPacket = -1;
+
+        for (int i = 0; i < bytes.Length; i++)
+        {
+          // find the next STX
+          startPacket = -1;
+          for (; i < bytes.Length; i++)
+          {
+            if (bytes[i] == 0x02)
+            {
+              startPacket = i;
+              break;
+            }
+          }
+          if (startPacket > -1)
+          {
+            // we have an STX in the buffer which may not be real
+            if ((bytes.Length - startPacket) <= 2)
+              break;      // we don't have the whole protocol header yet so stop processing
+
+            // The length is big-endian, as WrapProtocol writes it. Headers 02 01 04 give 260
+            // payload bytes, so 265 bytes from the STX are needed before the packet is cut out.
+            int messageLength = (bytes[startPacket + 1]) * 256 + bytes[startPacket + 2];
+
+            if ((bytes.Length - startPacket) < (messageLength + 5))
+            {
+              // We don't have the complete packet yet so we have to stop processing
+              break;
+            }
+            else
+            {
+              // we have at least one complete packet
+              // get the packet bits and queue for further processing
+              byte[] packet = new byte[messageLength + 5];
+              Buffer.BlockCopy(bytes, startPacket, packet, 0, messageLength + 5);
+
+              lock (packetBuffer)
+              {
+                // The Set happens inside the packetBuffer lock. ReceivePacket resets the event
+                // under the same lock only when the buffer is empty, so a packet added between its
+                // check and its wait still wakes it.
+                packetBuffer.Add(packet);
+
+                // make sure any processes waiting on a packet know there is one available
+                this.waitForPacket.Set();
+              }
+
+              endPacket = startPacket + messageLength + 5;
+              // The next STX search resumes right after this packet's checksum byte. Bytes inside
+              // a complete packet are never taken as a new STX.
+              i = endPacket - 1;    // subscript will be incremented by i++ at loop end
+            }
+          }
+        }
+
+        // Clear out bytes as processed
+        if (bytes.Length > 0)
+        {
+          // startPacket holds the result of the last search only. -1 means the bytes after the
+          // last complete packet hold no STX, so everything can go, because complete packets are
+          // already copied out.
+          if (startPacket == -1)  // no start bytes, clear all bytes
+          {
+            rxBuffer.RemoveRange(0, bytes.Length);
+          }
+          else if (endPacket != -1)   // clear up to the end of the last complete packet
+          {
+            // An incomplete packet after endPacket is kept for the next pass. If no packet
+            // completed at all, nothing is removed, and any bytes before a partial STX stay as
+            // well.
+            rxBuffer.RemoveRange(0, endPacket);
+          }
+        }
+
+        // wait for next events
+        processRxEvent.WaitOne();
+      }
+    }
+
+    byte[] StripProtocol(byte[] buffer)
+    {
+      // This overload trusts the header length. A frame shorter than length + 3 bytes makes
+      // BlockCopy throw; the public overload clamps instead.
+      int datagramLength = buffer[1] * 256 + buffer[2];
+      byte[] message = new byte[datagramLength];
+
+      Buffer.BlockCopy(buffer, 3, message, 0, datagramLength);
+
+      return message;
+    }
+
+    /// <summary>
+    /// Strips the STX, Checksum and Count bytes off of the start of the buffer.   Copies data bytes
+    /// into a new byte array and returns the buffer to the caller.  The returned buffer could have
+    /// less data than the original buffer has allocated to it.
+    /// This version allows you to operate on the same byte[] buffer.
+    /// </summary>
+    /// <param name="buffer">The byte[] to strip</param>
+    /// <param name="offset">The start position of the datagram within the byte[] buffer</param>
+    /// <returns>The byte array that was stripped of protocol</returns>
+    public byte[] StripProtocol(byte[] buffer, int offset)
+    {
+      int datagramLength = buffer[offset + 1] * 256 + buffer[offset + 2];
+      // The length is clamped to the bytes after the header. For example, a 10-byte buffer at
+      // offset 0 whose header says 20 yields 7 bytes.
+      if (datagramLength > (buffer.Length - (offset + 3)))
+      {
+        datagramLength = (buffer.Length - (offset + 3));
+      }
+
+      byte[] message = new byte[datagramLength];
+
+      Buffer.BlockCopy(buffer, offset + 3, message, 0, datagramLength);
+
+      return message;
+    }
+
+    public bool ChecksumCorrect(byte[] message)
+    {
+      if (message == null) return false;
+
+      if (message.Length == 0) return false;
+
+      byte cksum = message[0];
+
+      for (int i = 1; i < message.Length - 1; i++)
+      {
+        cksum ^= message[i];
+      }
+
+      if (cksum == message[message.Length - 1])
+      {
+        return true;
+      }
+
+      return false;
+    }
+
+    public bool ChecksumCorrect(byte[] message, int offset, int messageLength)
+    {
+      if (message == null) return false;
+
+      if (message.Length == 0) return false;
+
+      // endOfMessage is the index of the checksum byte. With offset 4 and messageLength 6, bytes
+      // 4..8 are XORed and compared with byte 9.
+      int endOfMessage = offset + messageLength - 1;     // subtract 1 to strip off the checksum
+      byte cksum = message[offset];
+
+      for (int i = offset + 1; i < endOfMessage; i++)
+      {
+        cksum ^= message[i];
+      }
+
+      if (cksum == message[endOfMessage])
+      {
+        return true;
+      }
+      return false;
+    }
+
+    #endregion Private Functions
+
+    #region IDisposable Support
+    protected bool Disposed { get; private set; }
+
+    public void Dispose()
+    {
+      Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+
+    protected virtual void Dispose(bool disposing)
+    {
+      if (!this.Disposed)
+      {
+        if (disposing)
+        {
+          if (processRxEvent != null)
+          {
+            processRxEvent.Close();
+            processRxEvent = null;
+          }
+          if (waitForPacket != null)
+          {
+            waitForPacket.Close();
+            waitForPacket = null;
+          }
+        }
+
+        this.Disposed = true;
+      }
+    }
+
+    // This destructor will run only if the Dispose method does not get called.
+    ~SlimSTXProtocol()
+    {
+      // From the finalizer the wait handles are not touched, since they may already have been
+      // finalized.
+      Dispose(false);
+    }
+    #endregion
+  }
+}

@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace MarineLib.Network
+{
+    public class Client
+    {
+        #region Public Events
+        public event EventHandler<NetConnectionStateEventArgs> ConnectionStateChanged;
+        protected virtual void OnConnectionStateChanged(NetConnectionStateEventArgs args)
+        {
+            EventHandler<NetConnectionStateEventArgs> handler = this.ConnectionStateChanged;
+            if (handler != null)
+                handler(this, args);
+        }
+
+        public event EventHandler Disconnected;
+        protected virtual void OnDisconnected()
+        {
+            EventHandler handler = this.Disconnected;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
+        }
+
+        public event EventHandler<NetObjectEventArgs> ObjectReceived;
+        protected virtual void OnObjectReceived(NetObjectEventArgs args)
+        {
+            EventHandler<NetObjectEventArgs> handler = this.ObjectReceived;
+            if (handler != null)
+                handler(this, args);
+        }
+        #endregion
+
+        #region Public Properties
+
+        public ConnectionState State
+        {
+            get { return this.connectionState; }
+        }
+
+        public IPAddress IPAddress
+        {
+            set { this.ipAddress = value; }
+            get { return this.ipAddress; }
+        }
+
+        public Int32 Port
+        {
+            set { this.port = value; }
+            get { return this.port; }
+        }
+        #endregion
+
+        #region Private Fields
+
+        protected ConnectionState connectionState = ConnectionState.Disconnected;
+        protected IPAddress ipAddress = IPAddress.Parse("127.0.0.1");
+        protected Int32 port = 8000;
+
+        private Thread receiveThread;
+        private Thread sendThread;
+        private ManualResetEvent sendDataReady = new ManualResetEvent(false);
+        private List<PacketObject> sendList = new List<PacketObject>();
+        #endregion
+
+        #region Constructor
+
+        public Client()
+        {
+            sendThread = new Thread(SendThread);
+            sendThread.Name = "Client Send Thread";
+            sendThread.IsBackground = true;
+            sendThread.Priority = ThreadPriority.Normal;
+            sendThread.Start();
+
+            receiveThread = new Thread(ReceiveThread);
+            receiveThread.IsBackground = true;
+            receiveThread.Priority = ThreadPriority.Normal;
+            receiveThread.Start();
+        }
+        #endregion
+
+        #region Send
+
+        public void SendObject(PacketObject ob)
+        {
+            Monitor.Enter(sendList);
+            sendList.Add(ob);
+            Monitor.Exit(sendList);
+
+            sendDataReady.Set();
+        }
+
+        private void HandleSend(IAsyncResult ar)
+        {
+            ((NetworkStream)ar.AsyncState).EndWrite(ar);
+        }
+
+        public void SendThread()
+        {
+            while (true)
+            {
+                if (sendDataReady.WaitOne())
+                {
+                    sendDataReady.Reset();
+                    while (sendList.Count > 0 && this.connectionState == ConnectionState.Connected)
+                    {
+                        Monitor.Enter(sendList);
+                        PacketObject ob = sendList[0];
+                        ob.ID = packetIDCounter++;
+                        ob.SentTime = DateTime.Now;
+                        NetworkStream networkStream = null;
+
+                        byte[] data = Serializer.Serialize(ob);
+                        byte[] size = BitConverter.GetBytes(data.Length);
+                        byte[] sendData = new byte[data.Length + size.Length];
+                        Array.Copy(size, sendData, size.Length);
+                        Array.Copy(data, 0, sendData, size.Length, data.Length);
+
+                        sendList.RemoveAt(0);
+                        Monitor.Exit(sendList);
+                        try
+                        {
+                            networkStream = tcpClient.GetStream();
+                        }
+                        catch (NullReferenceException)
+                        {
+                            ChangeState(ConnectionState.Disconnected);
+                        }
+                        catch (System.InvalidOperationException)
+                        {
+                            ChangeState(ConnectionState.Disconnected);
+                        }
+                        if (networkStream != null)
+                        {
+                            Monitor.Enter(networkStream);
+                            try
+                            {
+                                networkStream.BeginWrite(sendData, 0, sendData.Length, HandleSend, networkStream);
+                            }
+                            catch (System.IO.IOException)
+                            {
+                                ChangeState(ConnectionState.Disconnected);
+                            }
+                            Monitor.Exit(networkStream);
+                        }
+                    }
+                }
+            }
+        }
+        #endregion
+
+        #region Receive
+
+        private ManualResetEvent receiveEvent = new ManualResetEvent(false);
+        List<Byte[]> receivedDataList = new List<Byte[]>();
+
+        private void ReceiveThread()
+        {
+            while (true)
+            {
+                if (receiveEvent.WaitOne())
+                {
+                    receiveEvent.Reset();
+                    while (receivedDataList.Count > 0)
+                    {
+                        object obj = Serializer.DeSerialize(receivedDataList[0]);
+                        OnObjectReceived(new NetObjectEventArgs(obj));
+                        receivedDataList.RemoveAt(0);
+                    }
+                }
+            }
+        }
+
+        private void HandleDataReceive(IAsyncResult ar)
+        {
+            IOPacket iOPacket = (IOPacket)ar.AsyncState;
+
+            try
+            {
+                iOPacket.bytesRead += iOPacket.networkStream.EndRead(ar);
+            }
+            catch (ArgumentException)
+            { }
+            catch (System.IO.IOException)
+            { }
+            catch (ObjectDisposedException)
+            { }
+
+            IOPacket newPacket = new IOPacket();
+
+            int count = 0;
+            int readIndex = 0;
+            if (iOPacket.bytesRead > 0)
+            {
+                while (readIndex < iOPacket.bytesRead)
+                {
+                    int recvDataSize = BitConverter.ToInt32(iOPacket.receiveBuffer, readIndex);
+                    readIndex += 4;
+
+                    if (recvDataSize > 0 && recvDataSize <= iOPacket.bytesRead - readIndex)
+                    {
+                        byte[] data = new byte[recvDataSize];
+                        Array.Copy(iOPacket.receiveBuffer, readIndex, data, 0, recvDataSize);
+                        receivedDataList.Add(data);
+                        count++;
+                    }
+                    else
+                    {
+                        if (count > 0)
+                            receiveEvent.Set();
+
+                        int bytesRemaining = iOPacket.bytesRead - (readIndex - 4);
+                        newPacket.receiveBuffer = new byte[ReceiveBufferSize];
+                        Array.Copy(iOPacket.receiveBuffer, readIndex - 4, newPacket.receiveBuffer, 0, bytesRemaining);
+                        newPacket.bytesRead = bytesRemaining;
+                        newPacket.networkStream = iOPacket.networkStream;
+                        newPacket.networkStream.BeginRead(newPacket.receiveBuffer, bytesRemaining, ReceiveBufferSize - bytesRemaining, HandleDataReceive, newPacket);
+                        return;
+                    }
+                    readIndex += recvDataSize;
+                }
+            }
+
+            if (count > 0)
+                receiveEvent.Set();
+
+            newPacket.receiveBuffer = new byte[ReceiveBufferSize];
+            newPacket.networkStream = iOPacket.networkStream;
+
+            try
+            {
+                newPacket.networkStream.BeginRead(newPacket.receiveBuffer, 0, ReceiveBufferSize, HandleDataReceive, newPacket);
+            }
+            catch (System.IO.IOException)
+            {
+                Disconnect();
+            }
+            catch (ObjectDisposedException)
+            { }
+        }
+        #endregion
+
+        #region Connections
+
+        protected TcpClient tcpClient = null;
+        private ulong packetIDCounter = 0;
+        private const int ReceiveBufferSize = 65536; // 64kB
+
+        public void Connect()
+        {
+            if (connectionState == ConnectionState.Disconnected)
+            {
+                try
+                {
+                    ChangeState(ConnectionState.Connecting);
+                    tcpClient = new TcpClient();
+                    tcpClient.NoDelay = true;
+                    tcpClient.BeginConnect(ipAddress, port, new AsyncCallback(OnConnected), null);
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    ChangeState(ConnectionState.Disconnected);
+                }
+                catch (SocketException)
+                {
+                    ChangeState(ConnectionState.Disconnected);
+                }
+            }
+        }
+
+        private bool active = false;
+
+        private void OnConnected(IAsyncResult result)
+        {
+            try
+            {
+                tcpClient.EndConnect(result);
+                ChangeState(ConnectionState.Connected);
+
+                active = true;
+                NetworkStream networkStream = tcpClient.GetStream();
+                IOPacket iOPacket = new IOPacket();
+
+                iOPacket.receiveBuffer = new byte[ReceiveBufferSize];
+                iOPacket.networkStream = networkStream;
+                networkStream.BeginRead(iOPacket.receiveBuffer, 0, ReceiveBufferSize, HandleDataReceive, iOPacket);
+            }
+            catch (SocketException)
+            {
+                ChangeState(ConnectionState.Disconnected);
+            }
+            catch (NullReferenceException)
+            { }
+            catch (ArgumentException)
+            { }
+            catch (System.InvalidOperationException)
+            { }
+        }
+
+        public void Disconnect()
+        {
+            if (tcpClient != null)
+            {
+                try
+                {
+                    this.active = false;
+                    SendObject(new ControlMessage(NetControl.Disconnect));
+                    tcpClient.Close();
+                    tcpClient = null;
+                    ChangeState(ConnectionState.Disconnected);
+                }
+                catch (System.IO.IOException)
+                {
+                    tcpClient.Close();
+                    tcpClient = null;
+                    ChangeState(ConnectionState.Disconnected);
+                }
+            }
+        }
+
+        protected void ChangeState(ConnectionState state)
+        {
+            if (connectionState != state)
+            {
+                bool disconnected = false;
+                if (connectionState == ConnectionState.Connected && state == ConnectionState.Disconnected)
+                    disconnected = true;
+                connectionState = state;
+                OnConnectionStateChanged(new NetConnectionStateEventArgs(connectionState));
+                if (disconnected)
+                {
+                    OnDisconnected();
+                }
+            }
+        }
+        #endregion
+    }
+}
