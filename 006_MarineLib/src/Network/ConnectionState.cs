@@ -1,0 +1,9 @@
+namespace MarineLib.Network
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}
