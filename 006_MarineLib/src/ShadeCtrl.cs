@@ -72,12 +72,12 @@ namespace MarineLib {
                     break;
 
                 case WindowFunctionType.Triangle:
-                    // The ramp rises by max/32 per step, from WF[0] = max/32 to WF[30] = 31/32 of
-                    // max. The second loop descends to WF[63] = max/32.
-                    for (int i=0; i<scanLineCount/2-1; i++) {
+                    // The ramp rises by max/32 per step, from WF[0] = max/32 to WF[31] = max. The
+                    // second loop mirrors it, from WF[32] = max down to WF[63] = max/32.
+                    for (int i=0; i<scanLineCount/2; i++) {
                         WF[i] = (Int16)((i + 1.0) * maxShadeValue / (scanLineCount / 2.0));
                     }
-                    for (int i=scanLineCount/2-1; i<scanLineCount; i++) {
+                    for (int i=scanLineCount/2; i<scanLineCount; i++) {
                         WF[i] = (Int16)((scanLineCount + 1 - (i + 1.0)) * maxShadeValue / (scanLineCount / 2.0));
                     }
                     break;
@@ -107,10 +107,10 @@ namespace MarineLib {
                     break;
 
                 case WindowFunctionType.Triangle:
-                    for (int i=0; i<scanLineCount/2-1; i++) {
+                    for (int i=0; i<scanLineCount/2; i++) {
                         WF[i] = (Int32)((i + 1.0) * maxShadeValue / (scanLineCount / 2.0));
                     }
-                    for (int i=scanLineCount/2-1; i<scanLineCount; i++) {
+                    for (int i=scanLineCount/2; i<scanLineCount; i++) {
                         WF[i] = (Int32)((scanLineCount + 1 - (i + 1.0)) * maxShadeValue / (scanLineCount / 2.0));
                     }
                     break;

@@ -94,10 +94,10 @@ namespace MarineLib.Controls
                     yComplete++;
             }
 
-            // The offset from Min to the first tick. With the defaults, |-8 % 10| is 8, so the
-            // first large tick is at 0.
-            int startLarge = System.Math.Abs(min % largeStep);
-            int startComplete = System.Math.Abs(min % smallStep);
+            // The offset from Min to the first multiple of each step. With the defaults it is 8,
+            // so the first large tick is at 0; Min 12 gives 8 as well, putting it at 20.
+            int startLarge = ((-min % largeStep) + largeStep) % largeStep;
+            int startComplete = ((-min % smallStep) + smallStep) % smallStep;
 
             int tickSize = boxHeight / 2;
             int partialTickSize = boxHeight / 4;

@@ -265,10 +265,10 @@ namespace MarineLib.Graph {
                                     // Age 0 lands at the right plot edge and older points move
                                     // left. Example: width 670, rightMargin 20 and 10 px per
                                     // second put a point 15 s old at x = 670 - (20 + 150) = 500.
-                                    // In y, adding |yAxis.Min| lifts a negative minimum to the
+                                    // In y, subtracting yAxis.Min lifts the minimum to the
                                     // bottom edge.
                                     graphPoints.Add(new Point((int)(Width - (rightMargin + diffSecs * widthAdjust)),
-                                        (int)(bounds.Height - bottomMargin - (Math.Abs(yAxis.Min) + graph.Points[i].Value) * heightAdjust)));
+                                        (int)(bounds.Height - bottomMargin - (-yAxis.Min + graph.Points[i].Value) * heightAdjust)));
                                 }                            
                             }
                         }

@@ -263,7 +263,7 @@ namespace MarineLib.Graph {
                                 // 1.8 px per unit and a y minimum of 0, a value of 50 gives y =
                                 // 220 - 20 - 90 = 110.
                                 graphPoints.Add(new Point((int)(Width - (rightMargin + diffSecs * widthAdjust)),
-                                    (int)(bounds.Height - bottomMargin - (Math.Abs(yAxis.Min)+graph.Points[i].Value) * heightAdjust)));
+                                    (int)(bounds.Height - bottomMargin - (-yAxis.Min+graph.Points[i].Value) * heightAdjust)));
                             }                            
                         }
 

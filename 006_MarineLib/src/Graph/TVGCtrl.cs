@@ -361,9 +361,9 @@ namespace MarineLib.Graph
 					contextMenu.MenuItems.Add("Remove Point", new EventHandler(OnMenuClick));
 				}
 
-				contextMenu.Show(this, e.Location);
-
 				rightClickPosition = e.Location;
+
+				contextMenu.Show(this, e.Location);
 			}
             else
             {

@@ -66,9 +66,9 @@ namespace MarineLib.Palette
             g.DrawLine(Pens.White, 0, 0, Width / 2 - 1, 0);
             g.DrawLine(Pens.White, 0, Height - 1, Width / 2 - 1, Height - 1);
             g.DrawLine(Pens.White, 0, Height / 2, Width / 2 - 1, Height / 2);
-            g.DrawString((maxDepth * 1000).ToString("##") + "m", font, Brushes.White, 0, 2);
-            g.DrawString((minDepth * 1000).ToString("##") + "m", font, Brushes.White, 0, Height - 15);
-            g.DrawString(((minDepth + (maxDepth - minDepth) / 2) * 1000).ToString("##") + "m", font, Brushes.White, 0, Height / 2);
+            g.DrawString((maxDepth * 1000).ToString("0") + "m", font, Brushes.White, 0, 2);
+            g.DrawString((minDepth * 1000).ToString("0") + "m", font, Brushes.White, 0, Height - 15);
+            g.DrawString(((minDepth + (maxDepth - minDepth) / 2) * 1000).ToString("0") + "m", font, Brushes.White, 0, Height / 2);
 
             font.Dispose();
         }

@@ -114,9 +114,9 @@ namespace MarineLib.Data.Processing
                     menu.MenuItems.Add("Remove Node", new EventHandler(OnMenuClick));
                 }
 
-                menu.Show(this, e.Location);
                 // Remembered so that a menu choice places the new node where the menu was opened.
                 prevMousePosition = e.Location;
+                menu.Show(this, e.Location);
                 rightMouseDown = false;
             }
             else if (e.Button == System.Windows.Forms.MouseButtons.Left)

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using MarineLib;
+using MarineLib.Controls;
+using MarineLib.Data.Processing;
+using MarineLib.Graph;
+using MarineLib.Logger;
+using MarineLib.Palette;
+using MarineLib.Peripherals.MRU;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Windows Forms controls drawn to bitmaps and driven through their mouse handlers (under xvfb-run).
+    /// </summary>
+    public class MarineLibControlsTests
+    {
+        static readonly string GreyPal = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Palettes", "Grey.pal");
+        static readonly int Red = Color.Red.ToArgb(), Black = Color.Black.ToArgb();
+
+        static Bitmap Draw(Control c)
+        {
+            Bitmap b = new Bitmap(c.Width, c.Height);
+            c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+            return b;
+        }
+
+        static void Mouse(Control c, string handler, int x, int y)
+        {
+            typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
+        static void Drag(Control c, int x, int y, int toX, int toY)
+        {
+            Mouse(c, "OnMouseDown", x, y);
+            Mouse(c, "OnMouseMove", (x + toX) / 2, (y + toY) / 2);
+            Mouse(c, "OnMouseMove", toX, toY);
+            Mouse(c, "OnMouseUp", toX, toY);
+        }
+
+        static int Px(Bitmap b, int x, int y) { return b.GetPixel(x, y).ToArgb(); }
+
+        [Fact]
+        public void GaugesAndLabelsDrawTheirValues()
+        {
+            // 12..40 on a 240 px tube: 8.57 px a degree, the large ticks at 20, 30, 40, the column at 26.
+            Bitmap t = Draw(new TemperatureGuage { Min = 12, Max = 40, Value = 26, Size = new Size(80, 290) });
+            Assert.Equal(new[] { Black, Color.White.ToArgb(), Red, Color.DarkGray.ToArgb() },
+                new[] { Px(t, 8, 171), Px(t, 8, 222), Px(t, 19, 125), Px(t, 19, 115) });
+
+            Bitmap l = Draw(new LevelGuage { NeedleAngle = 30, NeedleColor = Color.Red, Size = new Size(200, 100) });
+            Assert.Contains(Red, from x in Enumerable.Range(117, 4) from y in Enumerable.Range(66, 3) select Px(l, x, y));
+
+            ColorGroupBox box = new ColorGroupBox { Text = "Level", BorderColor = Color.Blue, Size = new Size(200, 100) };
+            Assert.Equal(Color.Blue.ToArgb(), Px(Draw(box), box.DisplayRectangle.X, 60));
+
+            // Turned by 270 degrees the text stands upright.
+            Bitmap a = Draw(new AdvancedLabel { Text = "Depth (m)", Size = new Size(40, 100) });
+            var ink = (from x in Enumerable.Range(0, 40) from y in Enumerable.Range(0, 100) where a.GetPixel(x, y).R < 100 select new Point(x, y)).ToList();
+            Assert.True(ink.Max(p => p.Y) - ink.Min(p => p.Y) > 3 * (ink.Max(p => p.X) - ink.Min(p => p.X)));
+        }
+
+        [Fact]
+        public void GraphsPlotValuesAgainstTheirAxes()
+        {
+            // A y axis of 10..30 puts the value 20 half way up.
+            AScan aScan = new AScan { Size = new Size(300, 200) };
+            aScan.SetYAxis(10, 30);
+            aScan.UpdateData(Enumerable.Repeat(20.0, 50).ToArray());
+            Assert.Equal(Red, Px(Draw(aScan), 150, 99));
+
+            SysTimestampedGraph graph = new SysTimestampedGraph();
+            graph.AddPoint(20, DateTime.Now.AddSeconds(-30));
+            graph.AddPoint(20, DateTime.Now);
+            Assert.Equal(Red, Px(Draw(new ScrollingTimeGraph { Size = new Size(300, 200), YAxisMin = 10, YAxisMax = 30, GraphList = { graph } }), 220, 100));
+            Assert.Equal(Red, Px(Draw(new ScrollingSysTimeGraph { Size = new Size(300, 200), YAxisMin = 10, YAxisMax = 30, GraphList = { graph } }), 220, 100));
+
+            // Two pings through the grey palette: the newest is row 0.
+            ScrollingSideScanDisplay sideScan = new ScrollingSideScanDisplay { Size = new Size(200, 300), Palette = BasePalette.FromFile(GreyPal) };
+            sideScan.SetPoints(new[] { new PointF(-5, 0) }, new ushort[] { 16384 }, 10);
+            sideScan.SetPoints(new[] { new PointF(5, 0) }, new ushort[] { 32767 }, 10);
+            Bitmap s = Draw(sideScan);
+            Assert.Equal(new[] { Color.FromArgb(252, 252, 252).ToArgb(), Color.FromArgb(124, 124, 124).ToArgb() }, new[] { Px(s, 150, 0), Px(s, 50, 1) });
+
+            XYSpaceGraph xy = new XYSpaceGraph { Size = new Size(200, 200) };
+            xy.SetPoints(new[] { new PointF(0, -50) }, new ushort[] { 16384 }, 100, 100);
+            Assert.Equal(new BasePalette().Colours[127].ToArgb(), Px(Draw(xy), 99, 100));
+
+            Waterfall waterfall = new Waterfall { Size = new Size(200, 100), XAxisMax = 10 };
+            waterfall.SetData(new double[1, 10]);
+            Assert.Equal(Black, Px(Draw(waterfall), 0, 85));
+        }
+
+        [Fact]
+        public void TVGCtrlPointDraggedRecomputesTheTable()
+        {
+            // 281 px less the 25 px margin: one pixel a table unit on both axes.
+            TVGCtrl tvg = new TVGCtrl { Size = new Size(281, 281) };
+            tvg.SetPoints(new List<Point> { new Point(0, 40), new Point(128, 150), new Point(255, 220) });
+            int modified = 0;
+            tvg.GraphModified += (s, e) => modified++;
+
+            Drag(tvg, 153, 106, 153, 156);
+            Assert.Equal(new Point(128, 100), tvg.Points[1]);
+            Assert.Equal(1, modified);
+            Assert.Equal(100, tvg.TvgArray[127]);
+            Assert.Equal(TVGCtrl.CalculateTVGArray(new List<Point> { new Point(0, 40), new Point(128, 100), new Point(255, 220) }), tvg.TvgArray);
+        }
+
+        [Fact]
+        public void PalettesLoadFilesAndMapAmplitudes()
+        {
+            BasePalette loaded = new BasePalette();
+            loaded.Load(GreyPal);
+            Assert.Equal(Color.FromArgb(100, 100, 100), loaded.Colours[100]);
+            Assert.Equal(Color.FromArgb(252, 252, 252), BasePalette.FromFile(GreyPal).Colours[255]);
+            DepthPalette depth = DepthPalette.FromFile(GreyPal);
+            Assert.Equal(Color.FromArgb(124, 124, 124).ToArgb(), depth.GetDepthColour(0));
+
+            // 8-bit data with 10 % padding at each end and a colour step of 4.
+            PaletteByte bytes = new PaletteByte { MaximumAmplitude = 255, StartPadding = 0.1, EndPadding = 0.1, ColourStep = 4 };
+            Assert.Equal(new[] { bytes.Colours[0], bytes.Colours[128], bytes.Colours[252] }, bytes.GetColourArray(new byte[] { 10, 128, 250 }));
+            PaletteUInt16 words = new PaletteUInt16();
+            Assert.Equal(words.Colours[127].ToArgb(), words.GetColourIntArray(new ushort[] { 16384 })[0]);
+            ALawPalette aLaw = new ALawPalette();
+            Assert.Equal(new[] { 228, 19, 0 }.Select(i => aLaw.Colours[i].ToArgb()), aLaw.GetColourIntArray(new ushort[] { 16384, 64, 65535 }));
+
+            // Dragging down from the top widens the end padding, up from the bottom the start padding.
+            BasePaletteCtrl ctrl = new BasePaletteCtrl { Size = new Size(40, 300) };
+            Drag(ctrl, 20, 10, 20, 70);
+            Drag(ctrl, 20, 290, 20, 260);
+            Assert.Equal(0.2, ctrl.Palette.EndPadding, 3);
+            Assert.Equal(0.1, ctrl.Palette.StartPadding, 3);
+            Bitmap b = Draw(ctrl);
+            Assert.Equal(new[] { ctrl.Palette.Colours[255].ToArgb(), ctrl.Palette.Colours[0].ToArgb() }, new[] { Px(b, 20, 50), Px(b, 20, 280) });
+
+            Assert.Equal(loaded.Colours[255].ToArgb(), Px(Draw(new PaletteCtrl { Palette = loaded, Size = new Size(40, 256) }), 30, 0));
+
+            // All depths 0 fall on colour 127, whose bar then spans the width.
+            DepthPaletteHistogram histogram = new DepthPaletteHistogram { Palette = depth, Size = new Size(200, 282) };
+            histogram.CalculateDistribution(new float[10, 10]);
+            Assert.Equal(depth.Colours[127].ToArgb(), Px(Draw(histogram), 195, 129));
+        }
+
+        [Fact]
+        public void ShadeCtrlWindowTypeAndShadeTables()
+        {
+            ShadeCtrl shade = new ShadeCtrl();
+            Assert.Equal(WindowFunctionType.Rectangular, shade.GetSelectedWindowType());
+            shade.SetWindowType(WindowFunctionType.Triangle);
+            Assert.Equal(WindowFunctionType.Triangle, shade.GetSelectedWindowType());
+
+            Assert.All(ShadeCtrl.CalculateShadeArray(WindowFunctionType.Rectangular, 500), w => Assert.Equal(500, w));
+            short[] hamming = ShadeCtrl.CalculateShadeArray(WindowFunctionType.Hamming, (short)1000);
+            Assert.Equal(new short[] { 80, 999, 999, 80 }, new[] { hamming[0], hamming[31], hamming[32], hamming[63] });
+            // The triangle rises by max/32 a line to max at lines 31 and 32, then falls back.
+            short[] triangle = ShadeCtrl.CalculateShadeArray(WindowFunctionType.Triangle, (short)32767);
+            Assert.Equal(new short[] { 1023, 31743, 32767, 32767, 31743, 1023 }, new[] { 0, 30, 31, 32, 33, 63 }.Select(i => triangle[i]));
+        }
+
+        [Fact]
+        public void SPGraphEditorPlacesAndDragsNodes()
+        {
+            SPGraphEditor editor = new SPGraphEditor { Size = new Size(800, 400), BackColor = Color.White };
+            Mouse(editor, "OnMouseDown", 400, 200);
+            Mouse(editor, "OnMouseUp", 400, 200);
+            typeof(SPGraphEditor).GetMethod("OnMenuClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(editor, new object[] { new MenuItem("Add Filter"), EventArgs.Empty });
+            SPNode node = editor.SPGraph.StartNode;
+            Assert.Equal(new PointF(0.5f, 0.5f), node.Position);
+
+            Drag(editor, 400, 200, 480, 240);
+            Assert.Equal(0.6, node.Position.X, 4);
+            Assert.Equal(0.6, node.Position.Y, 4);
+            Bitmap b = Draw(editor);
+            Assert.Equal(new[] { Black, Black }, new[] { Px(b, 380, 240), Px(b, 240, 220) });
+        }
+
+        [Fact]
+        public void LogFormShowsLinesLiveAndSavesTheLog()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "MarineLibControlsTests.log.txt");
+            File.Delete(file);
+            LogForm form = new LogForm();
+            form.Show();
+            Logger.Instance.WriteLine("sonar head found");
+            Assert.EndsWith(" sonar head found" + Environment.NewLine, form.Controls.OfType<RichTextBox>().Single().Text);
+
+            // A timer answers the save dialog: it types the name and presses Save.
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 200 };
+            answer.Tick += (s, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Save As");
+                if (dialog == null)
+                    return;
+                answer.Stop();
+                dialog.Controls.OfType<ComboBox>().First(c => c.Text == "").Text = file;
+                dialog.Controls.OfType<Button>().First(c => c.Text == "Save").PerformClick();
+            };
+            answer.Start();
+            form.Controls.OfType<Button>().Single(c => c.Text == "Save").PerformClick();
+            form.Close();
+            Assert.Equal(Logger.Instance.GetLog(), File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void TeledyneMRUDisplayShowsTheState()
+        {
+            TeledyneMRUDisplay display = new TeledyneMRUDisplay();
+            display.UpdateMRUState((MRUState)new TeledyneMRUState { StatusFlag = 'A', HorizontalAcceleration = 0.0123, VerticalAcceleration = -0.5, Heave = 1.234, Pitch = Math.PI / 2, Roll = -Math.PI / 4 });
+            Assert.Subset(new HashSet<string>(display.Controls.OfType<TextBox>().Select(t => t.Text)), new HashSet<string> { "A", "0.012", "-0.5", "1.23", "90", "-45" });
+            display.UpdateMRUState(new MRUState());
+            Assert.Contains("N/A", display.Controls.OfType<TextBox>().Select(t => t.Text));
+        }
+    }
+}
