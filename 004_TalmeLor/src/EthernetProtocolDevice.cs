@@ -6,7 +6,7 @@ using System.Threading;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using SharpPcap;
-using SharpPcap.WinPcap;
+using SharpPcap.LibPcap;
 
 namespace TalmeLor
 {
@@ -16,7 +16,7 @@ namespace TalmeLor
         const int ethernetHeaderLength = 20;
 
         //variables
-        private WinPcapDevice device;
+        private LibPcapLiveDevice device;
         PhysicalAddress destinationMacAddr = PhysicalAddress.Parse("00-50-C2-AE-40-01");
         PhysicalAddress sourceMacAddr = PhysicalAddress.Parse("00-50-C2-AE-40-00");
 
@@ -81,7 +81,7 @@ namespace TalmeLor
 
         public uint KernelBufferSize { get; set; }
 
-        public EthernetProtocolDevice(WinPcapDevice device)
+        public EthernetProtocolDevice(LibPcapLiveDevice device)
         {
             this.device = device;
             LegacyVersionCommand = false; // Set default version command to MESV
@@ -93,9 +93,7 @@ namespace TalmeLor
         public void Open()
         {
             device.OnPacketArrival += new SharpPcap.PacketArrivalEventHandler(device_OnPacketArrival);
-            device.Open(DeviceMode.Promiscuous, readTimeout);
-            device.Mode = CaptureMode.Packets;
-            device.KernelBufferSize = KernelBufferSize;
+            device.Open(new DeviceConfiguration { Mode = DeviceModes.Promiscuous, ReadTimeout = readTimeout, BufferSize = (int)KernelBufferSize });
             device.OnCaptureStopped += new SharpPcap.CaptureStoppedEventHandler(device_OnCaptureStopped);
             device.StartCapture();
         }
@@ -135,9 +133,9 @@ namespace TalmeLor
             OnPacketSent(new PacketEventArgs(sourceMacAddr, destinationMacAddr, datagram));
         }
 
-        void device_OnPacketArrival(object sender, CaptureEventArgs e)
+        void device_OnPacketArrival(object sender, PacketCapture e)
         {
-            byte[] packet = e.Packet.Data;
+            byte[] packet = e.GetPacket().Data;
 
             // Frames too short to hold both MAC addresses and the length field are ignored
             if (packet == null || packet.Length < 14)
@@ -182,7 +180,7 @@ namespace TalmeLor
                 }
 
                 // Raise the packet received event
-                OnPacketReceived(new PacketEventArgs(destinationMacAddr, sourceMacAddr, e.Packet.Data));
+                OnPacketReceived(new PacketEventArgs(destinationMacAddr, sourceMacAddr, packet));
             }
         }
 

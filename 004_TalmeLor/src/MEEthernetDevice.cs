@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SharpPcap.WinPcap;
+using SharpPcap.LibPcap;
 using SharpPcap;
 
 
@@ -91,9 +91,9 @@ namespace TalmeLor
         {
             if (searchingThreads == 0)
             {
-                WinPcapDeviceList devices = WinPcapDeviceList.Instance;
+                LibPcapLiveDeviceList devices = LibPcapLiveDeviceList.Instance;
                 searchingThreads = devices.Count;
-                foreach (WinPcapDevice device in devices)
+                foreach (LibPcapLiveDevice device in devices)
                 {
                     DetectDeviceDelegate checkDevice = new DetectDeviceDelegate(CheckDevice);
                     checkDevice.BeginInvoke(device, new AsyncCallback(CheckDeviceComplete), checkDevice);
@@ -167,7 +167,7 @@ namespace TalmeLor
         }
         #endregion
 
-        void CheckDevice(WinPcapDevice device)
+        void CheckDevice(LibPcapLiveDevice device)
         {
             EthernetProtocolDevice tempDevice = new EthernetProtocolDevice(device);
             tempDevice.KernelBufferSize = (uint)ReceiveBufferSize;

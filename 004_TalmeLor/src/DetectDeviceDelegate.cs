@@ -1,0 +1,6 @@
+using SharpPcap.LibPcap;
+
+namespace TalmeLor
+{
+    delegate void DetectDeviceDelegate(LibPcapLiveDevice device);
+}

@@ -1,0 +1,8 @@
+namespace TalmeLor
+{
+    public enum IOType
+    {
+        Input,
+        Output
+    }
+}

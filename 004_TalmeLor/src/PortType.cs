@@ -1,0 +1,9 @@
+namespace TalmeLor
+{
+    public enum PortType
+    {
+        Serial,
+        Ethernet,
+        UDP
+    }
+}
