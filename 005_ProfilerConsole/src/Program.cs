@@ -11,12 +11,9 @@ using TalmeLor;
 using CommandLine;
 
 using ProfilerLib;
-using ProfilerLib.ANProfiler;
 using ProfilerLib.Device;
 using ProfilerLib.Data;
 using ProfilerLib.Data.IMG2;
-using ProfilerLib.API;
-using ProfilerLib.Config;
 using ProfilerLib.PipeProfiler;
 
 namespace ProfilerConsole
@@ -84,7 +81,16 @@ namespace ProfilerConsole
         static void Main(string[] args)
         {
             _handler += new EventHandler(Handler);
-            SetConsoleCtrlHandler(_handler, true);
+            try
+            {
+                SetConsoleCtrlHandler(_handler, true);
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No kernel32 (Mono): Ctrl-C reaches the same handler. Its false leaves the event
+                // uncancelled, so the process then ends as on Windows.
+                Console.CancelKeyPress += (sender, e2) => { e2.Cancel = Handler(CtrlType.CTRL_C_EVENT); };
+            }
 
             Logger l = new Logger();
             l.OutputToConsole = true;
@@ -303,13 +309,12 @@ namespace ProfilerConsole
                     SensorData sensorData = new SensorData();
                     // Sensor data and timestamp are taken before the sweep, so each file records
                     // the state at the start of its sweep.
-                    device.GetSensorData(ref sensorData);
+                    device.GetSensorData(out sensorData);
 
                     DateTime timestamp = DateTime.Now;
 
-                    // result and reverse are kept outside the loop and passed by reference, so
-                    // values left by one sweep are handed to the next.
-                    if (device.PerformSweep(ref result, ref reverse, options.CompensationSteps))
+                    // Each sweep replaces result and reverse; no blanking, forward alignment.
+                    if (device.PerformSweep(out result, out reverse, options.CompensationSteps, 0, HeadAlignment.Forward))
                     {
                         IMG2File file = new IMG2File()
                         {

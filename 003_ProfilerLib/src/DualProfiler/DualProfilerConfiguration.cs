@@ -1,5 +1,4 @@
 using ProfilerLib.Device;
-using ProfilerLib.DualProfiler.AcousticModules;
 
 namespace ProfilerLib.DualProfiler
 {

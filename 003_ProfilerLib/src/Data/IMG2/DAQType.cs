@@ -8,6 +8,7 @@ namespace ProfilerLib.Data.IMG2
         USB,
         Serial,
         EthernetUWU,
-        EthernetExternal
+        EthernetExternal,
+        PipeProfiler
     }
 }
