@@ -3,6 +3,7 @@
 // this program starts one of them by name until Ctrl-C:
 //   mono stubs/Units/bin/Debug/net48/Units.exe <unit> [options]
 using System;
+using System.Net;
 using System.Threading;
 
 namespace Units
@@ -14,6 +15,9 @@ namespace Units
             IDisposable unit = null;
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "quad":
+                    unit = new QuadProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"));
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
                     return 2;

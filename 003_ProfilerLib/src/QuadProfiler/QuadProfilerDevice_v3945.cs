@@ -104,6 +104,7 @@ namespace ProfilerLib.QuadProfiler
                 // Frequency and pulse length send no command here. Transmit reads PulseLength from
                 // this copy when it fires.
                 this.configuration.PulseLength = configuration.PulseLength;
+                this.configuration.FlipData = configuration.FlipData;
 
                 return true;
             }
