@@ -12,6 +12,9 @@ using MarineLib.Graph;
 using MarineLib.Logger;
 using MarineLib.Palette;
 using MarineLib.Peripherals.MRU;
+using ProfilerLib;
+using ProfilerLib.Data;
+using ProfilerLib.PipeProfiler;
 using Xunit;
 
 namespace Tests
@@ -218,6 +221,42 @@ namespace Tests
             Assert.Subset(new HashSet<string>(display.Controls.OfType<TextBox>().Select(t => t.Text)), new HashSet<string> { "A", "0.012", "-0.5", "1.23", "90", "-45" });
             display.UpdateMRUState(new MRUState());
             Assert.Contains("N/A", display.Controls.OfType<TextBox>().Select(t => t.Text));
+        }
+
+        [Fact(Skip = "PSTFile.ReadHeader reads no frame times until the issue on .pst recording (L5) lands")]
+        public void TimeTrackbarCursorsOverRecordedFiles()
+        {
+            // Two files, 10:00-10:20 and 11:00-11:40: 6 px a minute on a 601 px bar.
+            string dir = Path.Combine(Path.GetTempPath(), "MarineLibControlsTests.pst");
+            if (Directory.Exists(dir))
+                Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            PSTFileSave save = new PSTFileSave { AutosaveEnabled = true, AutosavePath = dir, SerialNumber = 1234, DeviceInfo = new PipeProfilerDeviceInfo() };
+            DateTime t0 = new DateTime(2026, 3, 1, 10, 0, 0);
+            foreach (int minute in new[] { 0, 20, -1, 60, 100 })
+            {
+                if (minute < 0)
+                    save.StopSaving();
+                else
+                    save.SaveData(new FullDataFrame(t0.AddMinutes(minute), new ScanningParameters(), new byte[16]));
+            }
+            save.StopSaving();
+            PSTFile[] files = new DirectoryInfo(dir).GetFiles("*.pst").Select(f => new PSTFile(f)).Where(f => f.ReadHeader()).OrderBy(f => f.FirstFrameTime).ToArray();
+
+            TimeTrackbar bar = new TimeTrackbar { Size = new Size(601, 100) };
+            bar.SetNewHeaderInfo(files);
+            List<DateTime> moved = new List<DateTime>();
+            bar.StartCursorUpdated += (s, e) => moved.Add(e.TimeStamp);
+            bar.EndCursorUpdated += (s, e) => moved.Add(e.TimeStamp);
+            Drag(bar, 0, 50, 180, 50);
+            Drag(bar, 600, 50, 300, 50);
+            Bitmap b = Draw(bar);
+            // A start cursor dragged before the first frame stops on it.
+            Drag(bar, 180, 50, -30, 50);
+
+            Assert.Equal(new[] { 30, 50, 0 }, moved.Select(m => (int)Math.Round((m - t0).TotalMinutes)));
+            Assert.Equal(t0, moved[2]);
+            Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Lime.ToArgb(), Red }, new[] { Px(b, 360, 90), Px(b, 180, 40), Px(b, 299, 40) });
         }
     }
 }
