@@ -2,7 +2,9 @@
 // project's own calls to them. Each unit is a class of its own that tests can start in-process;
 // this program starts one of them by name until Ctrl-C:
 //   mono stubs/Units/bin/Debug/net48/Units.exe <unit> [options]
+//   pipe [address [serial]]   pipe profiler on UDP 30303 and 12345 of address (127.0.0.1), serial 1234
 using System;
+using System.Net;
 using System.Threading;
 
 namespace Units
@@ -14,6 +16,10 @@ namespace Units
             IDisposable unit = null;
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "pipe":
+                    unit = new PipeProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"),
+                        args.Length > 2 ? ushort.Parse(args[2]) : (ushort)1234);
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
                     return 2;

@@ -551,7 +551,7 @@ namespace ProfilerLib.PipeProfiler
                         if (ReceiveData(out bytes, num_expected_bytes2, timeout2) == CommResult.None)
                         {
                             data = new byte[configuration.Samples];
-                            Buffer.BlockCopy(bytes, 1, data, 0, configuration.Samples);
+                            Buffer.BlockCopy(bytes, 0, data, 0, configuration.Samples);
 
                             result = true;
                         }
