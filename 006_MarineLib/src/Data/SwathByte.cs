@@ -170,8 +170,7 @@ namespace MarineLib.Data
                 {
                     int index = r * Sectors + s;
                     int difference = Math.Abs(Data[index] - mean.Mean);
-                    // Doubled differences can reach 510. The byte cast below wraps anything above
-                    // 255.
+                    // Doubled differences can reach 510, so the result is scaled to 0..255 below.
                     diffArray[index] = difference * 2;
                     if (diffArray[index] > maxValue) maxValue = diffArray[index];
                     if (Math.Abs(Data[index] - Data[index]) < mean.Mean)
@@ -189,7 +188,7 @@ namespace MarineLib.Data
                 // The threshold is compared with the doubled difference.
                 if (diffArray[index] > threshold)
                 {
-                    scaledArray[index] = (byte)(diffArray[index]);
+                    scaledArray[index] = (byte)(diffArray[index] * scaling);
                 }
             }
 

@@ -96,7 +96,15 @@ namespace MarineLib.Network
 
         private void HandleSend(IAsyncResult ar)
         {
-            ((NetworkStream)ar.AsyncState).EndWrite(ar);
+            // Disconnect may close the stream while its last message is still being written.
+            try
+            {
+                ((NetworkStream)ar.AsyncState).EndWrite(ar);
+            }
+            catch (System.IO.IOException)
+            { }
+            catch (ObjectDisposedException)
+            { }
         }
 
         public void SendThread()
@@ -145,6 +153,8 @@ namespace MarineLib.Network
                             {
                                 ChangeState(ConnectionState.Disconnected);
                             }
+                            catch (ObjectDisposedException)
+                            { }
                             Monitor.Exit(networkStream);
                         }
                     }
@@ -223,6 +233,13 @@ namespace MarineLib.Network
                     }
                     readIndex += recvDataSize;
                 }
+            }
+            else
+            {
+                // Nothing read: the server closed the connection (or Disconnect closed it).
+                if (active)
+                    Disconnect();
+                return;
             }
 
             if (count > 0)

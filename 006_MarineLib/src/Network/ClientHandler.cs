@@ -245,6 +245,12 @@ namespace MarineLib.Network
 
 				}
 			}
+			else {
+				// nothing read: the other end closed the connection
+				Stop();
+				OnConnectionClosed();
+				return;
+			}
 
 
 
@@ -297,6 +303,7 @@ namespace MarineLib.Network
 
         public void Stop() {
             active = false;
+            tcpClient.Close();
         }
 
     }

@@ -59,6 +59,7 @@ namespace MarineLib.Network
 
 		public void Stop() {
 			active = false;
+			allDone.Set(); // wake the accept loop so it closes the listener and the clients
 		}
 
 
@@ -133,6 +134,7 @@ namespace MarineLib.Network
 		private void acceptCallback(IAsyncResult ar) {
 
 			allDone.Set();
+			if (!active) return; // the listener is closing
 			TcpClient client = ((TcpListener)ar.AsyncState).EndAcceptTcpClient(ar);
 
 
@@ -151,7 +153,7 @@ namespace MarineLib.Network
 		}
 
         private void clientHandler_ObjectReceived(object sender, NetObjectEventArgs e) {
-            OnReceivedObject(new NetObjectEventArgs(((ClientHandler)sender).ID));
+            OnReceivedObject(new NetObjectEventArgs(e.Object));
         }
 
         private void clientHandler_ConnectionClosed(object sender, EventArgs e) {

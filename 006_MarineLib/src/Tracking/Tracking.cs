@@ -245,9 +245,9 @@ namespace MarineLib.Tracking
                     Target currentTarget = new Target();
 
                     SwathPoint currentCentre = new SwathPoint();
-                    // Starts past every valid index with zero size, so the first point pulls X and
-                    // Y down to its own values.
-                    Rectangle currentRectangle = new Rectangle(data.Sectors, data.RangeCells, 0, 0);
+                    // Starts at the group's first point with zero size. A point left of X moves X
+                    // and widens the rectangle, so its right edge stays.
+                    Rectangle currentRectangle = new Rectangle(targets[i][0].Sector, targets[i][0].RangeCell, 0, 0);
                     // Every real range cell is below int.MaxValue. The closest point is the one
                     // with the smallest range cell, and the first one wins a tie.
                     SwathPoint currentClosest = new SwathPoint(int.MaxValue, int.MaxValue);
@@ -262,6 +262,7 @@ namespace MarineLib.Tracking
 
                         if (targets[i][j].Sector < currentRectangle.X)
                         {
+                            currentRectangle.Width += currentRectangle.X - targets[i][j].Sector;
                             currentRectangle.X = targets[i][j].Sector;
                         }
                         else if (targets[i][j].Sector > currentRectangle.Right)
