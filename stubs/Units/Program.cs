@@ -18,6 +18,9 @@ namespace Units
                 case "quad":
                     unit = new QuadProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"));
                     break;
+                case "dual":
+                    unit = new DualProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"));
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
                     return 2;

@@ -188,7 +188,7 @@ namespace ProfilerLib.DualProfiler
             // The accepted range is 300 to 2000 inclusive.
             if (frequency < 300 || frequency > 2000)
             {
-                throw new ArgumentOutOfRangeException("frequency", "should be from 500 to 2000");
+                throw new ArgumentOutOfRangeException("frequency", "should be from 300 to 2000");
             }
 
             //  assume failure 
@@ -202,10 +202,8 @@ namespace ProfilerLib.DualProfiler
 
             if (this.SendCommand(command, 85, out response, 5000) == CommResult.Success)
             {
-                // The cached frequency changes only when the reply also parses as a motor
-                // position. A reply that does not parse zeroes the cached tilt and rotate fields,
-                // because they are passed as out arguments.
-                result = this.ParseMotorPosition(response, out tiltPosition, out rotatePosition);
+                // Accepted on "U0", as WriteParameters is; only then is the frequency cached.
+                result = response.Length == 2 && response[1] == 48;
 
                 if (result)
                 {
