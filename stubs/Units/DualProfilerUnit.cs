@@ -1,9 +1,10 @@
 // Dual profiler stand-in unit: a plain replacement for the dual profiler head that these machines
 // lack, written from the commands DualProfilerDevice.cs sends. Each UDP datagram to port 12345 is
 // one command of an ASCII letter and fixed-width uppercase hex fields; Handle answers it with one
-// datagram whose first byte is the reply type. Motor positions are steps of one gradian (400 a
-// turn); captures echo a pipe wall WallRange metres around the head, at 1500 m/s, with every time
-// field of the parameter block in microseconds.
+// datagram whose first byte is the reply type, through the pipe profiler unit's receive loop.
+// Motor positions are steps of one gradian (400 a turn); captures echo a pipe wall WallRange
+// metres around the head, at the pipe unit's speed of sound, with every time field of the
+// parameter block in microseconds.
 //   mono stubs/Units/bin/Debug/net48/Units.exe dual [address, default 127.0.0.1]
 using System;
 using System.Globalization;
@@ -35,7 +36,6 @@ namespace Units
         int tilt, rotate;
 
         UdpClient udp;
-        bool disposed;
 
         // A unit without a transport: commands reach it through Handle
         public DualProfilerUnit()
@@ -46,23 +46,14 @@ namespace Units
         public DualProfilerUnit(IPAddress address)
         {
             udp = new UdpClient(new IPEndPoint(address, Port));
-            new Thread(Serve) { IsBackground = true }.Start();
+            new Thread(() => PipeProfilerUnit.Serve(udp, Reply)) { IsBackground = true }.Start();
         }
 
-        void Serve()
+        void Reply(byte[] command, IPEndPoint host)
         {
-            while (!disposed)
-            {
-                try
-                {
-                    IPEndPoint host = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] reply = Handle(udp.Receive(ref host));
-                    if (reply != null)
-                        udp.Send(reply, reply.Length, host);
-                }
-                catch (SocketException) { }
-                catch (ObjectDisposedException) { }
-            }
+            byte[] reply = Handle(command);
+            if (reply != null)
+                udp.Send(reply, reply.Length, host);
         }
 
         /// <summary>
@@ -138,7 +129,7 @@ namespace Units
 
             // The echo lasts TxPulse from its arrival; a sample takes the part of it that falls
             // in its interval, and nothing while the receiver is muted
-            double arrival = WallRange * 2 / 1500 * 1e6;
+            double arrival = WallRange * 2 / PipeProfilerUnit.SpeedOfSound * 1e6;
             for (int i = 0; i < samples; i++)
             {
                 double start = preActiveDelay + i * sampleInterval;
@@ -168,7 +159,6 @@ namespace Units
 
         public void Dispose()
         {
-            disposed = true;
             if (udp != null)
                 udp.Close();
         }
