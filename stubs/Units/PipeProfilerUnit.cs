@@ -79,7 +79,7 @@ namespace Units
             commands.Close();
         }
 
-        private static void Serve(UdpClient client, Action<byte[], IPEndPoint> handle)
+        internal static void Serve(UdpClient client, Action<byte[], IPEndPoint> handle)
         {
             try
             {
