@@ -297,6 +297,11 @@ namespace TalmeLor
           // this looks like a potential serial port to use so let's check
           // whether a device is on it
           serialPort.DataReceived += serialPort_DataReceived;
+          if (Type.GetType("Mono.Runtime") != null)
+          {
+            SerialPort port = serialPort;
+            new Thread(() => PollPort(port)) { IsBackground = true }.Start();
+          }
 
           // ask for the firmware version, this is the quickest way
           // to tell whether there's a device here
@@ -553,6 +558,26 @@ namespace TalmeLor
       }
       // The reset happens after the wait, so the next spacing counts from when this call returns.
       spacingTimer.Reset();
+    }
+
+    /// <summary>
+    /// Mono never raises DataReceived, so there this thread calls its handler while the port is open.
+    /// </summary>
+    void PollPort(SerialPort port)
+    {
+      while (port.IsOpen)
+      {
+        if (port == serialPort)
+        {
+          try
+          {
+            serialPort_DataReceived(port, null);
+          }
+          catch (IOException)
+          { /* the unit went away */ }
+        }
+        Thread.Sleep(1);
+      }
     }
 
     /// <summary>

@@ -14,6 +14,10 @@ namespace Units
             IDisposable unit = null;
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "serial":
+                    unit = new SerialUnit(args.Length > 1 ? int.Parse(args[1]) : -1);
+                    Console.WriteLine(((SerialUnit)unit).PortName);
+                    break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
                     return 2;

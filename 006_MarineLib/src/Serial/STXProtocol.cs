@@ -39,6 +39,10 @@ namespace MarineLib.Serial
         {
             this.serialPort = serialPort;
             serialPort.DataReceived += serialPort_DataReceived;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                new Thread(PollPort) { IsBackground = true }.Start();
+            }
         }
         #endregion Constructors
 
@@ -367,9 +371,13 @@ namespace MarineLib.Serial
                             // Look for if we have the whole message
                             for (int j = 0; j < message.Count - 2; j++)
                             {
-                                // An EOT ETX pair ends the frame. The loop bound keeps the
-                                // checksum byte after the pair inside the buffer.
-                                if (message[j] == 4 && message[j + 1] == 3)
+                                // A doubled 04 is data; a single EOT before ETX ends the frame. The
+                                // loop bound keeps the checksum byte after the pair inside the buffer.
+                                if (message[j] == 4 && message[j + 1] == 4)
+                                {
+                                    j++;
+                                }
+                                else if (message[j] == 4 && message[j + 1] == 3)
                                 {
                                     // If we have extra bytes, we're reading something wrong so assume we have the message
                                     if (j < message.Count - 2)
@@ -426,6 +434,26 @@ namespace MarineLib.Serial
         {
             // Raised on a port worker thread. It only wakes the thread that is waiting.
             waitForResponse.Set();
+        }
+
+        /// <summary>
+        /// Mono never raises DataReceived, so there this thread wakes the waiter while bytes wait.
+        /// </summary>
+        private void PollPort()
+        {
+            while (!Disposed)
+            {
+                try
+                {
+                    if (serialPort.IsOpen && serialPort.BytesToRead > 0)
+                    {
+                        serialPort_DataReceived(serialPort, null);
+                    }
+                }
+                catch (InvalidOperationException) { }
+                catch (NullReferenceException) { }
+                Thread.Sleep(1);
+            }
         }
 
         protected void CheckTimeout(Object stateInfo)
@@ -563,7 +591,7 @@ namespace MarineLib.Serial
             return fullMessage;
         }
 
-        protected bool ChecksumCorrect(byte[] message)
+        protected virtual bool ChecksumCorrect(byte[] message)
         {
             // False for null or empty input. Otherwise XORs every byte except the last, counting
             // each 04 04 pair once, and compares the result with the last byte.

@@ -152,6 +152,19 @@ namespace MarineLib.Serial
             return returnMessage;
         }
 
+        /// <summary>
+        /// Slim frames double no byte, so every byte before the checksum counts once.
+        /// </summary>
+        protected override bool ChecksumCorrect(byte[] message)
+        {
+            byte checkSum = 0;
+            for (int i = 0; i < message.Length - 1; i++)
+            {
+                checkSum ^= message[i];
+            }
+            return checkSum == message[message.Length - 1];
+        }
+
         protected byte[] WrapProtocol(byte[] message)
         {
             // The length field is two bytes, so the payload must be under 65,536 bytes. The byte
