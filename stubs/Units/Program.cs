@@ -5,6 +5,7 @@
 //   pipe [address [serial]]   pipe profiler on UDP 30303 and 12345 of address (127.0.0.1), serial 1234
 //   quad [address]            quad profiler on UDP 12345 of address (127.0.0.1)
 //   dual [address]            dual profiler on UDP 12345 of address (127.0.0.1)
+//   serial [address]          serial unit on a pseudo-terminal (prints its port); slim frames, or addressed ones to address
 using System;
 using System.Net;
 using System.Threading;
@@ -27,6 +28,10 @@ namespace Units
                     break;
                 case "dual":
                     unit = new DualProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"));
+                    break;
+                case "serial":
+                    unit = new SerialUnit(args.Length > 1 ? int.Parse(args[1]) : -1);
+                    Console.WriteLine(((SerialUnit)unit).PortName);
                     break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
