@@ -202,7 +202,7 @@ namespace TalmeLor
 
                 SendPacket(datagram);
 
-                if (waitForPackets.WaitOne(timeoutPeriod))
+                if (!waitForPackets.WaitOne(timeoutPeriod))
                 {
                     result = CommResult.Timeout;
                 }
@@ -255,7 +255,7 @@ namespace TalmeLor
                 {
 
                     // Wait for the buffer to fill
-                    timeout = waitForPackets.WaitOne(timeoutPeriod);
+                    timeout = !waitForPackets.WaitOne(timeoutPeriod);
 
                     // Check for packets
                     lock (packetBuffer)
@@ -310,7 +310,7 @@ namespace TalmeLor
                 {
 
                     // Wait for the buffer to fill
-                    timeout = waitForPackets.WaitOne(timeoutPeriod);
+                    timeout = !waitForPackets.WaitOne(timeoutPeriod);
 
                     // Check for packets
                     lock (packetBuffer)

@@ -171,9 +171,19 @@ namespace TalmeLor
         {
             EthernetProtocolDevice tempDevice = new EthernetProtocolDevice(device);
             tempDevice.KernelBufferSize = (uint)ReceiveBufferSize;
-            tempDevice.Open();
-            string version;
-            if (tempDevice.GetFirmwareVersion(out version) == CommResult.Success)
+            tempDevice.LegacyVersionCommand = LegacyVersionCommand;
+            string version = "";
+            CommResult result = CommResult.Failed;
+            try
+            {
+                // A device that cannot be opened or cannot send (libpcap's "any", netfilter, D-Bus) is passed over
+                tempDevice.Open();
+                result = tempDevice.GetFirmwareVersion(out version);
+            }
+            catch (PcapException)
+            {
+            }
+            if (result == CommResult.Success)
             {
                 bool accepted = false;
                 if (Identifier == "")

@@ -1,6 +1,7 @@
-// TalmeLor example: finds the unit at the address given (UDP port 12345) through CommInterface
-// and prints its firmware version.
+// TalmeLor example: finds the unit at the address given (UDP port 12345), or with "ether" the unit on
+// a raw Ethernet link, through CommInterface and prints its firmware version.
 //   mono examples/TalmeLorExample/bin/Debug/net48/TalmeLorExample.exe 127.0.0.1
+//   stubs/netns.sh mono examples/TalmeLorExample/bin/Debug/net48/TalmeLorExample.exe ether   (as root, see README)
 using System;
 using System.Net;
 using System.Threading;
@@ -15,12 +16,13 @@ namespace TalmeLorExample
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: TalmeLorExample.exe <unit address>");
+                Console.Error.WriteLine("usage: TalmeLorExample.exe <unit address> | ether");
                 return 2;
             }
 
             ManualResetEvent found = new ManualResetEvent(false);
-            CommInterface commInterface = new CommInterface(new UDPDevice(IPAddress.Parse(args[0])));
+            ICommDevice commDevice = (args[0] == "ether") ? (ICommDevice)new MEEthernetDevice() : new UDPDevice(IPAddress.Parse(args[0]));
+            CommInterface commInterface = new CommInterface(commDevice);
             commInterface.DeviceFound += (s, e) => found.Set();
             commInterface.Start();
 

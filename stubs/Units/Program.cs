@@ -4,6 +4,7 @@
 //   mono stubs/Units/bin/Debug/net48/Units.exe <unit> [options]
 //   pipe [address [serial]]   pipe profiler on UDP 30303 and 12345 of address (127.0.0.1), serial 1234
 //   quad [address]            quad profiler on UDP 12345 of address (127.0.0.1)
+//   ether <interface>         raw-Ethernet unit on that interface, answering as the quad profiler (as root)
 using System;
 using System.Net;
 using System.Threading;
@@ -23,6 +24,9 @@ namespace Units
                 case "pipe":
                     unit = new PipeProfilerUnit(IPAddress.Parse(args.Length > 1 ? args[1] : "127.0.0.1"),
                         args.Length > 2 ? ushort.Parse(args[2]) : (ushort)1234);
+                    break;
+                case "ether" when args.Length > 1:
+                    unit = new EthernetUnit(args[1]);
                     break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
