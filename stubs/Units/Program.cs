@@ -6,6 +6,7 @@
 //   quad [address]            quad profiler on UDP 12345 of address (127.0.0.1)
 //   dual [address]            dual profiler on UDP 12345 of address (127.0.0.1)
 //   serial [address]          serial unit on a pseudo-terminal (prints its port); slim frames, or addressed ones to address
+//   ether <interface>         raw-Ethernet unit on that interface, answering as the quad profiler (as root)
 using System;
 using System.Net;
 using System.Threading;
@@ -32,6 +33,9 @@ namespace Units
                 case "serial":
                     unit = new SerialUnit(args.Length > 1 ? int.Parse(args[1]) : -1);
                     Console.WriteLine(((SerialUnit)unit).PortName);
+                    break;
+                case "ether" when args.Length > 1:
+                    unit = new EthernetUnit(args[1]);
                     break;
                 default:
                     Console.Error.WriteLine("usage: Units.exe <unit> [options]");
