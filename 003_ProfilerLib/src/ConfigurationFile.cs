@@ -68,7 +68,7 @@ namespace ProfilerLib
                 root.Add(profilers);
             }
 
-            return false;
+            return true;
         }
 
         /// <summary>

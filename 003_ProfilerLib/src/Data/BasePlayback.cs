@@ -12,7 +12,7 @@ namespace ProfilerLib.Data
     public abstract class BasePlayback
     {
         protected int invalidFiles;
-        protected int currentFileIterator;
+        protected internal int currentFileIterator;
 
         protected List<DataFrameInfo> dataFrameList = new List<DataFrameInfo>();
         protected List<SensorInfo> sensorData = new List<SensorInfo>();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace ProfilerLib.Data
@@ -62,8 +63,8 @@ namespace ProfilerLib.Data
 
         private void ProcessFiles(FileInfo file)
         {
-            // Files keep the order GetFiles returns; no sort is applied.
-            FileInfo[] files = file.Directory.GetFiles("*.img2");
+            // Sorted by name, since GetFiles follows no order under Mono; numbered names play in turn.
+            FileInfo[] files = file.Directory.GetFiles("*.img2").OrderBy(fi => fi.Name).ToArray();
             if (files.Length > 0)
             {
                 invalidFiles = 0;

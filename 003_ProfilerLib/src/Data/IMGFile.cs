@@ -219,7 +219,8 @@ namespace ProfilerLib.Data
             sensorInfo = null;
 
             FileInfo fileInfo = new FileInfo(filename);
-            if (fileInfo.Exists)
+            // A file shorter than the header (368 bytes with a 24-byte info block) is no scan.
+            if (fileInfo.Exists && fileInfo.Length >= 368)
             {
                 bool valid = false;
 
@@ -311,7 +312,8 @@ namespace ProfilerLib.Data
             timeStamp = DateTime.Now;
 
             FileInfo fileInfo = new FileInfo(filename);
-            if (fileInfo.Exists)
+            // A file shorter than the header (368 bytes with a 24-byte info block) is no scan.
+            if (fileInfo.Exists && fileInfo.Length >= 368)
             {
                 bool valid = false;
 

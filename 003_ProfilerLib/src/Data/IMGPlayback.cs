@@ -102,6 +102,7 @@ namespace ProfilerLib.Data
 
                         // Only valid files advance the clock, so skipped files leave no gaps.
                         timeStamp = timeStamp.AddSeconds(1);
+                        realIndex++;
                     }
                     else
                     {

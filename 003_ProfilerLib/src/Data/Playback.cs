@@ -187,14 +187,16 @@ namespace ProfilerLib.Data
         }
 
         /// <summary>
-        /// Rate 10 runs the clock ten times faster. Turning this on while rewinding swaps rewind
-        /// for fast-forward rather than stacking both.
+        /// Rate 10 runs the clock ten times faster, also from Paused; releasing it over Paused stops
+        /// the clock again. Turning this on while rewinding swaps rewind for fast-forward rather
+        /// than stacking both.
         /// </summary>
         public void FastForward(bool on)
         {
             if (on)
             {
                 elapsedTimer.SetRate(10);
+                elapsedTimer.Resume();
 
                 if (playbackState.Peek() != PlaybackState.FastForward)
                 {
@@ -211,6 +213,9 @@ namespace ProfilerLib.Data
 
                 if (playbackState.Peek() == PlaybackState.FastForward)
                     playbackState.Pop();
+
+                if (playbackState.Peek() == PlaybackState.Paused)
+                    elapsedTimer.Pause();
             }
 
             timeSyncEvent.Set();
@@ -225,6 +230,7 @@ namespace ProfilerLib.Data
             if (on)
             {
                 elapsedTimer.SetRate(-10);
+                elapsedTimer.Resume();
 
                 if (playbackState.Peek() != PlaybackState.Rewind)
                 {
@@ -241,6 +247,9 @@ namespace ProfilerLib.Data
 
                 if (playbackState.Peek() == PlaybackState.Rewind)
                     playbackState.Pop();
+
+                if (playbackState.Peek() == PlaybackState.Paused)
+                    elapsedTimer.Pause();
             }
 
             timeSyncEvent.Set();
@@ -248,8 +257,8 @@ namespace ProfilerLib.Data
 
         /// <summary>
         /// Each pass loads the frame at the iterator, waits until the clock reaches its timestamp,
-        /// then sends it. The wait is the gap divided by the absolute rate: a frame 5 s ahead at
-        /// rate 10 waits 500 ms.
+        /// then sends it. The wait is the gap divided by the rate: a frame 5 s ahead at rate 10,
+        /// or 5 s behind at rate -10, waits 500 ms.
         /// </summary>
         private void PlaybackLoop()
         {
@@ -281,9 +290,9 @@ namespace ProfilerLib.Data
                         DateTime playTime = this.startTime.AddSeconds(elapsedTimer.GetElapsedSeconds());
                         TimeSpan tess = dataFrameInfo.Timestamp - (playTime);
 
-                        // Abs keeps the delay positive while rewinding. A frame already behind the
-                        // clock gives a negative delay and is sent at once.
-                        int delay = (int)(tess.TotalMilliseconds / Math.Abs(elapsedTimer.Rate));
+                        // The signed rate keeps the delay positive while rewinding. A frame the clock
+                        // has already passed gives a negative delay and is sent at once.
+                        int delay = (int)(tess.TotalMilliseconds / elapsedTimer.Rate);
 
                         // A set timeSyncEvent means the rate or state changed during the wait. The
                         // same frame is then reconsidered on the next pass rather than sent.
@@ -297,7 +306,7 @@ namespace ProfilerLib.Data
                         {
                             OnDataUpdate(new DataUpdateEventArgs(dataFrame));
 
-                            dataFrameIterator++;
+                            dataFrameIterator += elapsedTimer.Rate < 0 ? -1 : 1;
                         }
 
                     }
@@ -389,6 +398,7 @@ namespace ProfilerLib.Data
             this.endTime = playback.DataFrameList.Last().Timestamp;
 
             elapsedTimer.Pause();
+            dataFrameIterator = playback.currentFileIterator;
             double skip = (playback.DataFrameList[dataFrameIterator].Timestamp - startTime).TotalSeconds;
             elapsedTimer.SetElapsedSeconds(skip);
 
