@@ -223,7 +223,7 @@ namespace Tests
             Assert.Contains("N/A", display.Controls.OfType<TextBox>().Select(t => t.Text));
         }
 
-        [Fact(Skip = "PSTFile.ReadHeader reads no frame times until the issue on .pst recording (L5) lands")]
+        [Fact]
         public void TimeTrackbarCursorsOverRecordedFiles()
         {
             // Two files, 10:00-10:20 and 11:00-11:40: 6 px a minute on a 601 px bar.
@@ -242,6 +242,7 @@ namespace Tests
             }
             save.StopSaving();
             PSTFile[] files = new DirectoryInfo(dir).GetFiles("*.pst").Select(f => new PSTFile(f)).Where(f => f.ReadHeader()).OrderBy(f => f.FirstFrameTime).ToArray();
+            Assert.Equal(new[] { 2, 2 }, files.Select(f => f.FrameCount));
 
             TimeTrackbar bar = new TimeTrackbar { Size = new Size(601, 100) };
             bar.SetNewHeaderInfo(files);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace ProfilerLib.Data
 {
@@ -45,8 +46,9 @@ namespace ProfilerLib.Data
         }
 
         /// <summary>
-        /// Returns false only when the file cannot be opened. A failed seek is ignored, so any file
-        /// that opens passes. Disposing the reader closes the stream.
+        /// Reads the times and ping count of a file that PSTFileSave wrote. Returns false only when
+        /// the file cannot be opened; a file too short or damaged to read keeps the times it had.
+        /// Disposing the reader closes the stream.
         /// </summary>
         public bool ReadHeader()
         {
@@ -74,12 +76,35 @@ namespace ProfilerLib.Data
             {
                 try
                 {
-                    br.BaseStream.Seek(10, SeekOrigin.Begin);
+                    // After the ID and three version bytes: the first frame's time and the ping count.
+                    br.BaseStream.Seek(9, SeekOrigin.Begin);
+                    fileTimeStamp = new DateTime(br.ReadInt64());
+                    dataFrameCount = br.ReadInt32();
+                    firstFrameTime = fileTimeStamp;
+
+                    // The last frame ends with "DF", its ping index and size, and begins with "DH"
+                    // and the same two, a few bytes more than size back; its time follows them.
+                    br.BaseStream.Seek(-10, SeekOrigin.End);
+                    byte[] mark = br.ReadBytes(10);
+                    mark[1] = (byte)'H';
+                    br.BaseStream.Seek(Math.Max(0, br.BaseStream.Length - BitConverter.ToInt32(mark, 6) - 32), SeekOrigin.Begin);
+                    byte[] near = br.ReadBytes(50);
+                    for (int i = near.Length - 18; i >= 0; i--)
+                    {
+                        if (near.Skip(i).Take(10).SequenceEqual(mark))
+                        {
+                            lastFrameTime = new DateTime(BitConverter.ToInt64(near, i + 10));
+                            break;
+                        }
+                    }
                 }
                 catch (IOException)
                 {
                 }
                 catch (ObjectDisposedException)
+                {
+                }
+                catch (ArgumentOutOfRangeException)
                 {
                 }
             }
