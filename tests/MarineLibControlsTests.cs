@@ -34,10 +34,30 @@ namespace Tests
             return b;
         }
 
-        static void Mouse(Control c, string handler, int x, int y)
+        static void Mouse(Control c, string handler, int x, int y, MouseButtons button = MouseButtons.Left)
         {
             typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+                .Invoke(c, new object[] { new MouseEventArgs(button, 1, x, y, 0) });
+        }
+
+        // Under Mono ContextMenu.Show runs the menu's own message loop. A message posted before the right-click is
+        // handled inside it: it reads the items, closes the menu and chooses one as a click on it does.
+        static string[] RightClick(Control c, int x, int y, string choose)
+        {
+            string[] items = null;
+            c.CreateControl();
+            c.BeginInvoke((Action)(() =>
+            {
+                BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+                object tracker = typeof(Control).GetProperty("ActiveTracker", all).GetValue(c);
+                Menu menu = (Menu)tracker.GetType().GetField("TopMenu", all).GetValue(tracker);
+                items = menu.MenuItems.Cast<MenuItem>().Select(i => i.Text).ToArray();
+                tracker.GetType().GetMethod("Deactivate", all).Invoke(tracker, null);
+                menu.MenuItems.Cast<MenuItem>().FirstOrDefault(i => i.Text == choose)?.PerformClick();
+            }));
+            Mouse(c, "OnMouseDown", x, y, MouseButtons.Right);
+            Mouse(c, "OnMouseUp", x, y, MouseButtons.Right);
+            return items;
         }
 
         static void Drag(Control c, int x, int y, int toX, int toY)
@@ -91,6 +111,11 @@ namespace Tests
             sideScan.SetPoints(new[] { new PointF(5, 0) }, new ushort[] { 32767 }, 10);
             Bitmap s = Draw(sideScan);
             Assert.Equal(new[] { Color.FromArgb(252, 252, 252).ToArgb(), Color.FromArgb(124, 124, 124).ToArgb() }, new[] { Px(s, 150, 0), Px(s, 50, 1) });
+            // 300 pings, the oldest ten white, on a 150 px display: stretched, they fill its bottom rows.
+            ScrollingSideScanDisplay half = new ScrollingSideScanDisplay { Size = new Size(200, 150), Palette = BasePalette.FromFile(GreyPal) };
+            for (int i = 0; i < 300; i++)
+                half.SetPoints(new[] { new PointF(5, 0) }, new[] { (ushort)(i < 10 ? 32767 : 0) }, 10);
+            Assert.Equal(Color.FromArgb(252, 252, 252).ToArgb(), Px(Draw(half), 150, 147));
 
             XYSpaceGraph xy = new XYSpaceGraph { Size = new Size(200, 200) };
             xy.SetPoints(new[] { new PointF(0, -50) }, new ushort[] { 16384 }, 100, 100);
@@ -169,13 +194,10 @@ namespace Tests
         }
 
         [Fact]
-        public void SPGraphEditorPlacesAndDragsNodes()
+        public void SPGraphEditorPlacesDragsAndRemovesNodes()
         {
             SPGraphEditor editor = new SPGraphEditor { Size = new Size(800, 400), BackColor = Color.White };
-            Mouse(editor, "OnMouseDown", 400, 200);
-            Mouse(editor, "OnMouseUp", 400, 200);
-            typeof(SPGraphEditor).GetMethod("OnMenuClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(editor, new object[] { new MenuItem("Add Filter"), EventArgs.Empty });
+            Assert.Equal(new[] { "Add Arithmetic Operation", "Add Filter" }, RightClick(editor, 400, 200, "Add Filter"));
             SPNode node = editor.SPGraph.StartNode;
             Assert.Equal(new PointF(0.5f, 0.5f), node.Position);
 
@@ -184,6 +206,13 @@ namespace Tests
             Assert.Equal(0.6, node.Position.Y, 4);
             Bitmap b = Draw(editor);
             Assert.Equal(new[] { Black, Black }, new[] { Px(b, 380, 240), Px(b, 240, 220) });
+
+            // A right-click on a node offers Remove Node, which takes it out of the graph and the drawing.
+            RightClick(editor, 600, 100, "Add Arithmetic Operation");
+            Assert.Equal(Color.Blue.ToArgb(), Px(Draw(editor), 600, 100));
+            Assert.Contains("Remove Node", RightClick(editor, 600, 100, "Remove Node"));
+            Assert.Equal(new[] { node }, editor.SPGraph.NodeList);
+            Assert.Equal(Color.White.ToArgb(), Px(Draw(editor), 600, 100));
         }
 
         [Fact]

@@ -56,7 +56,7 @@ namespace MarineLib.Graph
                 graph.InterpolationMode = interpolationMode;
                 // NearestNeighbor keeps each ping row and pixel as a solid block when stretched,
                 // instead of blending neighbours.
-                graph.DrawImage(bitmap, new Rectangle(0, 0, Width, Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel);
+                graph.DrawImage(bitmap, new Rectangle(0, 0, Width, Height));
             }
 
             base.OnPaint(pe);

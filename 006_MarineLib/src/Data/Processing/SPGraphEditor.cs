@@ -79,6 +79,8 @@ namespace MarineLib.Data.Processing
                 if (!rightMouseDown)
                 {
                     rightMouseDown = true;
+                    // A right press selects as a left press does, so the menu can offer Remove Node.
+                    selectedNode = spGraph.SelectNodeByPosition(e.Location, Width, Height);
                 }
             }
             else if (e.Button == System.Windows.Forms.MouseButtons.Left)
@@ -90,8 +92,7 @@ namespace MarineLib.Data.Processing
                     // nodes are placed.
                     prevMousePosition = e.Location;
 
-                    // Selection changes only on a left press, and is null when the press misses
-                    // every node.
+                    // Selection is null when the press misses every node.
                     selectedNode = spGraph.SelectNodeByPosition(e.Location, Width, Height);
                 }
             }
@@ -108,7 +109,7 @@ namespace MarineLib.Data.Processing
                     new EventHandler(OnMenuClick));
                 menu.MenuItems.Add("Add Filter", new EventHandler(OnMenuClick));
 
-                // Offered only while selectedNode is set, which a left release clears.
+                // Offered only when the right press was on a node.
                 if (selectedNode != null)
                 {
                     menu.MenuItems.Add("Remove Node", new EventHandler(OnMenuClick));
@@ -195,7 +196,8 @@ namespace MarineLib.Data.Processing
             }
             else if (s == "Remove Node")
             {
-
+                spGraph.NodeList.Remove(selectedNode);
+                selectedNode = null;
             }
 
             Invalidate();
