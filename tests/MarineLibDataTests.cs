@@ -1,4 +1,5 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
@@ -10,6 +11,7 @@ using System.Threading;
 using MarineLib;
 using MarineLib.Data;
 using MarineLib.Network;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace Tests
@@ -219,5 +221,78 @@ namespace Tests
             server.Stop();
             WaitFor(() => second.State == ConnectionState.Disconnected && server.Connections == 0, "stop");
         }
+
+        [Fact]
+        public void TcpMessagesSurviveBurstsLengthsCutByAReadAndACloseMidMessage()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Server server = new Server { Port = port };
+            ConcurrentQueue<string> atServer = new ConcurrentQueue<string>(), atClient = new ConcurrentQueue<string>();
+            server.ReceivedObject += (s, e) => atServer.Enqueue((e.Object as TextPacket)?.Text);
+            server.Start();
+            Client client = new Client { IPAddress = IPAddress.Loopback, Port = port };
+            client.ObjectReceived += (s, e) => atClient.Enqueue((e.Object as TextPacket)?.Text);
+            WaitFor(() =>
+            {
+                if (client.State == ConnectionState.Disconnected) client.Connect();
+                return client.State == ConnectionState.Connected && server.Connections == 1;
+            }, "connection");
+
+            // A burst each way arrives once each, in order. Then objects that serialise to 65,529 bytes: a full 64 KB
+            // read ends with 3 bytes of the next frame's length.
+            string[] burst = Enumerable.Range(0, 10000).Select(i => i.ToString()).ToArray();
+            string big = new string('x', 65000 + 65529 - Serializer.Serialize(new TextPacket { Text = new string('x', 65000) }).Length);
+            foreach (string text in burst.Concat(Enumerable.Repeat(big, 4)))
+            {
+                client.SendObject(new TextPacket { Text = text });
+                server.BroadcastObject(new TextPacket { Text = text });
+            }
+            WaitFor(() => atServer.Count >= 10004 && atClient.Count >= 10004, "the objects");
+            Assert.Equal(burst.Concat(Enumerable.Repeat(big, 4)), atServer.Take(10004));
+            Assert.Equal(burst.Concat(Enumerable.Repeat(big, 4)), atClient.Take(10004));
+
+            server.Stop();
+
+            // Disconnect and Stop with part of a message read end the connection. The test host runs on past an
+            // exception in a callback, where a program ends: so a program of its own does this.
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloseMidMessage.exe");
+            CompilerParameters options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", typeof(Client).Assembly.Location }, exe) { GenerateExecutable = true };
+            Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(options, CloseMidMessage).Errors);
+            Process program = Process.Start(new ProcessStartInfo("mono", exe) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            Assert.True(program.WaitForExit(20000), "the program did not end");
+            Assert.Equal("Disconnected 0", program.StandardOutput.ReadToEnd() + program.StandardError.ReadToEnd());
+        }
+
+        const string CloseMidMessage = @"
+using System; using System.Linq; using System.Net; using System.Net.Sockets; using System.Threading; using MarineLib.Network;
+static class Program
+{
+    static void Main()
+    {
+        byte[] part = BitConverter.GetBytes(100).Concat(new byte[10]).ToArray();
+        TcpListener peer = new TcpListener(IPAddress.Loopback, 0), probe = new TcpListener(IPAddress.Loopback, 0);
+        peer.Start();
+        probe.Start();
+        Client client = new Client { IPAddress = IPAddress.Loopback, Port = ((IPEndPoint)peer.LocalEndpoint).Port };
+        client.Connect();
+        peer.AcceptTcpClient().GetStream().Write(part, 0, part.Length);
+        Server server = new Server { Port = ((IPEndPoint)probe.LocalEndpoint).Port };
+        probe.Stop();
+        server.Start();
+        TcpClient other = new TcpClient();
+        while (!other.Connected)
+            try { other.Connect(IPAddress.Loopback, server.Port); } catch (SocketException) { Thread.Sleep(10); }
+        other.GetStream().Write(part, 0, part.Length);
+        while (server.Connections == 0) Thread.Sleep(10);
+        Thread.Sleep(300);
+        client.Disconnect();
+        server.Stop();
+        Thread.Sleep(300);
+        Console.Write(client.State + "" "" + server.Connections);
+    }
+}";
     }
 }

@@ -177,9 +177,13 @@ namespace MarineLib.Network
                     receiveEvent.Reset();
                     while (receivedDataList.Count > 0)
                     {
-                        object obj = Serializer.DeSerialize(receivedDataList[0]);
-                        OnObjectReceived(new NetObjectEventArgs(obj));
+                        // The read callback adds to the list meanwhile: take the first under its lock.
+                        Monitor.Enter(receivedDataList);
+                        byte[] data = receivedDataList[0];
                         receivedDataList.RemoveAt(0);
+                        Monitor.Exit(receivedDataList);
+                        object obj = Serializer.DeSerialize(data);
+                        OnObjectReceived(new NetObjectEventArgs(obj));
                     }
                 }
             }
@@ -208,14 +212,17 @@ namespace MarineLib.Network
             {
                 while (readIndex < iOPacket.bytesRead)
                 {
-                    int recvDataSize = BitConverter.ToInt32(iOPacket.receiveBuffer, readIndex);
+                    // Fewer than 4 bytes left is a length cut short: the message is incomplete.
+                    int recvDataSize = readIndex + 4 <= iOPacket.bytesRead ? BitConverter.ToInt32(iOPacket.receiveBuffer, readIndex) : 0;
                     readIndex += 4;
 
                     if (recvDataSize > 0 && recvDataSize <= iOPacket.bytesRead - readIndex)
                     {
                         byte[] data = new byte[recvDataSize];
                         Array.Copy(iOPacket.receiveBuffer, readIndex, data, 0, recvDataSize);
+                        Monitor.Enter(receivedDataList);
                         receivedDataList.Add(data);
+                        Monitor.Exit(receivedDataList);
                         count++;
                     }
                     else
@@ -228,7 +235,16 @@ namespace MarineLib.Network
                         Array.Copy(iOPacket.receiveBuffer, readIndex - 4, newPacket.receiveBuffer, 0, bytesRemaining);
                         newPacket.bytesRead = bytesRemaining;
                         newPacket.networkStream = iOPacket.networkStream;
-                        newPacket.networkStream.BeginRead(newPacket.receiveBuffer, bytesRemaining, ReceiveBufferSize - bytesRemaining, HandleDataReceive, newPacket);
+                        try
+                        {
+                            newPacket.networkStream.BeginRead(newPacket.receiveBuffer, bytesRemaining, ReceiveBufferSize - bytesRemaining, HandleDataReceive, newPacket);
+                        }
+                        catch (System.IO.IOException)
+                        {
+                            Disconnect();
+                        }
+                        catch (ObjectDisposedException)
+                        { }
                         return;
                     }
                     readIndex += recvDataSize;

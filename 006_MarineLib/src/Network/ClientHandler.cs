@@ -206,8 +206,8 @@ namespace MarineLib.Network
 			if (ioPacket.bytesRead > 0) {
 				while (index < ioPacket.bytesRead) {
 
-					// get length
-					int len = BitConverter.ToInt32(ioPacket.receiveBuffer, index);
+					// get length (fewer than 4 bytes left: the length is cut short, so the data is incomplete)
+					int len = index + 4 <= ioPacket.bytesRead ? BitConverter.ToInt32(ioPacket.receiveBuffer, index) : 0;
 					index += 4;
 
 					// Must be data packet
@@ -218,7 +218,9 @@ namespace MarineLib.Network
 
 						System.Array.Copy(ioPacket.receiveBuffer, index, temp, 0, len);
 						// Add array to class
+						Monitor.Enter(receivedDataList);
 						receivedDataList.Add(temp);
+						Monitor.Exit(receivedDataList);
 						dataCounter++;
 					}
 					else {
@@ -235,7 +237,17 @@ namespace MarineLib.Network
 
 						// Incomplete array should be sent to another full array
 						ioPacket2.networkStream = ioPacket.networkStream;
-						ioPacket2.networkStream.BeginRead(ioPacket2.receiveBuffer, remaining, ReceiveBufferSize - remaining, HandleDataReceive, ioPacket2);
+						try
+						{
+							ioPacket2.networkStream.BeginRead(ioPacket2.receiveBuffer, remaining, ReceiveBufferSize - remaining, HandleDataReceive, ioPacket2);
+						}
+						catch (System.IO.IOException)
+						{
+							Stop();
+						}
+						catch (System.ObjectDisposedException)
+						{
+						}
 
 						return;
 					}
@@ -287,14 +299,15 @@ namespace MarineLib.Network
 
 					// Process all data
 					while (receivedDataList.Count > 0) {
-						// Get data
+						// Get data, and remove it, under the lock that the read callback adds under
+						Monitor.Enter(receivedDataList);
+						byte[] data = receivedDataList[0];
+						receivedDataList.RemoveAt(0);
+						Monitor.Exit(receivedDataList);
 
 						// We fire a event when we have deserialized the data to outside subscribers
-						Object receivedObj = Serializer.DeSerialize(receivedDataList[0]);
+						Object receivedObj = Serializer.DeSerialize(data);
 						OnObjectReceived(new NetObjectEventArgs(receivedObj));
-
-						// Remove old data
-						receivedDataList.RemoveAt(0);
 					}
 
 				}
