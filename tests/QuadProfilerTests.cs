@@ -70,6 +70,14 @@ namespace Tests
                 Assert.True(device.GetImagingData(out byte[] data));
                 Assert.Equal(100000, data.Length);
                 Assert.NotEqual(0, data[10 * 1000 + 500]);
+
+                // With AutoPower, a range changed without a forced update sets the power and pulse for the range the
+                // unit returns, not for the one before it.
+                configuration.SelectedRangeIndex = 15;
+                Assert.True(device.UpdateSettings(configuration, false));
+                QuadProfilerConfiguration expected = new QuadProfilerConfiguration { ActualRange = device.Configuration.ActualRange, ActualResolution = device.Configuration.ActualResolution };
+                expected.AutoConfigurePower();
+                Assert.Equal(new[] { 100, expected.TxPower, expected.PulseLength }, new[] { (int)device.Configuration.ActualRange, device.Configuration.TxPower, device.Configuration.PulseLength });
             }
         }
 

@@ -95,6 +95,7 @@ namespace Tests
             {
                 if (n == 3) manager.Pause();
                 if (n == 6) manager.Rewind(true);
+                if (n == 14) manager.FastForward(true);
             };
 
             Open("0000002.img2");
@@ -104,12 +105,20 @@ namespace Tests
             Thread.Sleep(1500);
             Assert.Equal(3, frames.Count); // paused
             manager.FastForward(true); // from the pause
-            Poll(() => frames.Count >= 9);
+            // Rewound to the first scan it pauses there, and Play plays on from it; fast-forwarded to the last, it
+            // pauses there, and Rewind runs back from it.
+            Poll(() => frames.Count == 12);
+            Thread.Sleep(600);
+            manager.Play();
+            Poll(() => frames.Count == 20);
+            Thread.Sleep(600);
+            manager.Rewind(true);
+            Poll(() => frames.Count >= 22);
             manager.Close();
             int count = frames.Count;
             Thread.Sleep(600);
             Assert.Equal(count, frames.Count); // closed
-            Assert.Equal(new[] { 2, 2, 3, 4, 5, 6, 5, 4, 3 }, frames.Take(9).Select(f => (int)f.Data[0]));
+            Assert.Equal(new[] { 2, 2, 3, 4, 5, 6, 5, 4, 3, 2, 1, 0, 0, 1, 2, 3, 4, 5, 6, 7, 7, 6 }, frames.Take(22).Select(f => (int)f.Data[0]));
 
             // Scans 1 s apart: Play takes a second for each, fast-forward and rewind a tenth.
             long play = times[2] - times[1];

@@ -311,7 +311,11 @@ namespace ProfilerLib.Data
 
                     }
                     else
+                    {
+                        // Paused on the first or last frame, so playback can turn back from that end.
+                        dataFrameIterator = Math.Max(0, Math.Min(dataFrameIterator, DataFrameList.Count - 1));
                         Pause();
+                    }
                 }
             }
         }

@@ -160,8 +160,11 @@ namespace ProfilerLib.QuadProfiler
                         this.configuration.ActualRange = actualRange;
                         this.configuration.ActualResolution = actualResolution;
                         fpgaReset = true;
-                        // Runs on the incoming configuration before the power comparison below, so
-                        // any change it makes to TxPower is compared and sent in this same call.
+                        // Runs on the incoming configuration, given the range the unit returned, before
+                        // the power comparison below, so any change it makes to TxPower is compared and
+                        // sent in this same call.
+                        configuration.ActualRange = actualRange;
+                        configuration.ActualResolution = actualResolution;
                         if (configuration.AutoPower)
                             configuration.AutoConfigurePower();
                     }
