@@ -182,13 +182,29 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void ObjectsRoundTripThroughServerAndClient()
+        static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        // Start returns before the server listens, so a refused connection is tried again.
+        static void Connect(Client client, Server server)
+        {
+            WaitFor(() =>
+            {
+                if (client.State == ConnectionState.Disconnected) client.Connect();
+                return client.State == ConnectionState.Connected && server.Connections == 1;
+            }, "connection");
+        }
+
+        [Fact]
+        public void ObjectsRoundTripThroughServerAndClient()
+        {
+            int port = FreePort();
             Server server = new Server { Port = port };
             ConcurrentQueue<object> atServer = new ConcurrentQueue<object>(), atClient = new ConcurrentQueue<object>();
             server.ReceivedObject += (s, e) => atServer.Enqueue(e.Object);
@@ -198,13 +214,7 @@ namespace Tests
             ConcurrentQueue<ConnectionState> states = new ConcurrentQueue<ConnectionState>();
             client.ObjectReceived += (s, e) => atClient.Enqueue(e.Object);
             client.ConnectionStateChanged += (s, e) => states.Enqueue(e.State);
-            // Start returns before the server listens, so a refused connection is tried again.
-            Action<Client> connect = c => WaitFor(() =>
-            {
-                if (c.State == ConnectionState.Disconnected) c.Connect();
-                return c.State == ConnectionState.Connected && server.Connections == 1;
-            }, "connection");
-            connect(client);
+            Connect(client, server);
 
             client.SendObject(new TextPacket { Text = "up" });
             server.BroadcastObject(new ControlMessage(NetControl.Disconnect));
@@ -217,7 +227,7 @@ namespace Tests
             WaitFor(() => server.Connections == 0, "the server to drop the client");
             Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Disconnected }, states.Skip(states.Count - 3).ToArray());
             Client second = new Client { Port = port };
-            connect(second);
+            Connect(second, server);
             server.Stop();
             WaitFor(() => second.State == ConnectionState.Disconnected && server.Connections == 0, "stop");
         }
@@ -225,21 +235,14 @@ namespace Tests
         [Fact]
         public void TcpMessagesSurviveBurstsLengthsCutByAReadAndACloseMidMessage()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             Server server = new Server { Port = port };
             ConcurrentQueue<string> atServer = new ConcurrentQueue<string>(), atClient = new ConcurrentQueue<string>();
             server.ReceivedObject += (s, e) => atServer.Enqueue((e.Object as TextPacket)?.Text);
             server.Start();
             Client client = new Client { IPAddress = IPAddress.Loopback, Port = port };
             client.ObjectReceived += (s, e) => atClient.Enqueue((e.Object as TextPacket)?.Text);
-            WaitFor(() =>
-            {
-                if (client.State == ConnectionState.Disconnected) client.Connect();
-                return client.State == ConnectionState.Connected && server.Connections == 1;
-            }, "connection");
+            Connect(client, server);
 
             // A burst each way arrives once each, in order. Then objects that serialise to 65,529 bytes: a full 64 KB
             // read ends with 3 bytes of the next frame's length.
