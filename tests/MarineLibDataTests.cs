@@ -40,6 +40,11 @@ namespace Tests
             sectorRange.SetData(new SwathPoint(1, 4), 9);
             Assert.Equal(9, sectorRange.Data[13]);
             Assert.Equal(9, sectorRange.GetData(1, 4));
+            // A clone keeps the Range.
+            SwathUInt16 words = new SwathUInt16(5, 3, 1.0, 50.0);
+            sectorRange.Range = 50;
+            Assert.True(SwathUInt16.CompareParameters(words, (SwathUInt16)words.Clone()));
+            Assert.True(SwathByte.CompareParameters(sectorRange, (SwathByte)sectorRange.Clone()));
         }
 
         [Fact]
@@ -47,8 +52,8 @@ namespace Tests
         {
             Assert.Equal(new byte[] { 0, 0, 20, 0, 0, 70 }, Bytes(3, 2, 10, 50, 30, 20, 25, 90).RisingEdgeDetection());
             // Doubled differences from the rolling mean, scaled so the largest is 255; those not
-            // above the threshold are 0.
-            Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 255, 42, 0 }, Bytes(8, 1, 20, 20, 20, 20, 20, 200, 20, 20).EdgeDetection(55));
+            // above the threshold are 0. The edge stays out of the mean, so the cell after it is 0.
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 255, 0, 0 }, Bytes(8, 1, 20, 20, 20, 20, 20, 200, 20, 20).EdgeDetection(55));
             byte[] cells = Enumerable.Range(0, 30).Select(r => (byte)(r >= 22 && r < 25 ? 100 : 10)).ToArray();
             Assert.Equal(new byte[] { 0, 255, 255, 255, 255, 0 }, Bytes(30, 1, cells).AreaDetection(10, 20).Skip(21).Take(6));
 
@@ -109,6 +114,9 @@ namespace Tests
             SwathUInt16 pitched = volume.GetPlanSwath(0, 10, 0.5f, 0, 0);
             Assert.Equal(200, pitched.GetData(2, 5));
             Assert.Equal(pitched.Data, generic.GetPlanSwath(0, 10, 0.5f, 0, 0).Data);
+            // Without a range the plan swath is made all the same.
+            Assert.Equal(40, new Swath3DUInt16(4, 2, 10, 0.4, 0.2).GetPlanSwath(0, 10, 0, 0, 0).Data.Length);
+            Assert.Equal(40, new Swath3D<ushort>(4, 2, 10, 0.4, 0.2).GetPlanSwath(0, 10, 0, 0, 0).Data.Length);
         }
 
         [Fact]

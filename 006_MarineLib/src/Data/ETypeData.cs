@@ -123,7 +123,7 @@ namespace MarineLib.Data
 
             if (fi.Exists)
             {
-                BinaryReader br;
+                BinaryReader br = null;
                 try
                 {
                     // The header holds three version shorts, range, vos, gain, power, altimeter
@@ -169,6 +169,7 @@ namespace MarineLib.Data
                 catch (Exception)
                 {
                     // failed
+                    br?.Close();
                     return false;
                 }
             }

@@ -63,7 +63,7 @@ namespace MarineLib.Data
             double vBeamDeltaRads = VArc / VBeams;
             double hBeamDeltaRads = hArc / hBeams;            
 
-            double sampleDistance = range.TotalMetres / rangeCells;
+            double sampleDistance = (range?.TotalMetres ?? 0) / rangeCells;
 
             // Matrix4x4 rotations take radians, so pitch and roll must be in radians.
             Matrix4x4 rotationMatrix = Matrix4x4.CreateRotationX(pitch) * Matrix4x4.CreateRotationZ(roll);
@@ -224,8 +224,8 @@ namespace MarineLib.Data
 
                         int startSampleID = (int)minSampleID;
                         int endSampleID = (int)maxSampleID;
-                        int startHBeamID = (int)minBeamID;
-                        int endHBeamID = (int)maxBeamID;
+                        int startHBeamID = (int)Math.Floor(minBeamID);
+                        int endHBeamID = (int)Math.Floor(maxBeamID);
 
                         // Beam spans partly inside are clipped to the edges. Spans wholly outside
                         // fail the test below and are skipped.

@@ -111,7 +111,7 @@ namespace MarineLib.Data
 
             double vStep = vArc / vBeams;
             double hStep = hArc / hBeams;
-            double rangeStep = range.TotalMetres / rangeCells;
+            double rangeStep = (range?.TotalMetres ?? 0) / rangeCells;
 
             // With System.Numerics row vectors, the transform applies pitch first and then roll.
             // Both angles are in radians.
@@ -222,8 +222,8 @@ namespace MarineLib.Data
                         // and r are both at least 0.
                         int minR = (int)max;
                         int maxR = (int)min;
-                        int minB = (int)maxBeam;
-                        int maxB = (int)minBeam;
+                        int minB = (int)Math.Floor(maxBeam);
+                        int maxB = (int)Math.Floor(minBeam);
 
                         // Quads that only partly overlap the plan are trimmed to it. Quads wholly
                         // outside fail the check below and are skipped.

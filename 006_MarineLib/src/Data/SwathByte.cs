@@ -173,7 +173,7 @@ namespace MarineLib.Data
                     // Doubled differences can reach 510, so the result is scaled to 0..255 below.
                     diffArray[index] = difference * 2;
                     if (diffArray[index] > maxValue) maxValue = diffArray[index];
-                    if (Math.Abs(Data[index] - Data[index]) < mean.Mean)
+                    if (Math.Abs(Data[index] - mean.Mean) < mean.Mean)
                     {
                         mean.Push(Data[index]);
                     }
@@ -422,8 +422,8 @@ namespace MarineLib.Data
         }
         
         /// <summary>
-        /// Range, StartRange and RangeCellOffset are not copied, so the clone has Range 100 and
-        /// StartRange 0. The data is a full copy.
+        /// StartRange and RangeCellOffset are not copied, so the clone has StartRange 0. The data
+        /// is a full copy.
         /// </summary>
         public object Clone()
         {
@@ -431,6 +431,7 @@ namespace MarineLib.Data
             swath.RangeCells = this.RangeCells;
             swath.Sectors = this.Sectors;
             swath.Arc = this.Arc;
+            swath.Range = this.Range;
             swath.OffsetAngle = this.OffsetAngle;
             swath.SwathOrder = this.SwathOrder;
             swath.Data = new byte[this.Data.Length];

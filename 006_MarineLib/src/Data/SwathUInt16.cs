@@ -184,7 +184,7 @@ namespace MarineLib.Data
         }
         #endregion
         /// <summary>
-        /// Range is not copied, so the clone has the default Range of 100.
+        /// The clone shares Range and gets a full copy of the data.
         /// </summary>
         public object Clone()
         {
@@ -193,6 +193,7 @@ namespace MarineLib.Data
                 RangeCells = this.RangeCells,
                 Sectors = this.Sectors,
                 Arc = this.Arc,
+                Range = this.Range,
                 Data = (ushort[])this.Data.Clone(),
                 OffsetAngle = this.OffsetAngle,
                 SwathOrder = this.SwathOrder

@@ -164,17 +164,18 @@ namespace MarineLib.Serial
             for (int i = 0; i < retries; i++)
             {
                 serialPort.DiscardInBuffer();
+                waitForResponse.Reset();
                 TimeoutObject timeoutObject = new TimeoutObject();
                 timer = new System.Threading.Timer(CheckTimeout, timeoutObject, timeout, Timeout.Infinite);
-                waitForResponse.Reset();
                 serialPort.Write(wrappedMessage, 0, wrappedMessage.Length);
                 // The timer also sets the event, so no wait lasts past timeout. The loop ends once
-                // expectedBytes have arrived or time runs out.
+                // expectedBytes have arrived or time runs out. The event is reset only after a
+                // wait, before the checks, so a timer firing in between still ends the wait.
                 waitForResponse.WaitOne();
                 while (serialPort.BytesToRead < expectedBytes && !timeoutObject.timeout)
                 {
-                    waitForResponse.Reset();
                     waitForResponse.WaitOne();
+                    waitForResponse.Reset();
                 }
                 timer.Dispose();
                 // Only an attempt that received no bytes at all is retried.
@@ -247,12 +248,12 @@ namespace MarineLib.Serial
         /// </summary>
         protected bool CheckForACK()
         {
+            waitForResponse.Reset();
             TimeoutObject timeoutObject = new TimeoutObject();
             timer = new System.Threading.Timer(CheckTimeout, timeoutObject, 100, Timeout.Infinite);
 
             if (serialPort.BytesToRead == 0)
             {
-                waitForResponse.Reset();
                 waitForResponse.WaitOne();
             }
             timer.Dispose();
@@ -322,12 +323,12 @@ namespace MarineLib.Serial
                 // repeat polling until got a response
                 do
                 {
-                    // Set up the polling timeout
+                    // Set up the polling timeout after the reset, which could otherwise clear its signal
+                    waitForResponse.Reset();
                     TimeoutObject pollingTimeout = new TimeoutObject();
                     timer = new System.Threading.Timer(CheckTimeout, pollingTimeout, 25, Timeout.Infinite);
 
                     // Send the poll
-                    waitForResponse.Reset();
                     serialPort.Write(pollMessage, 0, pollMessage.Length);
 
                     // Wait for response

@@ -245,8 +245,9 @@ namespace MarineLib.Tracking
                     Target currentTarget = new Target();
 
                     SwathPoint currentCentre = new SwathPoint();
-                    // Starts at the group's first point with zero size. A point left of X moves X
-                    // and widens the rectangle, so its right edge stays.
+                    // Starts at the group's first point with zero size. A point left of X or above Y
+                    // moves it and widens or heightens the rectangle, so its right and bottom edges
+                    // stay.
                     Rectangle currentRectangle = new Rectangle(targets[i][0].Sector, targets[i][0].RangeCell, 0, 0);
                     // Every real range cell is below int.MaxValue. The closest point is the one
                     // with the smallest range cell, and the first one wins a tie.
@@ -272,6 +273,7 @@ namespace MarineLib.Tracking
 
                         if (targets[i][j].RangeCell < currentRectangle.Y)
                         {
+                            currentRectangle.Height += currentRectangle.Y - targets[i][j].RangeCell;
                             currentRectangle.Y = targets[i][j].RangeCell;
                         }
                         else if (targets[i][j].RangeCell > currentRectangle.Bottom)
