@@ -274,6 +274,9 @@ namespace Tests
             Assert.Equal(new[] { 2, 2 }, files.Select(f => f.FrameCount));
 
             TimeTrackbar bar = new TimeTrackbar { Size = new Size(601, 100) };
+            // Cursors dragged before any files are given.
+            Drag(bar, 0, 50, 60, 50);
+            Drag(bar, 600, 50, 540, 50);
             bar.SetNewHeaderInfo(files);
             List<DateTime> moved = new List<DateTime>();
             bar.StartCursorUpdated += (s, e) => moved.Add(e.TimeStamp);
@@ -287,6 +290,14 @@ namespace Tests
             Assert.Equal(new[] { 30, 50, 0 }, moved.Select(m => (int)Math.Round((m - t0).TotalMinutes)));
             Assert.Equal(t0, moved[2]);
             Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Lime.ToArgb(), Red }, new[] { Px(b, 360, 90), Px(b, 180, 40), Px(b, 299, 40) });
+
+            // A third file the next day, 10:00 to 11:00: 25 hours at 24 px an hour, an hour tick at each.
+            save.SaveData(new FullDataFrame(t0.AddHours(24), new ScanningParameters(), new byte[16]));
+            save.SaveData(new FullDataFrame(t0.AddHours(25), new ScanningParameters(), new byte[16]));
+            save.StopSaving();
+            bar.SetNewHeaderInfo(new DirectoryInfo(dir).GetFiles("*.pst").Select(f => new PSTFile(f)).Where(f => f.ReadHeader()).OrderBy(f => f.FirstFrameTime).ToArray());
+            b = Draw(bar);
+            Assert.Equal(new[] { Red, Red, Red }, new[] { Px(b, 24, 40), Px(b, 240, 40), Px(b, 576, 40) });
         }
     }
 }

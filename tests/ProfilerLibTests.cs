@@ -87,6 +87,7 @@ namespace Tests
                     DAQType = DAQType.PipeProfiler,
                     TimeStamp = timestamp
                 };
+                Assert.True(settings.Save(new BinaryWriter(new MemoryStream())));
                 file.SetData(settings, data);
                 settings.ArcSize = ArcSize.arc30Degree; // the file keeps its own copy
                 string name = Path.Combine(folder, "0000000.img2");

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -149,6 +150,11 @@ namespace Tests
             fir.Scale(32768, 1);
             Assert.Equal(7, fir.Channel1p8MHz[0]);
             Assert.Equal(65457, fir.Channel1p8MHz[1]);
+
+            // Saved scan settings: the marker, the size of what follows it, then that many bytes.
+            MemoryStream saved = new MemoryStream();
+            Assert.True(new QuadScanParameters().Save(new BinaryWriter(saved)));
+            Assert.Equal(saved.Length - 6, BitConverter.ToInt32(saved.ToArray(), 2));
         }
 
         // A peer on the unit's port stays silent, then answers with the two opcode letters alone

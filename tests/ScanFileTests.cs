@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -159,6 +160,7 @@ namespace Tests
             // The file lives in the home folder; whatever was there is put back.
             string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Northwind Profiler"), path = Path.Combine(home, "config.xml");
             byte[] kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {
                 ScanningParameters p = new ScanningParameters() { ArcSize = ArcSize.arc180Degree, StepSize = StepSize.step18Degree, TxPower = 6 };
@@ -168,6 +170,8 @@ namespace Tests
                 config.SetPlaybackConfiguration(new PlaybackConfiguration() { ChosenPaletteFile = new FileInfo(In("sea.pal")), PaletteGain = 0.75f });
                 Assert.True(config.Save());
 
+                // Read back where the decimal separator is a comma.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 ConfigurationFile again = new ConfigurationFile();
                 PipeProfilerConfiguration c;
                 Assert.True(again.Load());
@@ -180,6 +184,7 @@ namespace Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 if (kept != null)
                     File.WriteAllBytes(path, kept);
                 else

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -194,10 +195,10 @@ namespace ProfilerLib
                     switch (scanning_element.Name.ToString())
                     {
                         case "range":
-                            float.TryParse(scanning_element.Value, out range);
+                            float.TryParse(scanning_element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out range);
                             break;
                         case "vos":
-                            float.TryParse(scanning_element.Value, out vos);
+                            float.TryParse(scanning_element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out vos);
                             break;
                         case "step_size":
                             Enum.TryParse(scanning_element.Value, out step_size);
@@ -260,7 +261,7 @@ namespace ProfilerLib
                             XElement xTPM = configuration_element.Element("ticks_per_metre");
                             if (xTPM != null)
                             {
-                                double.TryParse(xTPM.Value, out ticks_per_metre);
+                                double.TryParse(xTPM.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out ticks_per_metre);
                             }
 
                             XAttribute xCableCounterType = configuration_element.Attribute("type");
@@ -276,7 +277,7 @@ namespace ProfilerLib
                             Enum.TryParse(configuration_element.Value, out alignment);
                             break;
                         case "image_blanking":
-                            double.TryParse(configuration_element.Value, out imageBlanking);
+                            double.TryParse(configuration_element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out imageBlanking);
                             break;
                     }
                 }
@@ -375,7 +376,7 @@ namespace ProfilerLib
                     if (xpg != null)
                     {
                         // Values outside 0..1 are clamped by the PaletteGain setter.
-                        config.PaletteGain = float.Parse(xpg.Value);
+                        config.PaletteGain = float.Parse(xpg.Value, CultureInfo.InvariantCulture);
                     }
                 }
                 catch (FormatException) { }
@@ -385,7 +386,7 @@ namespace ProfilerLib
                 {
                     if (xpc != null)
                     {
-                        config.PaletteClutter = float.Parse(xpc.Value);
+                        config.PaletteClutter = float.Parse(xpc.Value, CultureInfo.InvariantCulture);
                     }
                 }
                 catch (FormatException) { }

@@ -105,9 +105,10 @@ namespace ProfilerLib
                 double startMinuteToTick = ((double)startTime.TimeOfDay.TotalMinutes - startTime.TimeOfDay.Hours * 60);
                 double firstTickOffsetMinutes = (1.0 - (startMinuteToTick - startTime.TimeOfDay.Minutes)) * pixelsPerMinute;
 
-                int minute = startTime.Minute;
-                // Rounds up to the next whole minute so the first label matches the first tick.
-                if (startTime.Second > 0) minute++;
+                // The first tick is always at the next whole minute, 10:24 for 10:23:00 as for
+                // 10:23:30, so the first label is the minute after the start's.
+                int minute = startTime.Minute + 1;
+                if (minute == 60) minute = 0;
 
                 for (int i = 0; i < totalMinutes; i++)
                 {
@@ -133,18 +134,19 @@ namespace ProfilerLib
                 }
             }
 
-            // Whole hours in the span, plus one if the hour changes. 10:23 to 12:10 gives 1 + 1 =
-            // 2 ticks, at 11 and 12.
-            int totalHours = ts.Hours;
-            if (endTime.Hour != startTime.Hour) totalHours += 1;
+            // Whole hours in the span, days included, plus one if the hour changes or the end is
+            // earlier in the same hour. 10:23 to 12:10 gives 1 + 1 = 2 ticks, at 11 and 12.
+            int totalHours = (int)ts.TotalHours;
+            if (endTime.Hour != startTime.Hour || endTime.TimeOfDay < startTime.TimeOfDay) totalHours += 1;
 
             if (totalHours > 0)
             {
                 double startHourToTick = ((double)startTime.TimeOfDay.TotalHours - startTime.TimeOfDay.Hours);
                 double firstTickOffsetHours = (1.0 - startHourToTick) * pixelsPerHour;
 
-                // The first label is the next whole hour; 10:23 gives 11.
-                int hour = (int)Math.Ceiling(startTime.TimeOfDay.TotalHours);
+                // The first label is the next whole hour, where the first tick is; 10:23 and 10:00
+                // give 11.
+                int hour = startTime.Hour + 1;
 
                 for (int i = 0; i < totalHours; i++)
                 {
@@ -297,7 +299,8 @@ namespace ProfilerLib
 
         /// <summary>
         /// Maps x back to a time. A cursor stays put if the move would reach or cross the other
-        /// cursor, and is clamped to the first or last frame time of the files.
+        /// cursor, and is clamped to the first or last frame time of the files, or before any
+        /// files to StartTime or EndTime.
         /// </summary>
         protected override void OnMouseMove(MouseEventArgs e)
         {
@@ -309,10 +312,11 @@ namespace ProfilerLib
                 DateTime cursorDate = startTime.AddHours(hoursDifference);
                 if (cursorDate.CompareTo(endCursor) < 0)
                 {
-                    TimeSpan deltaDiff = cursorDate - streamFileInfo[0].FirstFrameTime;
+                    DateTime first = streamFileInfo != null ? streamFileInfo[0].FirstFrameTime : startTime;
+                    TimeSpan deltaDiff = cursorDate - first;
                     if (deltaDiff.TotalHours < 0)
                     {
-                        startCursor = streamFileInfo[0].FirstFrameTime;
+                        startCursor = first;
                     }
                     else
                     {
@@ -329,10 +333,11 @@ namespace ProfilerLib
                 DateTime cursorDate = startTime.AddHours(hoursDifference);
                 if (cursorDate.CompareTo(startCursor) > 0)
                 {
-                    TimeSpan deltaDiff = cursorDate - streamFileInfo[streamFileInfo.Length - 1].LastFrameTime;
+                    DateTime last = streamFileInfo != null ? streamFileInfo[streamFileInfo.Length - 1].LastFrameTime : endTime;
+                    TimeSpan deltaDiff = cursorDate - last;
                     if (deltaDiff.TotalHours > 0)
                     {
-                        endCursor = streamFileInfo[streamFileInfo.Length - 1].LastFrameTime;
+                        endCursor = last;
                     }
                     else
                     {

@@ -422,36 +422,41 @@ namespace ProfilerLib.PipeProfiler
                 // This stays true only for a parsed reply that matches no known entry.
                 bool connected = networkID != null;
 
-                for (int n = 0; n < DetectedIDs.Count; n++)
+                // Replies to several sockets complete on different threads at once, so the list is
+                // searched and changed under its own lock.
+                lock (DetectedIDs)
                 {
-                    if (networkID != null && networkID.Equals(DetectedIDs[n]))
+                    for (int n = 0; n < DetectedIDs.Count; n++)
                     {
-                        connected = false;
-
-                        // Every reply from a known unit refreshes its poll time, whether or not
-                        // its state changes.
-                        DetectedIDs[n].UpdatePollTime();
-
-                        if (!DetectedIDs[n].Connected)
+                        if (networkID != null && networkID.Equals(DetectedIDs[n]))
                         {
-                            DetectedIDs[n].Connected = true;
+                            connected = false;
 
-                            // Device is reconnected - invoke the connected event
+                            // Every reply from a known unit refreshes its poll time, whether or not
+                            // its state changes.
+                            DetectedIDs[n].UpdatePollTime();
 
-                            OnDeviceConnected(new IDEventArgs(DetectedIDs[n]));
+                            if (!DetectedIDs[n].Connected)
+                            {
+                                DetectedIDs[n].Connected = true;
+
+                                // Device is reconnected - invoke the connected event
+
+                                OnDeviceConnected(new IDEventArgs(DetectedIDs[n]));
+                            }
+
+                            break;
                         }
-
-                        break;
                     }
-                }
 
-                if (connected)
-                {
-                    // Not a reconnection - add to the list of devices and invoke the event to let the world know we found a new one
+                    if (connected)
+                    {
+                        // Not a reconnection - add to the list of devices and invoke the event to let the world know we found a new one
 
-                    DetectedIDs.Add(networkID);
+                        DetectedIDs.Add(networkID);
 
-                    OnDeviceConnected(new IDEventArgs(networkID));
+                        OnDeviceConnected(new IDEventArgs(networkID));
+                    }
                 }
 
                 // This is set for any reply over 92 bytes, including ones that were rejected or

@@ -669,6 +669,7 @@ namespace ProfilerLib.PipeProfiler
                 bw.Write((double)range);
                 bw.Write((double)vos);
 
+                ret = true;
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }

@@ -101,6 +101,10 @@ namespace ProfilerLib.PipeProfiler
                 {
                     MarineLib.Logger.Logger.Instance.WriteLine("Accelerometer Y format exception");
                 }
+                catch (ArgumentException)
+                {
+                    MarineLib.Logger.Logger.Instance.WriteLine("Accelerometer Y format exception");
+                }
             }
 
             if (dataPacket[13] == 't')

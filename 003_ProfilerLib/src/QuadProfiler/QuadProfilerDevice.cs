@@ -23,7 +23,7 @@ namespace ProfilerLib.QuadProfiler
             get { return commInterface; }
             set
             {
-                if (commInterface != null)
+                if (value != null)
                 {
                     this.commInterface = value;
                     commInterface.Identifier = "GQ";

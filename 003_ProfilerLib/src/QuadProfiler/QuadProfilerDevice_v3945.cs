@@ -1159,17 +1159,20 @@ namespace ProfilerLib.QuadProfiler
             command[17] = (byte)(Freq3Constant & 0x00FF);         //Pulse Length low
             command[18] = channelselectfixed;                     //Channel select
 
-            byte[] result;
-            // The reply is checked for 16 bytes and "TT", as in Transmit, but its data is not
-            // decoded.
-            if (commInterface.SendCommand(command, idleTimeMilliseconds, out result) == CommResult.Success)
+            lock (commInterface.CommandLockObject)
             {
-                if ((result != null) &&
-                    (result.Length == 16) &&
-                    (result[0] == 0x54) && // T
-                    (result[1] == 0x54))   // T
+                byte[] result;
+                // The reply is checked for 16 bytes and "TT", as in Transmit, but its data is not
+                // decoded.
+                if (commInterface.SendCommand(command, idleTimeMilliseconds, out result) == CommResult.Success)
                 {
-                    ok = true;
+                    if ((result != null) &&
+                        (result.Length == 16) &&
+                        (result[0] == 0x54) && // T
+                        (result[1] == 0x54))   // T
+                    {
+                        ok = true;
+                    }
                 }
             }
 

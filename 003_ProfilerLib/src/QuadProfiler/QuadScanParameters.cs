@@ -14,7 +14,7 @@ namespace ProfilerLib.QuadProfiler
 
         public double VOS { get; set; } = 1500;
 
-        public int SaveSize { get { return 27; } }
+        public int SaveSize { get { return 20; } }
 
         /// <summary>
         /// Writes the ID bytes, then SaveSize, Samples, Sectors, Range and VOS in that order,
@@ -32,6 +32,7 @@ namespace ProfilerLib.QuadProfiler
                 bw.Write(Sectors);
                 bw.Write(Range);
                 bw.Write(VOS);
+                saveResult = true;
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
