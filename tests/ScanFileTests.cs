@@ -63,13 +63,16 @@ namespace Tests
                 put(12, new[] { 368, 24 + (50 << 16), 400, 0, 400 * 50 }); // offset, info size, samples, sectors, data size
                 put(68, new[] { i * 10f });
                 put(340, new[] { 90f, -45f });
+                if (i == 2) put(84, Enumerable.Repeat((byte)'A', 256).ToArray()); // title and notes fill their fields
                 File.WriteAllBytes(In(i + ".img"), file);
                 File.WriteAllBytes(In(i + "x.img"), i == 1 ? file.Take(40).ToArray() : file.Skip(1).ToArray()); // truncated; no scan
+                put(16, new[] { (ushort)(i == 1 ? 100 : 400) }); // a longer info block, cut short: its pitch (31) or payout (32) past the end
+                File.WriteAllBytes(In("3" + i + ".img"), file.Take(400).ToArray());
             }
 
             Open("2.img");
             Assert.Equal(new object[] { (byte)2, 400 * 50, (ushort)50 }, new object[] { frames[0].Data[0], frames[0].Data.Length, ((ScanningParameters)frames[0].Settings).Samples });
-            Assert.Equal(new[] { In("1.img"), In("2.img") }, manager.DataFrameList.Select(f => f.Name));
+            Assert.Equal(new[] { In("1.img"), In("2.img"), In("31.img") }, manager.DataFrameList.Select(f => f.Name));
             SensorInfo sensor;
             Assert.True(manager.GetSensorInfoForTimestamp(manager.DataFrameList[1].Timestamp, out sensor));
             Assert.Equal(new[] { 20, 1.5708, -0.7854 }, new[] { sensor.CablePayout, Math.Round(sensor.Pitch, 4), Math.Round(sensor.Roll, 4) });
@@ -77,6 +80,27 @@ namespace Tests
             manager.Play();
             Poll(() => frames.Count >= 2);
             Assert.Equal(2, frames[1].Data[0]);
+            Assert.Equal(2, OpenTwice(new IMGPlayback(), In("2.img")).Count); // one reading a scan
+
+            // A folder whose only scan is empty has nothing to play.
+            Directory.CreateDirectory(In("empty"));
+            File.WriteAllBytes(In("empty/0.img"), new byte[0]);
+            Open("empty/0.img");
+            Assert.Empty(manager.DataFrameList);
+        }
+
+        // Opens the file twice with one playback and returns its sensor readings.
+        static List<SensorInfo> OpenTwice(BasePlayback playback, string file)
+        {
+            AutoResetEvent done = new AutoResetEvent(false);
+            playback.PrepareFilesComplete += (s, e) => done.Set();
+            DataFrame frame;
+            for (int i = 0; i < 2; i++)
+            {
+                playback.OpenFile(new FileInfo(file), out frame);
+                Assert.True(done.WaitOne(30000));
+            }
+            return playback.SensorData;
         }
 
         [Fact]
@@ -129,6 +153,19 @@ namespace Tests
             Assert.False(manager.OpenFile(new FileInfo(In("notes.txt"))));
             Assert.True(manager.OpenFile(new FileInfo(In("x.pst"))));
             Assert.Equal(count, frames.Count);
+            Assert.Equal(8, OpenTwice(new IMG2Playback(), In("0000002.img2")).Count); // one reading a scan
+
+            // Close ends a loop waiting 3 s for the next scan.
+            IMG2File far = new IMG2File() { TimeStamp = new DateTime(2024, 5, 6, 7, 8, 10) };
+            far.SetData(new ScanningParameters(), new byte[400 * 208]);
+            far.Save(In("0000008.img2"));
+            manager.Pause();
+            Open("0000007.img2");
+            manager.Play();
+            Poll(() => frames.Count == count + 2); // the chosen scan at once, then played
+            manager.Close();
+            Thread.Sleep(2000);
+            Assert.Equal(count + 2, frames.Count);
         }
 
         [Fact]

@@ -49,6 +49,8 @@ namespace ProfilerLibExample
 
             indexed.WaitOne();
             Console.WriteLine(manager.DataFrameList.Count + " scans in " + Path.GetDirectoryName(Path.GetFullPath(args[0])));
+            if (manager.DataFrameList.Count == 0)
+                return 1;
 
             manager.Play();
             finished.WaitOne();

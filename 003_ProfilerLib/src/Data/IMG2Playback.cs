@@ -68,6 +68,7 @@ namespace ProfilerLib.Data
             if (files.Length > 0)
             {
                 invalidFiles = 0;
+                sensorData.Clear();
                 List<DataFrameInfo> dataFrameList = new List<DataFrameInfo>();
 
                 // realIndex counts only readable files, so it stays a dense index into the new

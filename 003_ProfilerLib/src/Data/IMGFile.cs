@@ -75,7 +75,7 @@ namespace ProfilerLib.Data
             try
             {
                 byte[] mScanTest = br.ReadBytes(2);
-                string mScanTestStr = ((Char)mScanTest[0]).ToString() + ((Char)mScanTest[1]).ToString();
+                string mScanTestStr = ASCIIEncoding.ASCII.GetString(mScanTest);
 
                 br.BaseStream.Seek(2, SeekOrigin.Current);
                 uint reserved0 = br.ReadUInt32();
@@ -134,7 +134,7 @@ namespace ProfilerLib.Data
                     }
                 }
 
-                Title = ASCIIEncoding.ASCII.GetString(titleUTF8, 0, j + 1);
+                Title = ASCIIEncoding.ASCII.GetString(titleUTF8, 0, j);
 
                 // Fixed 196-byte field. Together with the title it moves the stream 256 bytes, to
                 // pitch.
@@ -146,7 +146,7 @@ namespace ProfilerLib.Data
                         break;
                     }
                 }
-                Notes = ASCIIEncoding.ASCII.GetString(noteUTF8, 0, j + 1);
+                Notes = ASCIIEncoding.ASCII.GetString(noteUTF8, 0, j);
 
                 float pitch = br.ReadSingle();
                 // Pitch and roll are stored in degrees and kept in radians; 90 becomes about
@@ -259,31 +259,32 @@ namespace ProfilerLib.Data
                         return false;
                     }
                     ushort offset = br.ReadUInt16();
+                    float cablePayout, pitch, roll;
 
                     try
                     {
                         // 68 is the cable payout position for a 24-byte info block: 16 + 24 + 28.
                         // With infoSize 32 it moves to 76.
                         br.BaseStream.Seek(68 + (offset - 24), SeekOrigin.Begin);
+                        cablePayout = br.ReadSingle();
                     }
                     catch (IOException)
                     {
                         return false;
                     }
-                    float cablePayout = br.ReadSingle();
 
                     try
                     {
                         // 340 is pitch for a 24-byte info block. It is the cable payout position
                         // plus 272 bytes of status, title and notes.
                         br.BaseStream.Seek(340 + (offset - 24), SeekOrigin.Begin);
+                        pitch = br.ReadSingle();
+                        roll = br.ReadSingle();
                     }
                     catch (IOException)
                     {
                         return false;
                     }
-                    float pitch = br.ReadSingle();
-                    float roll = br.ReadSingle();
 
                     sensorInfo = new SensorInfo()
                     {
@@ -355,12 +356,12 @@ namespace ProfilerLib.Data
                     {
                         // Same position LoadSensorData uses for cable payout.
                         br.BaseStream.Seek(68 + (offset - 24), SeekOrigin.Begin);
+                        cablePayout = br.ReadSingle();
                     }
                     catch (IOException)
                     {
                         return false;
                     }
-                    cablePayout = br.ReadSingle();
                 }
 
                 return valid;

@@ -73,6 +73,7 @@ namespace ProfilerLib.Data
             if (files.Length > 0)
             {
                 invalidFiles = 0;
+                sensorData.Clear();
                 List<DataFrameInfo> dataFrameList = new List<DataFrameInfo>();
 
                 int realIndex = 0;

@@ -32,6 +32,8 @@ namespace ProfilerLib.Data
                     validPstFiles.Add(pstFile);
                 }
             }
+
+            profilerFiles = validPstFiles.ToArray();
         }
       
     }

@@ -132,13 +132,14 @@ namespace ProfilerLib.Data
         }
 
         /// <summary>
-        /// Clears running and wakes a paused loop so it sees the flag, then waits at most 2 s for
-        /// the loop to end.
+        /// Clears running and wakes a paused loop, or one waiting for a frame, so it sees the flag,
+        /// then waits at most 2 s for the loop to end.
         /// </summary>
         public void Close()
         {
             running = false;
             playbackTrigger.Set();
+            timeSyncEvent.Set();
 
             playbackThread?.Join(2000);
         }
@@ -193,29 +194,32 @@ namespace ProfilerLib.Data
         /// </summary>
         public void FastForward(bool on)
         {
-            if (on)
+            lock (playbackStateSync)
             {
-                elapsedTimer.SetRate(10);
-                elapsedTimer.Resume();
-
-                if (playbackState.Peek() != PlaybackState.FastForward)
+                if (on)
                 {
-                    if (playbackState.Peek() == PlaybackState.Rewind)
+                    elapsedTimer.SetRate(10);
+                    elapsedTimer.Resume();
+
+                    if (playbackState.Peek() != PlaybackState.FastForward)
+                    {
+                        if (playbackState.Peek() == PlaybackState.Rewind)
+                            playbackState.Pop();
+
+                        playbackState.Push(PlaybackState.FastForward);
+                        playbackTrigger.Set();
+                    }
+                }
+                else
+                {
+                    elapsedTimer.SetRate(1);
+
+                    if (playbackState.Peek() == PlaybackState.FastForward)
                         playbackState.Pop();
 
-                    playbackState.Push(PlaybackState.FastForward);
-                    playbackTrigger.Set();
+                    if (playbackState.Peek() == PlaybackState.Paused)
+                        elapsedTimer.Pause();
                 }
-            }
-            else
-            {
-                elapsedTimer.SetRate(1);
-
-                if (playbackState.Peek() == PlaybackState.FastForward)
-                    playbackState.Pop();
-
-                if (playbackState.Peek() == PlaybackState.Paused)
-                    elapsedTimer.Pause();
             }
 
             timeSyncEvent.Set();
@@ -227,29 +231,32 @@ namespace ProfilerLib.Data
         /// </summary>
         public void Rewind(bool on)
         {
-            if (on)
+            lock (playbackStateSync)
             {
-                elapsedTimer.SetRate(-10);
-                elapsedTimer.Resume();
-
-                if (playbackState.Peek() != PlaybackState.Rewind)
+                if (on)
                 {
-                    if (playbackState.Peek() == PlaybackState.FastForward)
+                    elapsedTimer.SetRate(-10);
+                    elapsedTimer.Resume();
+
+                    if (playbackState.Peek() != PlaybackState.Rewind)
+                    {
+                        if (playbackState.Peek() == PlaybackState.FastForward)
+                            playbackState.Pop();
+
+                        playbackState.Push(PlaybackState.Rewind);
+                        playbackTrigger.Set();
+                    }
+                }
+                else
+                {
+                    elapsedTimer.SetRate(1);
+
+                    if (playbackState.Peek() == PlaybackState.Rewind)
                         playbackState.Pop();
 
-                    playbackState.Push(PlaybackState.Rewind);
-                    playbackTrigger.Set();
+                    if (playbackState.Peek() == PlaybackState.Paused)
+                        elapsedTimer.Pause();
                 }
-            }
-            else
-            {
-                elapsedTimer.SetRate(1);
-
-                if (playbackState.Peek() == PlaybackState.Rewind)
-                    playbackState.Pop();
-
-                if (playbackState.Peek() == PlaybackState.Paused)
-                    elapsedTimer.Pause();
             }
 
             timeSyncEvent.Set();
@@ -393,20 +400,23 @@ namespace ProfilerLib.Data
         }
 
         /// <summary>
-        /// Runs on the indexing thread and expects at least one indexed frame. It places the clock
-        /// at the iterator's frame; a frame at start + 30 s gives 30 elapsed seconds.
+        /// Runs on the indexing thread. It places the clock at the iterator's frame; a frame at
+        /// start + 30 s gives 30 elapsed seconds. With no indexed frame nothing is started.
         /// </summary>
         private void Playback_PrepareFilesComplete(object sender, EventArgs e)
         {
-            this.startTime = playback.DataFrameList.First().Timestamp;
-            this.endTime = playback.DataFrameList.Last().Timestamp;
+            if (playback.DataFrameList.Count > 0)
+            {
+                this.startTime = playback.DataFrameList.First().Timestamp;
+                this.endTime = playback.DataFrameList.Last().Timestamp;
 
-            elapsedTimer.Pause();
-            dataFrameIterator = playback.currentFileIterator;
-            double skip = (playback.DataFrameList[dataFrameIterator].Timestamp - startTime).TotalSeconds;
-            elapsedTimer.SetElapsedSeconds(skip);
+                elapsedTimer.Pause();
+                dataFrameIterator = playback.currentFileIterator;
+                double skip = (playback.DataFrameList[dataFrameIterator].Timestamp - startTime).TotalSeconds;
+                elapsedTimer.SetElapsedSeconds(skip);
 
-            StartPlaybackThread();
+                StartPlaybackThread();
+            }
 
             OnPrepareFilesComplete();
         }
