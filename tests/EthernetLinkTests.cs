@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 using SharpPcap;
 using SharpPcap.LibPcap;
 using TalmeLor;
@@ -103,6 +106,59 @@ namespace Tests
             Assert.Equal(2, packets.Count);
             Assert.Equal(new byte[] { 20, 21, 22 }, packets[0]);
             Assert.Equal(new byte[] { 20 }, packets[1]);
+            // and with none left, a packet times out
+            Assert.Equal(CommResult.Timeout, type.GetMethod("ReceivePacket").Invoke(link, new object[] { 100, null }));
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int unshare(int flags);
+
+        // On the loopback device of a network namespace of its own (CLONE_NEWNET, one thread's), against a
+        // unit that answers the version command with 3 bytes only: that is an invalid response, a command
+        // without a reply times out, one on the device taken down fails, and Dispose without Close stops the capture
+        [Fact]
+        public void ShortVersionNoReplyAndDisposeOnLoopback()
+        {
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    Assert.Equal(0, unshare(0x40000000));
+                    Process.Start("ip", "link set lo up").WaitForExit();
+                    LibPcapLiveDevice lo = LibPcapLiveDeviceList.New().First(d => d.Name == "lo"), unitLo = LibPcapLiveDeviceList.New().First(d => d.Name == "lo");
+                    unitLo.OnPacketArrival += (s, e) =>
+                    {
+                        byte[] frame = e.GetPacket().Data;
+                        if (frame[5] == unit[5] && frame[16] == 0x53)
+                            unitLo.SendPacket(Frame(host, unit, 9, 60));
+                    };
+                    unitLo.Open(DeviceModes.MaxResponsiveness, 1);
+                    unitLo.StartCapture();
+
+                    Type type = typeof(MEEthernetDevice).Assembly.GetType("TalmeLor.EthernetProtocolDevice");
+                    IDisposable link = (IDisposable)Activator.CreateInstance(type, lo);
+                    type.GetMethod("Open").Invoke(link, null);
+                    // the first reply of a new capture may come later than the 100 ms the version command waits
+                    Assert.Equal(CommResult.Success, type.GetMethod("SendCommand").Invoke(link, new object[] { new byte[] { 0x4D, 0x45, 0x53, 0x56, 0, 0, 0, 0 }, 5000, null }));
+                    Assert.Equal(CommResult.InvalidResponse, type.GetMethod("GetFirmwareVersion").Invoke(link, new object[] { null }));
+                    object[] command = { new byte[] { 0x4D, 0x45, 0x51, 0x51, 0, 0, 0, 0 }, 200, null };
+                    Assert.Equal(CommResult.Timeout, type.GetMethod("SendCommand").Invoke(link, command));
+                    Process.Start("ip", "link set lo down").WaitForExit();
+                    Assert.Equal(CommResult.Failed, type.GetMethod("SendCommand").Invoke(link, command));
+                    link.Dispose();
+                    Assert.False(lo.Started);
+                    unitLo.StopCapture();
+                    unitLo.Close();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Null(error);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Tests
             }
         }
 
-        // T1: the idle link is kept with MESV every 5 s and lost once the version lacks the identifier
+        // T1: the idle link is kept with MESV every 5 s and lost once the version lacks the identifier; Dispose ends the monitor thread
         [Fact]
         public void CommInterfaceKeepsAndLosesLink()
         {
@@ -110,10 +110,16 @@ namespace Tests
                     unit.Version = "XQ 3945";
                     Assert.True(lost.WaitOne(15000));
                     Assert.False(commInterface.DeviceConnected);
+
+                    // Disposed without a Stop, it stops its monitor thread: no scan follows
+                    commInterface.Dispose();
+                    int requests = versionRequests;
+                    Thread.Sleep(4000);
+                    Assert.Equal(requests, versionRequests);
                 }
                 finally
                 {
-                    commInterface.Stop();
+                    commInterface.Dispose();
                 }
             }
         }

@@ -85,6 +85,12 @@ namespace Tests
 
                 unit.CorruptChecksum = true;
                 Assert.Equal(CommResult.BadChecksum, device.SendCommand(command, 1000, out reply));
+                // a version reply with a bad checksum (or none within the scan's 100 ms) is no version
+                Assert.NotEqual(CommResult.Success, device.GetFirmwareVersion(out string version));
+                Assert.Equal("", version);
+                // and with the unit gone, a command fails
+                unit.Dispose();
+                Assert.Equal(CommResult.Failed, device.SendCommand(command, 100, out reply));
                 device.Close();
                 Assert.False(device.DeviceConnected);
             }

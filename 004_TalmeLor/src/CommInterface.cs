@@ -259,6 +259,11 @@ namespace TalmeLor
 
                     if (waitEvent != null)
                     {
+                        // A running monitor thread waits on this event: stop it first
+                        if (active)
+                        {
+                            Stop();
+                        }
                         waitEvent.Close();
                         waitEvent = null;
                     }

@@ -200,7 +200,16 @@ namespace TalmeLor
                 expectedPacketCount = 1;
                 waitForPackets.Reset();
 
-                SendPacket(datagram);
+                try
+                {
+                    SendPacket(datagram);
+                }
+                catch (PcapException)
+                {
+                    // An adapter taken down or removed sends nothing, so no reply can come
+                    errors++;
+                    return CommResult.Failed;
+                }
 
                 if (!waitForPackets.WaitOne(timeoutPeriod))
                 {
@@ -373,8 +382,8 @@ namespace TalmeLor
             CommResult result = SendCommand(message, 100, out byte[] response);
             if (result == CommResult.Success)
             {
-                // Ensure the response is not empty
-                if (response.Length > 0)
+                // The version text is bytes 1 to 7 of the reply
+                if (response.Length >= 8)
                 {
                     firmwareVersion = Encoding.ASCII.GetString(response, 1, 7);
                 }
@@ -410,6 +419,8 @@ namespace TalmeLor
 
                     if (waitForPackets != null)
                     {
+                        // The capture thread sets this event: stop the capture first
+                        Close();
                         waitForPackets.Close();
                         waitForPackets = null;
                     }

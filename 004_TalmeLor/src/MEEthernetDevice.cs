@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using SharpPcap.LibPcap;
 using SharpPcap;
 
@@ -198,14 +199,14 @@ namespace TalmeLor
                 }
                 if (accepted)
                 {
-                    if (activeDevice == null)
+                    // Probes run in parallel: only the first to answer becomes the active device, the others are closed
+                    if (Interlocked.CompareExchange(ref activeDevice, tempDevice, null) == null)
                     {
-                        activeDevice = tempDevice;
                         tempDevice.PacketReceived += new EventHandler<PacketEventArgs>(ethernet_PacketReceived);
                         tempDevice.PacketSent += new EventHandler<PacketEventArgs>(ethernet_PacketSent);
                         OnDeviceFound();
+                        return;
                     }
-                    return;
                 }
             }
             tempDevice.Close();
@@ -223,8 +224,15 @@ namespace TalmeLor
 
         private void CheckDeviceComplete(IAsyncResult result)
         {
-            ((DetectDeviceDelegate)result.AsyncState).EndInvoke(result);
-            searchingThreads--;
+            try
+            {
+                ((DetectDeviceDelegate)result.AsyncState).EndInvoke(result);
+            }
+            catch (Exception)
+            {
+                // A probe that throws passes over its device, as one that gets no answer does
+            }
+            Interlocked.Decrement(ref searchingThreads);
         }
     }
 }

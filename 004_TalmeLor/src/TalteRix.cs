@@ -315,7 +315,7 @@ namespace TalmeLor
             if (Identifier == "")
             {  // there's no unique identifier string so we accept this as a device
               deviceConnected = true;
-              connectedDeviceID = firmwareVersion.Substring(0,2);
+              connectedDeviceID = firmwareVersion.Substring(0, Math.Min(2, firmwareVersion.Length));
               OnDeviceFound();
               // The port stays open and attached. Close releases it.
               return;          // this should be the one we want to interact with
@@ -370,7 +370,8 @@ namespace TalmeLor
       byte[] response;
       // Replies get 100 ms, the time each port is given during a scan.
       CommResult result = SendCommand(command, 100, out response);
-      if (response != null)
+      // A bad checksum also hands back a frame: only a good reply holds a version
+      if (result == CommResult.Success && response != null)
       {
         if (response.Length > 0)
         {
@@ -465,6 +466,10 @@ namespace TalmeLor
       catch (InvalidOperationException ioe)
       {
         // specified port is not open
+      }
+      catch (TimeoutException te)
+      {
+        // the port's device went away, so the write cannot complete
       }
       catch (NullReferenceException ne)
       {
