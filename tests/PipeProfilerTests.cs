@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using ProfilerLib;
 using ProfilerLib.Data;
@@ -116,6 +117,19 @@ namespace Tests
                     for (int k = 0; k < 100; k++)
                         Assert.Equal(unit.Ping(2 * k), file.Swath.Data.Skip(k * file.Settings.Samples).Take(file.Settings.Samples));
                 }
+
+                // A line logged once the log file is stopped goes to no file
+                Type loggerType = Assembly.Load("ProfilerConsole").GetType("ProfilerConsole.Logger");
+                object logger = Activator.CreateInstance(loggerType);
+                loggerType.GetMethod("RecordToFile").Invoke(logger, new object[] { log });
+                loggerType.GetMethod("StopRecordingToFile").Invoke(logger, null);
+                loggerType.GetMethod("WriteLine").Invoke(logger, new object[] { "after the log" });
+                Assert.DoesNotContain("after the log", File.ReadAllText(log));
+
+                // Found by discovery: a short datagram ahead of the unit's reply (from a responder beside the program,
+                // while the unit waits on ARP) leaves discovery's signal unset, and the unit found is still taken
+                Assert.Contains("Pipe Profiler Detected: 10.77.0.2", InNamespaces("A=/proc/sys/net/ipv4/conf/$(ls /sys/class/net | grep nn)/arp_ignore; " +
+                    "echo 8 > $A; socat UDP4-RECVFROM:30303 SYSTEM:\\\"echo x; sleep 0.5; echo 0 > $A\\\" & timeout 9 " + Exe("005_ProfilerConsole", "ProfilerConsole") + " -p " + dir));
             }
             finally
             {

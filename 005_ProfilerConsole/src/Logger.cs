@@ -46,6 +46,7 @@ namespace ProfilerConsole
         public void StopRecordingToFile()
         {
             if (sw != null) sw.Close();
+            outputToFile = false;
         }
 
         public void WriteLine(string str)

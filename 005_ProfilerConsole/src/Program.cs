@@ -222,7 +222,8 @@ namespace ProfilerConsole
                 PipeProfilerDiscovery pipeDiscovery = new PipeProfilerDiscovery();
                 pipeDiscovery.SendDiscoveryMessage(mre);
                 // wait for all can find unit replies, or check the found units after the timeout
-                if (mre.Wait(5000) && pipeDiscovery.DetectedIDs.Count > 0)
+                mre.Wait(5000);
+                if (pipeDiscovery.DetectedIDs.Count > 0)
                 {
                     deviceID = pipeDiscovery.DetectedIDs[0];
                     connectedBeforeConfig = true;
