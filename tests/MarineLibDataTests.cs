@@ -245,22 +245,42 @@ namespace Tests
             Connect(client, server);
 
             // A burst each way arrives once each, in order. Then objects that serialise to 65,529 bytes: a full 64 KB
-            // read ends with 3 bytes of the next frame's length.
+            // read ends with 3 bytes of the next frame's length. Then one larger than the 64 KB read buffer.
             string[] burst = Enumerable.Range(0, 10000).Select(i => i.ToString()).ToArray();
             string big = new string('x', 65000 + 65529 - Serializer.Serialize(new TextPacket { Text = new string('x', 65000) }).Length);
-            foreach (string text in burst.Concat(Enumerable.Repeat(big, 4)))
+            string[] sent = burst.Concat(Enumerable.Repeat(big, 4)).Append(new string('y', 300000)).ToArray();
+            foreach (string text in sent)
             {
                 client.SendObject(new TextPacket { Text = text });
                 server.BroadcastObject(new TextPacket { Text = text });
             }
-            WaitFor(() => atServer.Count >= 10004 && atClient.Count >= 10004, "the objects");
-            Assert.Equal(burst.Concat(Enumerable.Repeat(big, 4)), atServer.Take(10004));
-            Assert.Equal(burst.Concat(Enumerable.Repeat(big, 4)), atClient.Take(10004));
+            WaitFor(() => atServer.Count >= sent.Length && atClient.Count >= sent.Length, "the objects");
+            Assert.Equal(sent, atServer.Take(sent.Length));
+            Assert.Equal(sent, atClient.Take(sent.Length));
+
+            // A peer that closes with part of a message sent is dropped by the server, and a client notices it too.
+            byte[] part = BitConverter.GetBytes(100).Concat(new byte[10]).ToArray();
+            using (TcpClient other = new TcpClient())
+            {
+                other.Connect(IPAddress.Loopback, port);
+                WaitFor(() => server.Connections == 2, "the other connection");
+                other.GetStream().Write(part, 0, part.Length);
+            }
+            WaitFor(() => server.Connections == 1, "the server to drop the other");
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            Client second = new Client { IPAddress = IPAddress.Loopback, Port = ((IPEndPoint)peer.LocalEndpoint).Port };
+            second.Connect();
+            using (TcpClient end = peer.AcceptTcpClient())
+                end.GetStream().Write(part, 0, part.Length);
+            peer.Stop();
+            WaitFor(() => second.State == ConnectionState.Disconnected, "the client to notice the close");
 
             server.Stop();
 
-            // Disconnect and Stop with part of a message read end the connection. The test host runs on past an
-            // exception in a callback, where a program ends: so a program of its own does this.
+            // Broadcasts while clients connect and drop, then Disconnect and Stop with part of a message read and
+            // Stop with a message being written end the connections. The test host runs on past an exception in a
+            // callback or thread, where a program ends: so a program of its own does this.
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloseMidMessage.exe");
             CompilerParameters options = new CompilerParameters(new[] { "System.dll", "System.Core.dll", typeof(Client).Assembly.Location }, exe) { GenerateExecutable = true };
             Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromSource(options, CloseMidMessage).Errors);
@@ -271,6 +291,7 @@ namespace Tests
 
         const string CloseMidMessage = @"
 using System; using System.Linq; using System.Net; using System.Net.Sockets; using System.Threading; using MarineLib.Network;
+[Serializable] class Big : PacketObject { public byte[] Data = new byte[1 << 24]; }
 static class Program
 {
     static void Main()
@@ -290,6 +311,10 @@ static class Program
             try { other.Connect(IPAddress.Loopback, server.Port); } catch (SocketException) { Thread.Sleep(10); }
         other.GetStream().Write(part, 0, part.Length);
         while (server.Connections == 0) Thread.Sleep(10);
+        Thread churn = new Thread(() => { for (int i = 0; i < 60; i++) using (TcpClient t = new TcpClient()) { t.Connect(IPAddress.Loopback, server.Port); Thread.Sleep(5); } });
+        churn.Start();
+        while (churn.IsAlive) server.BroadcastObject(new ControlMessage(NetControl.Disconnect));
+        server.BroadcastObject(new Big());
         Thread.Sleep(300);
         client.Disconnect();
         server.Stop();

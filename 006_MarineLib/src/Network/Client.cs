@@ -192,10 +192,12 @@ namespace MarineLib.Network
         private void HandleDataReceive(IAsyncResult ar)
         {
             IOPacket iOPacket = (IOPacket)ar.AsyncState;
+            int read = 0;
 
             try
             {
-                iOPacket.bytesRead += iOPacket.networkStream.EndRead(ar);
+                read = iOPacket.networkStream.EndRead(ar);
+                iOPacket.bytesRead += read;
             }
             catch (ArgumentException)
             { }
@@ -208,7 +210,7 @@ namespace MarineLib.Network
 
             int count = 0;
             int readIndex = 0;
-            if (iOPacket.bytesRead > 0)
+            if (read > 0)
             {
                 while (readIndex < iOPacket.bytesRead)
                 {
@@ -231,13 +233,13 @@ namespace MarineLib.Network
                             receiveEvent.Set();
 
                         int bytesRemaining = iOPacket.bytesRead - (readIndex - 4);
-                        newPacket.receiveBuffer = new byte[ReceiveBufferSize];
+                        newPacket.receiveBuffer = new byte[Math.Max(ReceiveBufferSize, recvDataSize + 4)]; // room for the whole message
                         Array.Copy(iOPacket.receiveBuffer, readIndex - 4, newPacket.receiveBuffer, 0, bytesRemaining);
                         newPacket.bytesRead = bytesRemaining;
                         newPacket.networkStream = iOPacket.networkStream;
                         try
                         {
-                            newPacket.networkStream.BeginRead(newPacket.receiveBuffer, bytesRemaining, ReceiveBufferSize - bytesRemaining, HandleDataReceive, newPacket);
+                            newPacket.networkStream.BeginRead(newPacket.receiveBuffer, bytesRemaining, newPacket.receiveBuffer.Length - bytesRemaining, HandleDataReceive, newPacket);
                         }
                         catch (System.IO.IOException)
                         {
@@ -252,7 +254,7 @@ namespace MarineLib.Network
             }
             else
             {
-                // Nothing read: the server closed the connection (or Disconnect closed it).
+                // Nothing read or the read failed: the server closed the connection (or Disconnect closed it).
                 if (active)
                     Disconnect();
                 return;

@@ -158,6 +158,8 @@ namespace MarineLib.Network
                             catch (System.IO.IOException) {
                                 OnConnectionClosed();
                             }
+                            catch (System.ObjectDisposedException) {
+                            }
 
                             Monitor.Exit(netStream);
                         }
@@ -172,7 +174,14 @@ namespace MarineLib.Network
 		/// <param name="ar"></param>
 		private void HandleSend(IAsyncResult ar) {
 			NetworkStream netStream = (NetworkStream)ar.AsyncState;
-			netStream.EndWrite(ar);
+			// Stop or a dropped connection may close the stream while a message is still being written.
+			try {
+				netStream.EndWrite(ar);
+			}
+			catch (System.IO.IOException) {
+			}
+			catch (System.ObjectDisposedException) {
+			}
 		}
 
 
@@ -184,9 +193,11 @@ namespace MarineLib.Network
 
 		private void HandleDataReceive(IAsyncResult ar) {
 			IOPacket ioPacket = (IOPacket)ar.AsyncState;
+			int read = 0;
 
 			try {
-				ioPacket.bytesRead += ioPacket.networkStream.EndRead(ar);
+				read = ioPacket.networkStream.EndRead(ar);
+				ioPacket.bytesRead += read;
 			}
             catch (ArgumentException) {
             }
@@ -203,7 +214,7 @@ namespace MarineLib.Network
 			int dataCounter = 0;
 			int index = 0;
 
-			if (ioPacket.bytesRead > 0) {
+			if (read > 0) {
 				while (index < ioPacket.bytesRead) {
 
 					// get length (fewer than 4 bytes left: the length is cut short, so the data is incomplete)
@@ -231,7 +242,7 @@ namespace MarineLib.Network
 						}
 
 						int remaining = ioPacket.bytesRead - (index - 4);
-						ioPacket2.receiveBuffer = new Byte[ReceiveBufferSize];
+						ioPacket2.receiveBuffer = new Byte[Math.Max(ReceiveBufferSize, len + 4)]; // room for the whole message
 						System.Array.Copy(ioPacket.receiveBuffer, index - 4, ioPacket2.receiveBuffer, 0, remaining);
 						ioPacket2.bytesRead = remaining;
 
@@ -239,7 +250,7 @@ namespace MarineLib.Network
 						ioPacket2.networkStream = ioPacket.networkStream;
 						try
 						{
-							ioPacket2.networkStream.BeginRead(ioPacket2.receiveBuffer, remaining, ReceiveBufferSize - remaining, HandleDataReceive, ioPacket2);
+							ioPacket2.networkStream.BeginRead(ioPacket2.receiveBuffer, remaining, ioPacket2.receiveBuffer.Length - remaining, HandleDataReceive, ioPacket2);
 						}
 						catch (System.IO.IOException)
 						{
@@ -258,7 +269,7 @@ namespace MarineLib.Network
 				}
 			}
 			else {
-				// nothing read: the other end closed the connection
+				// nothing read (or the read failed): the other end closed the connection
 				Stop();
 				OnConnectionClosed();
 				return;
@@ -282,6 +293,9 @@ namespace MarineLib.Network
 			catch (System.IO.IOException)
 			{
 				Stop();
+			}
+			catch (System.ObjectDisposedException)
+			{
 			}
 		}
 

@@ -70,9 +70,11 @@ namespace MarineLib.Network
 		/// </summary>
 		/// <param name="ob"></param>
 		public void BroadcastObject(PacketObject ob) {
+			Monitor.Enter(clients);
             foreach (var item in clients) {
 				item.SendObject(ob);
             }
+			Monitor.Exit(clients);
 
 		}
 		
@@ -110,6 +112,7 @@ namespace MarineLib.Network
 
 			listener.Stop();
 
+            Monitor.Enter(clients);
             foreach (var item in clients) {
                 item.ConnectionClosed -= clientHandler_ConnectionClosed;
                 item.Stop();
@@ -118,6 +121,7 @@ namespace MarineLib.Network
 
             // Clear clients
             clients.Clear();
+            Monitor.Exit(clients);
 			if (ClientStatusUpdate != null) {
 				ClientStatusUpdate(this, new EventArgs());
 			}
@@ -142,11 +146,11 @@ namespace MarineLib.Network
 			var newClient = new ClientHandler(client, id++);
 			newClient.ConnectionClosed += new EventHandler(clientHandler_ConnectionClosed);
 			newClient.ObjectReceived += clientHandler_ObjectReceived;
+			Monitor.Enter(clients); // until it is in the list, a close cannot remove it nor a broadcast reach it
 			newClient.Start();
 
 
 			// Add new client save our client to a list, and remove the client after our handler disconnects
-			Monitor.Enter(clients);
 			clients.Add( newClient );
 			Monitor.Exit(clients);
 
