@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using System.Windows.Forms;
 using MarineLib;
 using MarineLib.Controls;
@@ -88,6 +91,11 @@ namespace Tests
             Bitmap a = Draw(new AdvancedLabel { Text = "Depth (m)", Size = new Size(40, 100) });
             var ink = (from x in Enumerable.Range(0, 40) from y in Enumerable.Range(0, 100) where a.GetPixel(x, y).R < 100 select new Point(x, y)).ToList();
             Assert.True(ink.Max(p => p.Y) - ink.Min(p => p.Y) > 3 * (ink.Max(p => p.X) - ink.Min(p => p.X)));
+            // At 135 degrees the text's box, w by h, needs 0.707 (w + h) each way.
+            Size flat = new AdvancedLabel { Text = "Depth (m)", Angle = 0 }.GetPreferredSize(Size.Empty);
+            Size turned = new AdvancedLabel { Text = "Depth (m)", Angle = 135 }.GetPreferredSize(Size.Empty);
+            Assert.InRange(turned.Width, (flat.Width + flat.Height) * 7 / 10 - 1, (flat.Width + flat.Height) * 3 / 4);
+            Assert.InRange(turned.Height, turned.Width - 1, turned.Width + 1);
         }
 
         [Fact]
@@ -104,6 +112,13 @@ namespace Tests
             graph.AddPoint(20, DateTime.Now);
             Assert.Equal(Red, Px(Draw(new ScrollingTimeGraph { Size = new Size(300, 200), YAxisMin = 10, YAxisMax = 30, GraphList = { graph } }), 220, 100));
             Assert.Equal(Red, Px(Draw(new ScrollingSysTimeGraph { Size = new Size(300, 200), YAxisMin = 10, YAxisMax = 30, GraphList = { graph } }), 220, 100));
+            // A graph with its points goes through binary serialization.
+            using (MemoryStream m = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(m, graph);
+                m.Position = 0;
+                Assert.Equal(graph.Points, ((SysTimestampedGraph)new BinaryFormatter().Deserialize(m)).Points);
+            }
 
             // Two pings through the grey palette: the newest is row 0.
             ScrollingSideScanDisplay sideScan = new ScrollingSideScanDisplay { Size = new Size(200, 300), Palette = BasePalette.FromFile(GreyPal) };
@@ -122,6 +137,9 @@ namespace Tests
             Assert.Equal(new BasePalette().Colours[127].ToArgb(), Px(Draw(xy), 99, 100));
 
             Waterfall waterfall = new Waterfall { Size = new Size(200, 100), XAxisMax = 10 };
+            // Minimized to no size and restored.
+            waterfall.Size = Size.Empty;
+            waterfall.Size = new Size(200, 100);
             waterfall.SetData(new double[1, 10]);
             Assert.Equal(Black, Px(Draw(waterfall), 0, 85));
         }
@@ -140,6 +158,47 @@ namespace Tests
             Assert.Equal(1, modified);
             Assert.Equal(100, tvg.TvgArray[127]);
             Assert.Equal(TVGCtrl.CalculateTVGArray(new List<Point> { new Point(0, 40), new Point(128, 100), new Point(255, 220) }), tvg.TvgArray);
+
+            // After a right-click on a point and no menu choice, a right-click or a press on empty space takes no point.
+            RightClick(tvg, 153, 156, null);
+            Assert.Equal(new[] { "Add Point" }, RightClick(tvg, 200, 200, null));
+            RightClick(tvg, 153, 156, null);
+            Drag(tvg, 200, 200, 210, 150);
+            Assert.Equal(new Point(128, 100), tvg.Points[1]);
+
+            // A GraphModified handler reads the table of the points after the menu's change.
+            byte[] seen = null;
+            tvg.GraphModified += (s, e) => seen = (byte[])tvg.TvgArray.Clone();
+            RightClick(tvg, 89, 156, "Add Point");
+            Assert.Equal(new Point(64, 100), tvg.Points[3]);
+            Assert.Equal(TVGCtrl.CalculateTVGArray(tvg.Points), seen);
+            RightClick(tvg, 89, 156, "Remove Point");
+            Assert.Equal(3, tvg.Points.Count);
+            Assert.Equal(TVGCtrl.CalculateTVGArray(tvg.Points), seen);
+        }
+
+        [Fact]
+        public void ScrollingGraphsRepaintOnTheirThreadUntilDisposed()
+        {
+            // Each second's tick invalidates the graph on the thread that made it.
+            ConcurrentQueue<string> ticks = new ConcurrentQueue<string>();
+            Control[] graphs = { new ScrollingTimeGraph(), new ScrollingSysTimeGraph() };
+            foreach (Control graph in graphs)
+            {
+                graph.CreateControl();
+                graph.Invalidated += (s, e) => ticks.Enqueue(s.GetType().Name + " " + Thread.CurrentThread.ManagedThreadId);
+            }
+            for (DateTime end = DateTime.Now.AddSeconds(5); DateTime.Now < end && ticks.Select(t => t.Split(' ')[0]).Distinct().Count() < 2; Thread.Sleep(10))
+                Application.DoEvents();
+            string me = " " + Thread.CurrentThread.ManagedThreadId;
+            Assert.Equal(new[] { "ScrollingSysTimeGraph" + me, "ScrollingTimeGraph" + me }, ticks.Distinct().OrderBy(t => t));
+
+            // Disposed, they stop their timers.
+            foreach (Control graph in graphs)
+            {
+                graph.Dispose();
+                Assert.False(((System.Timers.Timer)graph.GetType().GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(graph)).Enabled);
+            }
         }
 
         [Fact]
@@ -149,6 +208,16 @@ namespace Tests
             loaded.Load(GreyPal);
             Assert.Equal(Color.FromArgb(100, 100, 100), loaded.Colours[100]);
             Assert.Equal(Color.FromArgb(252, 252, 252), BasePalette.FromFile(GreyPal).Colours[255]);
+            // A file cut short leaves the palette, its name and its Updated event alone.
+            string shortPal = Path.Combine(Path.GetTempPath(), "MarineLibControlsTests.pal");
+            File.WriteAllLines(shortPal, File.ReadAllLines(GreyPal).Take(100));
+            BasePalette kept = new BasePalette();
+            int updated = 0;
+            kept.Updated += (s, e) => updated++;
+            kept.Load(shortPal);
+            Assert.Equal(new BasePalette().Colours, kept.Colours);
+            Assert.Equal("Auto Generated Palette", kept.Filename);
+            Assert.Equal(0, updated);
             DepthPalette depth = DepthPalette.FromFile(GreyPal);
             Assert.Equal(Color.FromArgb(124, 124, 124).ToArgb(), depth.GetDepthColour(0));
 
@@ -191,6 +260,7 @@ namespace Tests
             // The triangle rises by max/32 a line to max at lines 31 and 32, then falls back.
             short[] triangle = ShadeCtrl.CalculateShadeArray(WindowFunctionType.Triangle, (short)32767);
             Assert.Equal(new short[] { 1023, 31743, 32767, 32767, 31743, 1023 }, new[] { 0, 30, 31, 32, 33, 63 }.Select(i => triangle[i]));
+            Assert.Equal(int.MaxValue, ShadeCtrl.CalculateShadeArray(WindowFunctionType.Triangle, int.MaxValue)[31]);
         }
 
         [Fact]

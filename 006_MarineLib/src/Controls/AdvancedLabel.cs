@@ -72,12 +72,13 @@ namespace MarineLib.Controls
                 double cos = System.Math.Cos(System.Math.PI / 180 * angle);
                 double sin = System.Math.Sin(System.Math.PI / 180 * angle);
 
-                // Projects the text box through the rotation. For example, 80×15 text at 270
-                // degrees has cos 0 and sin -1, giving -15 and -80, which become 15×80.
-                int width = (int)(textSize.Width * cos + textSize.Height * sin);
-                int height = (int)(textSize.Width * sin + textSize.Height * cos);
+                // Projects the text box through the rotation, each side adding the size of its
+                // projection. For example, 80×15 text at 270 degrees has cos 0 and sin -1, giving
+                // 15×80; at 135 degrees it needs 67×67.
+                int width = (int)(System.Math.Abs(textSize.Width * cos) + System.Math.Abs(textSize.Height * sin));
+                int height = (int)(System.Math.Abs(textSize.Width * sin) + System.Math.Abs(textSize.Height * cos));
 
-                // Negative results are flipped, since the sine and cosine can be negative.
+                // Both are sums of magnitudes, so neither is negative here.
                 preferredSize.Width = (width < 0) ? -width : width;
                 preferredSize.Height = (height < 0) ? -height : height;
             }

@@ -233,6 +233,7 @@ namespace MarineLib.Graph
                 }
 			}
 			wg.DrawImageUnscaled(buffer, 0, 0);
+			g.Dispose();
 			buffer.Dispose();
 		}
 

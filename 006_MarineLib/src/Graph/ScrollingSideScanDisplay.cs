@@ -212,6 +212,11 @@ namespace MarineLib.Graph
             {
                 components.Dispose();
             }
+            if (disposing && bitmap != null)
+            {
+                bitmap.Dispose();
+                bitmap = null;
+            }
             
             base.Dispose(disposing);
         }

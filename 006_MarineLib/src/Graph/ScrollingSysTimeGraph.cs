@@ -200,6 +200,8 @@ namespace MarineLib.Graph {
 
             timer = new System.Timers.Timer();
             timer.Interval = updateRate*1000;
+            // Ticks run on this control's thread, where it may be invalidated.
+            timer.SynchronizingObject = this;
             // Invalidates on every tick so traces keep scrolling even when no new points arrive.
             timer.Elapsed += timer_Elapsed;
             timer.Start();
@@ -410,6 +412,9 @@ namespace MarineLib.Graph {
         protected override void Dispose(bool disposing) {
             if (disposing && components != null) {
                 components.Dispose();
+            }
+            if (disposing) {
+                timer.Dispose();
             }
             base.Dispose(disposing);
         }

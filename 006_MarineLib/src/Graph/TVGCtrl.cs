@@ -325,6 +325,7 @@ namespace MarineLib.Graph
 				// graphX and graphY are measured from the axes' corner, with Y increasing upward.
 				int graphY = Height - (e.Y + margin);
 
+				selectedPoint = -1;
 				for (int i = 0; i < points.Count; i++)
 				{
 					if (Math.Abs(points[i].X * widthScale - graphX) <= pointSize / 2)
@@ -422,6 +423,7 @@ namespace MarineLib.Graph
 				float heightScale = ((float)Height - (float)margin) / 256;
 
 				points.Add(new Point((int)((rightClickPosition.X - margin) / widthScale), (int)((Height - (rightClickPosition.Y + margin)) / heightScale)));
+				CalculateInterpolation();
                 OnGraphModified();
             }
 			else if(action == "Remove Point")
@@ -430,6 +432,7 @@ namespace MarineLib.Graph
 				{
 					points.RemoveAt(selectedPoint);
 				}
+				CalculateInterpolation();
                 OnGraphModified();
 			}
 

@@ -7,6 +7,7 @@ namespace MarineLib.Graph {
     /// Immutable sample pairing a reading with the system time it was taken. The scrolling graphs
     /// measure its age against DateTime.Now.
     /// </summary>
+    [Serializable]
     public struct SysTimestampDouble {
         public double Value { get; }
         public DateTime TimeStamp { get; }

@@ -83,7 +83,7 @@ namespace MarineLib.Graph
         {
             // Created here because the size is known now, and DrawGraph needs a bitmap to draw
             // into.
-            bit = new Bitmap(this.Width, this.Height);
+            bit = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
             DrawGraph();	
             base.OnCreateControl ();
         }
@@ -112,7 +112,7 @@ namespace MarineLib.Graph
                 bit.Dispose();
             }
 
-            bit = new Bitmap(this.Width, this.Height);
+            bit = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
 
             DrawGraph ();
             this.Invalidate();
@@ -214,6 +214,7 @@ namespace MarineLib.Graph
 
             }
 
+            gbase.Dispose();
         }
 
         protected override void Dispose( bool disposing )

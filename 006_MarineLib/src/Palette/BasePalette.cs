@@ -288,7 +288,8 @@ namespace MarineLib.Palette
             if (file != null && file.Exists)
             {
                 StreamReader pRead = new StreamReader(file.OpenRead());
-                this.filename = filename;
+                // Read into a copy, so a file that is short or holds a bad field changes nothing.
+                Color[] loaded = new Color[256];
 
                 try
                 {
@@ -302,11 +303,17 @@ namespace MarineLib.Palette
                         sg = line.Substring(3, 2);
                         sb = line.Substring(6, 2);
 
-                        colours[i] = Color.FromArgb(int.Parse(sr) * 4, int.Parse(sg) * 4, int.Parse(sb) * 4);
+                        loaded[i] = Color.FromArgb(int.Parse(sr) * 4, int.Parse(sg) * 4, int.Parse(sb) * 4);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    pRead.Close();
+                    return;
+                }
                 pRead.Close();
+                loaded.CopyTo(colours, 0);
+                this.filename = filename;
 
                 OnUpdated();
             }

@@ -79,7 +79,7 @@ namespace MarineLib.Palette
             else if (this.min < this.max)
             {
                 float width = (this.max - this.min) / (colours.Length - 1);
-                int i1 = (int)(colours.Length - (depth - this.min) / width);
+                int i1 = colours.Length - 1 - (int)((depth - this.min) / width);
                 int i2 = i1 - 1;
 
                 float x = ((depth - this.min) % width) / width;
