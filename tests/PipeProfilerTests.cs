@@ -35,7 +35,7 @@ namespace Tests
             return "mono " + Path.Combine(root, folder, "bin/Debug/net48", name + ".exe");
         }
 
-        static readonly string discovery = Exe("001_ProfilerDiscovery", "ProfilerDiscovery");
+        static readonly string discovery = Exe("ProfilerDiscovery", "ProfilerDiscovery");
         static readonly string setStaticIP = Exe("002_ProfilerSetStaticIP", "ProfilerSetStaticIP");
 
         // Runs a shell command line; stdin stays open for the caller until it ends.
