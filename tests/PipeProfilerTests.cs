@@ -36,7 +36,7 @@ namespace Tests
         }
 
         static readonly string discovery = Exe("ProfilerDiscovery", "ProfilerDiscovery");
-        static readonly string setStaticIP = Exe("002_ProfilerSetStaticIP", "ProfilerSetStaticIP");
+        static readonly string setStaticIP = Exe("ProfilerSetStaticIP", "ProfilerSetStaticIP");
 
         // Runs a shell command line; stdin stays open for the caller until it ends.
         static Process Start(string command, string unit = null)
