@@ -1,6 +1,6 @@
 // Pipe profiler stand-in unit: a plain replacement for the networked pipe profiler (an Ethernet
 // interface with a 1512 scanning head on a 400-position motor), written from the calls that
-// 003_ProfilerLib/src/PipeProfiler makes to it. UDP 30303 answers discovery ("D") and takes a static
+// ProfilerLib/src/PipeProfiler makes to it. UDP 30303 answers discovery ("D") and takes a static
 // IP ("Set1512IP<serial> <ip>\0"); UDP 12345 answers the head's commands. The head sits in a water
 // filled pipe slightly off its axis, so each ping's echo is worked out from the settings it was sent
 // (samples, sample period, oversampling, transmit power) and the angle of the motor.
