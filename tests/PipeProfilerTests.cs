@@ -90,7 +90,7 @@ namespace Tests
             try
             {
                 using (PipeProfilerUnit unit = new PipeProfilerUnit(loopback, 1234))
-                using (Process p = Start("script -qfec '" + Exe("005_ProfilerConsole", "ProfilerConsole") + " -i 127.0.0.1 -p " + dir +
+                using (Process p = Start("script -qfec '" + Exe("ProfilerConsole", "ProfilerConsole") + " -i 127.0.0.1 -p " + dir +
                     " -l " + log + " -r 2 -s 500 -a 180 -c 90 -d 1.8 -t 9' /dev/null"))
                 {
                     var output = p.StandardOutput.ReadToEndAsync();
@@ -129,7 +129,7 @@ namespace Tests
                 // Found by discovery: a short datagram ahead of the unit's reply (from a responder beside the program,
                 // while the unit waits on ARP) leaves discovery's signal unset, and the unit found is still taken
                 Assert.Contains("Pipe Profiler Detected: 10.77.0.2", InNamespaces("A=/proc/sys/net/ipv4/conf/$(ls /sys/class/net | grep nn)/arp_ignore; " +
-                    "echo 8 > $A; socat UDP4-RECVFROM:30303 SYSTEM:\\\"echo x; sleep 0.5; echo 0 > $A\\\" & timeout 9 " + Exe("005_ProfilerConsole", "ProfilerConsole") + " -p " + dir));
+                    "echo 8 > $A; socat UDP4-RECVFROM:30303 SYSTEM:\\\"echo x; sleep 0.5; echo 0 > $A\\\" & timeout 9 " + Exe("ProfilerConsole", "ProfilerConsole") + " -p " + dir));
             }
             finally
             {
