@@ -10,7 +10,6 @@ namespace ProfilerDiscovery
         {
             
             Console.WriteLine("Sending Discovery Message. Please wait 5 seconds");
-            ManualResetEventSlim _abortClient = new ManualResetEventSlim();
             ProfilerLib.PipeProfiler.PipeProfilerDiscovery theClient = new ProfilerLib.PipeProfiler.PipeProfilerDiscovery();
             theClient.SendDiscoveryMessage(null);
             // Replies arrive asynchronously into DetectedIDs, so the list is read only after this
