@@ -266,14 +266,11 @@ namespace ProfilerConsole
             }
 
             sp.TxPower = (byte)options.TxPower;
-            ArcSize arcSize = ProfilerDeviceHelper.GetArcSizeFromAngle(options.ScanArc);
-            sp.ArcSize = arcSize;
+            sp.ArcSize = ProfilerDeviceHelper.GetArcSizeFromAngle(options.ScanArc);
 
-            CentreAngle centreAngle = ProfilerDeviceHelper.GetCentreAngleFromAngle(options.CentreAngle);
-            sp.CentreAngle = centreAngle; 
+            sp.CentreAngle = ProfilerDeviceHelper.GetCentreAngleFromAngle(options.CentreAngle);
 
-            StepSize stepSize = ProfilerDeviceHelper.GetStepSize(options.StepSize);
-            sp.StepSize = stepSize;
+            sp.StepSize = ProfilerDeviceHelper.GetStepSize(options.StepSize);
 
             int numberOfFilesSaved = 0;
 
