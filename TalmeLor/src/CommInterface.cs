@@ -165,8 +165,7 @@ namespace TalmeLor
         public CommResult SendCommand(byte[] datagram, int timeout, out byte[] receivedPacket)
         {
             timer.Reset();
-            CommResult result = commDevice.SendCommand(datagram, timeout, out receivedPacket);
-            return result;
+            return commDevice.SendCommand(datagram, timeout, out receivedPacket);
         }
 
         public void SendImmediateCommand(byte[] datagram)
@@ -178,15 +177,13 @@ namespace TalmeLor
         public CommResult ReceivePacket(int timeout, out byte[] receivedPacket)
         {
             timer.Reset();
-            CommResult result = commDevice.ReceivePacket(timeout, out receivedPacket);
-            return result;
+            return commDevice.ReceivePacket(timeout, out receivedPacket);
         }
 
         public CommResult ReceivePackets(int expected, int timeout, out List<byte[]> receivedPackets)
         {
             timer.Reset();
-            CommResult result = commDevice.ReceivePackets(expected, timeout, out receivedPackets);
-            return result;
+            return commDevice.ReceivePackets(expected, timeout, out receivedPackets);
         }
 
         private void MonitorThread()

@@ -306,8 +306,7 @@ namespace TalmeLor
           // ask for the firmware version, this is the quickest way
           // to tell whether there's a device here
           string firmwareVersion;
-          CommResult result = GetFirmwareVersion(out firmwareVersion);
-          if (result == CommResult.Success)
+          if (GetFirmwareVersion(out firmwareVersion) == CommResult.Success)
           {
             // An empty Identifier accepts the first device that answers, and its ID becomes the
             // first two characters of its version string. The default single space instead
