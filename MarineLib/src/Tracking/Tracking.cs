@@ -52,8 +52,8 @@ namespace MarineLib.Tracking
             // drops group 0.
             targets.Add(new List<SwathPoint>());
 
-            bool[] lastSectors;
-            int[] lastMaterials;
+            bool[] currentSectors;
+            int[] currentMaterials;
 
             // The previous row's flags and group indexes. They are all false on the first row, so
             // nothing joins backwards there.
@@ -66,8 +66,8 @@ namespace MarineLib.Tracking
             for (int cell = 0; cell < data.RangeCells; cell++)
             {
                 // This row's above-threshold flags and group indexes, per sector.
-                lastMaterials = new int[data.Sectors];
-                lastSectors = new bool[data.Sectors];
+                currentMaterials = new int[data.Sectors];
+                currentSectors = new bool[data.Sectors];
 
                 for (int sector = 0; sector < data.Sectors; sector++)
                 {
@@ -76,16 +76,16 @@ namespace MarineLib.Tracking
                     {
                         currentArea.Sector = sector;
                         currentArea.RangeCell = cell;
-                        lastSectors[sector] = true;
+                        currentSectors[sector] = true;
 
                         // Area above is joinable
-                        if (sector > 0 && lastSectors[sector - 1])
+                        if (sector > 0 && currentSectors[sector - 1])
                         {
-                            targets[lastMaterials[sector - 1]].Add(new SwathPoint(currentArea));
-                            lastMaterials[sector] = lastMaterials[sector - 1];
+                            targets[currentMaterials[sector - 1]].Add(new SwathPoint(currentArea));
+                            currentMaterials[sector] = currentMaterials[sector - 1];
 
                             // Area below is joinable (a "U" shape)
-                            if (sector < data.Sectors - 1 && lastDataArea[sector + 1] && !lastDataArea[sector] && cell > 0 && lastDataMaterial[sector + 1] != lastMaterials[sector])
+                            if (sector < data.Sectors - 1 && lastDataArea[sector + 1] && !lastDataArea[sector] && cell > 0 && lastDataMaterial[sector + 1] != currentMaterials[sector])
                             {
                                 // Reached when the point joins its same-row group and also touches
                                 // a different group at sector + 1 of the previous row. The two
@@ -94,15 +94,15 @@ namespace MarineLib.Tracking
                                 int upper;
                                 // Keep the lower index. Removing the higher one shifts only the
                                 // indexes above it, so the kept group's index stays valid.
-                                if (lastMaterials[sector] < lastDataMaterial[sector + 1])
+                                if (currentMaterials[sector] < lastDataMaterial[sector + 1])
                                 {
-                                    lower = lastMaterials[sector];
+                                    lower = currentMaterials[sector];
                                     upper = lastDataMaterial[sector + 1];
                                 }
                                 else
                                 {
                                     lower = lastDataMaterial[sector + 1];
-                                    upper = lastMaterials[sector];
+                                    upper = currentMaterials[sector];
                                 }
 
                                 // Join the below area with the current area
@@ -117,13 +117,13 @@ namespace MarineLib.Tracking
                                     // Both rows' index arrays must be renumbered, or later lookups
                                     // reach the wrong group or run past the list. When 2 and 5
                                     // merge, entries of 5 become 2, and 6 and 7 become 5 and 6.
-                                    if (lastMaterials[i] == upper)
+                                    if (currentMaterials[i] == upper)
                                     {
-                                        lastMaterials[i] = lower;
+                                        currentMaterials[i] = lower;
                                     }
-                                    else if (lastMaterials[i] > upper)
+                                    else if (currentMaterials[i] > upper)
                                     {
-                                        lastMaterials[i]--;
+                                        currentMaterials[i]--;
                                     }
 
                                     if (lastDataMaterial[i] == upper)
@@ -142,24 +142,24 @@ namespace MarineLib.Tracking
                         {
                             // Diagonal link to the previous row at sector - 1.
                             targets[lastDataMaterial[sector - 1]].Add(new SwathPoint(currentArea));
-                            lastMaterials[sector] = lastDataMaterial[sector - 1];
+                            currentMaterials[sector] = lastDataMaterial[sector - 1];
 
                             // Area here is at the bottom of a "U" shape
-                            if (sector < data.Sectors - 1 && lastDataArea[sector + 1] && !lastDataArea[sector] && sector < data.Sectors - 1 && lastDataMaterial[sector + 1] != lastMaterials[sector])
+                            if (sector < data.Sectors - 1 && lastDataArea[sector + 1] && !lastDataArea[sector] && sector < data.Sectors - 1 && lastDataMaterial[sector + 1] != currentMaterials[sector])
                             {
                                 // Same merge as above, for a point that first joined the previous
                                 // row diagonally.
                                 int lower;
                                 int upper;
-                                if (lastMaterials[sector] < lastDataMaterial[sector + 1])
+                                if (currentMaterials[sector] < lastDataMaterial[sector + 1])
                                 {
-                                    lower = lastMaterials[sector];
+                                    lower = currentMaterials[sector];
                                     upper = lastDataMaterial[sector + 1];
                                 }
                                 else
                                 {
                                     lower = lastDataMaterial[sector + 1];
-                                    upper = lastMaterials[sector];
+                                    upper = currentMaterials[sector];
                                 }
 
                                 //Combine the upper and lower areas with the current area
@@ -171,13 +171,13 @@ namespace MarineLib.Tracking
                                 // Change indexes in the currentMaterials array as neccessary
                                 for (int i = 0; i < data.Sectors; i++)
                                 {
-                                    if (lastMaterials[i] == upper)
+                                    if (currentMaterials[i] == upper)
                                     {
-                                        lastMaterials[i] = lower;
+                                        currentMaterials[i] = lower;
                                     }
-                                    else if (lastMaterials[i] > upper)
+                                    else if (currentMaterials[i] > upper)
                                     {
-                                        lastMaterials[i]--;
+                                        currentMaterials[i]--;
                                     }
 
                                     if (lastDataMaterial[i] == upper)
@@ -195,13 +195,13 @@ namespace MarineLib.Tracking
                         else if (lastDataArea[sector] && cell > 0)
                         {
                             targets[lastDataMaterial[sector]].Add(new SwathPoint(currentArea));
-                            lastMaterials[sector] = lastDataMaterial[sector];
+                            currentMaterials[sector] = lastDataMaterial[sector];
                         }
                         // Area to the right is not joinable, but there is a joinable area below it
                         else if (sector < data.Sectors - 1 && lastDataArea[sector + 1] && cell > 0)
                         {
                             targets[lastDataMaterial[sector + 1]].Add(new SwathPoint(currentArea));
-                            lastMaterials[sector] = lastDataMaterial[sector + 1];
+                            currentMaterials[sector] = lastDataMaterial[sector + 1];
                         }
                         // No joinable areas
                         else
@@ -209,15 +209,15 @@ namespace MarineLib.Tracking
                             // A new group is appended, so its index is the last one in the list.
                             targets.Add(new List<SwathPoint>());
                             targets[targets.Count - 1].Add(new SwathPoint(currentArea));
-                            lastMaterials[sector] = targets.Count - 1;
+                            currentMaterials[sector] = targets.Count - 1;
                         }
                     }
                 }
 
                 // Save the data of current area
-                lastDataArea = (bool[])lastSectors.Clone();
+                lastDataArea = (bool[])currentSectors.Clone();
                 // This row becomes the previous row for the next range cell.
-                lastDataMaterial = (int[])lastMaterials.Clone();
+                lastDataMaterial = (int[])currentMaterials.Clone();
             }
 
             // This call's targets go into the newly added last list. Once there are more than
