@@ -587,7 +587,7 @@ namespace MarineLib.Serial
             XORedMessage ^= fullMessage[curIndex++];
 
             // Add checksum
-            fullMessage[curIndex++] = (byte)XORedMessage;
+            fullMessage[curIndex++] = XORedMessage;
 
             return fullMessage;
         }

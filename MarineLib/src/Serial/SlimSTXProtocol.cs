@@ -195,7 +195,7 @@ namespace MarineLib.Serial
             XORedMessage ^= fullMessage[curIndex++];
 
             // Add checksum
-            fullMessage[curIndex++] = (byte)XORedMessage;
+            fullMessage[curIndex++] = XORedMessage;
 
             return fullMessage;
         }
