@@ -102,7 +102,7 @@ namespace ProfilerLib
                 double pixelsPerMinute = ((double)Width - 1) / ts.TotalMinutes;
                 // Minutes past the hour including fractions; 10:23:30 gives 23.5. The first tick
                 // then lands half a minute in, at 10:24.
-                double startMinuteToTick = ((double)startTime.TimeOfDay.TotalMinutes - startTime.TimeOfDay.Hours * 60);
+                double startMinuteToTick = (startTime.TimeOfDay.TotalMinutes - startTime.TimeOfDay.Hours * 60);
                 double firstTickOffsetMinutes = (1.0 - (startMinuteToTick - startTime.TimeOfDay.Minutes)) * pixelsPerMinute;
 
                 // The first tick is always at the next whole minute, 10:24 for 10:23:00 as for
@@ -141,7 +141,7 @@ namespace ProfilerLib
 
             if (totalHours > 0)
             {
-                double startHourToTick = ((double)startTime.TimeOfDay.TotalHours - startTime.TimeOfDay.Hours);
+                double startHourToTick = (startTime.TimeOfDay.TotalHours - startTime.TimeOfDay.Hours);
                 double firstTickOffsetHours = (1.0 - startHourToTick) * pixelsPerHour;
 
                 // The first label is the next whole hour, where the first tick is; 10:23 and 10:00

@@ -652,22 +652,22 @@ namespace ProfilerLib.PipeProfiler
             try
             {
                 bw.Write(new byte[] { 0x53, 0x50 }); // Marker
-                bw.Write((int)SaveSize); // Size
+                bw.Write(SaveSize); // Size
 
-                bw.Write((ushort)Samples);
-                bw.Write((Byte)Oversamples);
+                bw.Write(Samples);
+                bw.Write(Oversamples);
                 bw.Write((Byte)StepSize);
                 bw.Write((Byte)ArcSize);
                 bw.Write((Byte)CentreAngle);
                 bw.Write((Byte)PulseWidth);
                 bw.Write((Byte)RepeatRate);
-                bw.Write((ushort)SampleRate);
-                bw.Write((Byte)TxPower);
+                bw.Write(SampleRate);
+                bw.Write(TxPower);
 
                 // Range and VOS - not part of instrument but used for reference
 
-                bw.Write((double)range);
-                bw.Write((double)vos);
+                bw.Write(range);
+                bw.Write(vos);
 
                 ret = true;
             }

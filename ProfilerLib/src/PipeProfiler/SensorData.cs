@@ -66,7 +66,7 @@ namespace ProfilerLib.PipeProfiler
                     else
                     {
                         // Degrees are turned into radians here, so 90 degrees becomes about 1.571.
-                        Pitch = (float)((((Double)ProfilerDeviceHelper.VoltsToDegrees(Convert.ToInt16(Encoding.ASCII.GetString(dataPacket, 6, 3), 16))) / 180.0) * Math.PI);
+                        Pitch = (float)(((ProfilerDeviceHelper.VoltsToDegrees(Convert.ToInt16(Encoding.ASCII.GetString(dataPacket, 6, 3), 16))) / 180.0) * Math.PI);
                     }
                 }
                 catch (FormatException)
@@ -95,7 +95,7 @@ namespace ProfilerLib.PipeProfiler
 
                     }
                     else
-                        Roll = (float)((((Double)ProfilerDeviceHelper.VoltsToDegrees(Convert.ToInt16(Encoding.ASCII.GetString(dataPacket, 10, 3), 16))) / 180.0) * Math.PI);
+                        Roll = (float)(((ProfilerDeviceHelper.VoltsToDegrees(Convert.ToInt16(Encoding.ASCII.GetString(dataPacket, 10, 3), 16))) / 180.0) * Math.PI);
                 }
                 catch (FormatException)
                 {
