@@ -382,8 +382,7 @@ namespace ProfilerLib.PipeProfiler
                                 {
                                     try
                                     {
-                                        byte ipb = Convert.ToByte(ipaddressSplit[i]);
-                                        ipaddressBytes[i] = ipb;
+                                        ipaddressBytes[i] = Convert.ToByte(ipaddressSplit[i]);
                                     }
                                     catch (FormatException) { }
                                     catch (OverflowException) { }
