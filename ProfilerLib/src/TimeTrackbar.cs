@@ -76,19 +76,19 @@ namespace ProfilerLib
         {
             Graphics g = pe.Graphics;
             // Fonts are created per paint and disposed at the end of OnPaint.
-            Font fText16Bold = new Font("Arial", 10, FontStyle.Bold);
-            Font fText12Regular = new Font("Arial", 8, FontStyle.Regular);
+            Font hourFont = new Font("Arial", 10, FontStyle.Bold);
+            Font minuteFont = new Font("Arial", 8, FontStyle.Regular);
             TimeSpan ts = endTime - startTime;
             // Integer division: Height 100 puts the axis at 75 and minute ticks from 60 to 75.
-            int tickHeight6 = Height / 4 * 3;
-            int tickHeight3Start = Height / 8 * 5;
+            int axisY = Height / 4 * 3;
+            int minuteTickTop = Height / 8 * 5;
 
             int textPad = 5;
 
             g.FillRectangle(Brushes.White, new Rectangle(0, 0, Width, Height));
 
             //Create the horizontal line
-            g.DrawLine(Pens.Black, 0, tickHeight6, Width, tickHeight6);
+            g.DrawLine(Pens.Black, 0, axisY, Width, axisY);
 
             // Width - 1 maps EndTime onto the last pixel column. Width 601 over two hours gives
             // 300 pixels per hour.
@@ -119,13 +119,13 @@ namespace ProfilerLib
                         if (minute % 10 == 0)
                         {
                             string label = minute.ToString();
-                            SizeF size = g.MeasureString(label, fText12Regular);
-                            g.DrawLine(Pens.Black, xPos, size.Height + textPad, xPos, tickHeight6);
-                            g.DrawString(label, fText12Regular, Brushes.Black, xPos - size.Width / 2, textPad);
+                            SizeF size = g.MeasureString(label, minuteFont);
+                            g.DrawLine(Pens.Black, xPos, size.Height + textPad, xPos, axisY);
+                            g.DrawString(label, minuteFont, Brushes.Black, xPos - size.Width / 2, textPad);
                         }
                         else
                         {
-                            g.DrawLine(Pens.Black, xPos, tickHeight3Start, xPos, tickHeight6);
+                            g.DrawLine(Pens.Black, xPos, minuteTickTop, xPos, axisY);
                         }
                     }
 
@@ -151,10 +151,10 @@ namespace ProfilerLib
                 for (int i = 0; i < totalHours; i++)
                 {
                     string label = hour.ToString();
-                    SizeF size = g.MeasureString(label, fText16Bold);
+                    SizeF size = g.MeasureString(label, hourFont);
                     float xPos = (float)(firstTickOffsetHours + i * pixelsPerHour);
-                    g.DrawLine(Pens.Red, xPos, size.Height, xPos, tickHeight6);
-                    g.DrawString(label, fText16Bold, Brushes.Red, xPos - size.Width / 2, 0);
+                    g.DrawLine(Pens.Red, xPos, size.Height, xPos, axisY);
+                    g.DrawString(label, hourFont, Brushes.Red, xPos - size.Width / 2, 0);
 
                     hour++;
                     // Labels run up to 24 and then wrap to 1.
@@ -176,7 +176,7 @@ namespace ProfilerLib
 
                     float start = (float)(diffStart.TotalHours * pixelsPerHour);
                     float end = (float)(diffDuration.TotalHours * pixelsPerHour);
-                    g.DrawRectangle(Pens.Blue, start, tickHeight6 + 2, end, ((Height - 1) - (tickHeight6 + 2)));
+                    g.DrawRectangle(Pens.Blue, start, axisY + 2, end, ((Height - 1) - (axisY + 2)));
                 }
             }
 
@@ -192,8 +192,8 @@ namespace ProfilerLib
             //
             // Dispose of resources
             //
-            fText16Bold.Dispose();
-            fText12Regular.Dispose();
+            hourFont.Dispose();
+            minuteFont.Dispose();
 
             base.OnPaint(pe);
         }
