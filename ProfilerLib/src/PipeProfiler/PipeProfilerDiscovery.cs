@@ -99,10 +99,10 @@ namespace ProfilerLib.PipeProfiler
 
             for (int n = 0; n < networkInterfaceList.Length; n++)
             {
-                string ty = networkInterfaceList[n].NetworkInterfaceType.ToString();
+                string typeName = networkInterfaceList[n].NetworkInterfaceType.ToString();
                 // Matching on the type name also covers the variant enum names, such as
                 // GigabitEthernet and Wireless80211.
-                if (ty.Contains("Ethernet") || ty.Contains("Wireless"))
+                if (typeName.Contains("Ethernet") || typeName.Contains("Wireless"))
                 {
                     if (networkInterfaceList[n].OperationalStatus == OperationalStatus.Up)
                     {

@@ -527,11 +527,11 @@ namespace ProfilerLib.PipeProfiler
 
                 for (oversamples = 0; oversamples < 8; oversamples++)
                 {
-                    double rem = requestedSamples * ((sampleRate) * Math.Pow(10, -9)) * Math.Pow(2, oversamples) * vos / 2;
+                    double reachedRange = requestedSamples * ((sampleRate) * Math.Pow(10, -9)) * Math.Pow(2, oversamples) * vos / 2;
 
                     // Remainder is the requested range minus the range these settings reach. A
                     // negative value means overshoot.
-                    remainder = range - rem;
+                    remainder = range - reachedRange;
 
                     if (remainder < 0)
                     {
