@@ -99,10 +99,10 @@ namespace ProfilerLib.PipeProfiler
 
             for (int n = 0; n < networkInterfaceList.Length; n++)
             {
-                string ty = networkInterfaceList[n].NetworkInterfaceType.ToString();
+                string typeName = networkInterfaceList[n].NetworkInterfaceType.ToString();
                 // Matching on the type name also covers the variant enum names, such as
                 // GigabitEthernet and Wireless80211.
-                if (ty.Contains("Ethernet") || ty.Contains("Wireless"))
+                if (typeName.Contains("Ethernet") || typeName.Contains("Wireless"))
                 {
                     if (networkInterfaceList[n].OperationalStatus == OperationalStatus.Up)
                     {
@@ -382,8 +382,7 @@ namespace ProfilerLib.PipeProfiler
                                 {
                                     try
                                     {
-                                        byte ipb = Convert.ToByte(ipaddressSplit[i]);
-                                        ipaddressBytes[i] = ipb;
+                                        ipaddressBytes[i] = Convert.ToByte(ipaddressSplit[i]);
                                     }
                                     catch (FormatException) { }
                                     catch (OverflowException) { }

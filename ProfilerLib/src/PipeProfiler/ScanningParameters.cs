@@ -527,11 +527,11 @@ namespace ProfilerLib.PipeProfiler
 
                 for (oversamples = 0; oversamples < 8; oversamples++)
                 {
-                    double rem = requestedSamples * ((sampleRate) * Math.Pow(10, -9)) * Math.Pow(2, oversamples) * vos / 2;
+                    double reachedRange = requestedSamples * ((sampleRate) * Math.Pow(10, -9)) * Math.Pow(2, oversamples) * vos / 2;
 
                     // Remainder is the requested range minus the range these settings reach. A
                     // negative value means overshoot.
-                    remainder = range - rem;
+                    remainder = range - reachedRange;
 
                     if (remainder < 0)
                     {
@@ -652,22 +652,22 @@ namespace ProfilerLib.PipeProfiler
             try
             {
                 bw.Write(new byte[] { 0x53, 0x50 }); // Marker
-                bw.Write((int)SaveSize); // Size
+                bw.Write(SaveSize); // Size
 
-                bw.Write((ushort)Samples);
-                bw.Write((Byte)Oversamples);
+                bw.Write(Samples);
+                bw.Write(Oversamples);
                 bw.Write((Byte)StepSize);
                 bw.Write((Byte)ArcSize);
                 bw.Write((Byte)CentreAngle);
                 bw.Write((Byte)PulseWidth);
                 bw.Write((Byte)RepeatRate);
-                bw.Write((ushort)SampleRate);
-                bw.Write((Byte)TxPower);
+                bw.Write(SampleRate);
+                bw.Write(TxPower);
 
                 // Range and VOS - not part of instrument but used for reference
 
-                bw.Write((double)range);
-                bw.Write((double)vos);
+                bw.Write(range);
+                bw.Write(vos);
 
                 ret = true;
             }
