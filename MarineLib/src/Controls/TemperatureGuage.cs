@@ -55,17 +55,17 @@ namespace MarineLib.Controls
             // Measurements
 
             int boxWidthOffset = 5;
-            int boxHeight = 10;
+            int boxWidth = 10;
             int bulbWidth = 8;
 
-            int tickX = boxWidthOffset + boxHeight;
+            int tickX = boxWidthOffset + boxWidth;
             int bulbHeight = 50;
             // The bottom 50 px are the bulb, and the tube fills the rest.
             int bulbOffset = Height - bulbHeight;
 
-            g.FillRectangle(Brushes.DarkGray, 0, 0, boxWidthOffset * 2 + boxHeight * 2 + bulbWidth, bulbOffset);
-            g.FillRectangle(Brushes.White, boxWidthOffset, 0, boxHeight, bulbOffset);
-            g.FillRectangle(Brushes.White, tickX + bulbWidth, 0, boxHeight, bulbOffset);
+            g.FillRectangle(Brushes.DarkGray, 0, 0, boxWidthOffset * 2 + boxWidth * 2 + bulbWidth, bulbOffset);
+            g.FillRectangle(Brushes.White, boxWidthOffset, 0, boxWidth, bulbOffset);
+            g.FillRectangle(Brushes.White, tickX + bulbWidth, 0, boxWidth, bulbOffset);
             g.FillRectangle(Brushes.Red, tickX, bulbOffset, bulbWidth, bulbHeight);
 
             Point[] points = new Point[] { new Point(0, bulbOffset), new Point(tickX, bulbOffset),
@@ -81,38 +81,38 @@ namespace MarineLib.Controls
             // tube, and with -8..40 that is 5 px per degree.
             float spacer = (float)bulbOffset / (max - min);
 
-            int yTempCount = 0;
-            int yComplete = 0;
+            int largeTickCount = 0;
+            int smallTickCount = 0;
 
             // Counts the multiples of each step within Min..Max. The defaults give 5 large ticks
             // (0..40) and 25 small ones (-8..40).
             for (int i = min; i <= max; ++i)
             {
                 if (i % largeStep == 0)
-                    yTempCount++;
+                    largeTickCount++;
                 if (i % smallStep == 0)
-                    yComplete++;
+                    smallTickCount++;
             }
 
             // The offset from Min to the first multiple of each step. With the defaults it is 8,
             // so the first large tick is at 0; Min 12 gives 8 as well, putting it at 20.
             int startLarge = ((-min % largeStep) + largeStep) % largeStep;
-            int startComplete = ((-min % smallStep) + smallStep) % smallStep;
+            int startSmall = ((-min % smallStep) + smallStep) % smallStep;
 
-            int tickSize = boxHeight / 2;
-            int partialTickSize = boxHeight / 4;
+            int tickSize = boxWidth / 2;
+            int partialTickSize = boxWidth / 4;
 
-            for (int i = 0; i < yComplete; ++i)
+            for (int i = 0; i < smallTickCount; ++i)
             {
                 // Each tick sits (offset + i * step) degrees above Min. With the defaults the
                 // small ticks start at Min itself.
-                int pos = (int)(bulbOffset - (startComplete + i * smallStep) * spacer);
+                int pos = (int)(bulbOffset - (startSmall + i * smallStep) * spacer);
 
                 g.DrawLine(Pens.Black, tickX - 2, pos, tickX - (2 + partialTickSize), pos);
                 g.DrawLine(Pens.Black, tickX + bulbWidth + 2, pos, tickX + bulbWidth + (2 + partialTickSize), pos);
             }
 
-            for (int i = 0; i < yTempCount; ++i)
+            for (int i = 0; i < largeTickCount; ++i)
             {
                 int pos = (int)(bulbOffset - (startLarge + i * largeStep) * spacer);
 
