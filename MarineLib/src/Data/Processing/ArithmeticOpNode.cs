@@ -55,23 +55,23 @@ namespace MarineLib.Data.Processing
         {
             // This point is the box centre in pixels. For example, Position (0.5, 0.25) on an
             // 800×400 graph gives (400, 100), and the rectangle spans 300..500 by 0..200.
-            Point topLeft = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
+            Point centre = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
             int halfW = width / 2;
             int halfH = height / 2;
-            Rectangle rect = new Rectangle(topLeft.X - halfW, topLeft.Y - halfH, width, height);
+            Rectangle rect = new Rectangle(centre.X - halfW, centre.Y - halfH, width, height);
             g.FillRectangle(Brushes.Blue, rect);
             g.DrawRectangle(Pens.Black, rect);
         }
 
         public bool SelectNodeByPosition(Point point, int graphWidth, int graphHeight)
         {
-            Point topLeft = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
+            Point centre = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
             int halfW = width / 2;
             int halfH = height / 2;
 
             // Uses the same centre and size as Draw. Points on the edges count as inside.
-            if (point.X >= topLeft.X - halfW && point.X <= topLeft.X + halfW &&
-                point.Y >= topLeft.Y - halfH && point.Y <= topLeft.Y + halfH)
+            if (point.X >= centre.X - halfW && point.X <= centre.X + halfW &&
+                point.Y >= centre.Y - halfH && point.Y <= centre.Y + halfH)
             {
                 return true;
             }

@@ -32,23 +32,23 @@ namespace MarineLib.Data.Processing
         {
             // Position is a fraction of the graph size and is the box centre, not its corner. The
             // rectangle extends half its size each way.
-            Point topLeft = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
+            Point centre = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
             int halfW = width / 2;
             int halfH = height / 2;
-            Rectangle rect = new Rectangle(topLeft.X - halfW, topLeft.Y - halfH, width, height);
+            Rectangle rect = new Rectangle(centre.X - halfW, centre.Y - halfH, width, height);
             g.FillRectangle(Brushes.White, rect);
             g.DrawRectangle(Pens.Black, rect);
         }
 
         public bool SelectNodeByPosition(Point point, int graphWidth, int graphHeight)
         {
-            Point topLeft = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
+            Point centre = new Point((int)(position.X * graphWidth), (int)(position.Y * graphHeight));
             int halfW = width / 2;
             int halfH = height / 2;
 
             // Points on the edges count as inside.
-            if (point.X >= topLeft.X - halfW && point.X <= topLeft.X + halfW &&
-                point.Y >= topLeft.Y - halfH && point.Y <= topLeft.Y + halfH)
+            if (point.X >= centre.X - halfW && point.X <= centre.X + halfW &&
+                point.Y >= centre.Y - halfH && point.Y <= centre.Y + halfH)
             {
                 return true;
             }
