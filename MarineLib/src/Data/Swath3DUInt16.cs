@@ -167,24 +167,23 @@ namespace MarineLib.Data
                     int p3 = p1 + (hBeams + 1);
                     int p4 = p3 + 1;
 
-                    // Despite the names, minBeam ends as the largest corner beam and maxBeam as
-                    // the smallest. They are swapped back when cast to minB and maxB. The 0.01
-                    // nudges pull the h corners up and the h+1 corners down, so an edge lying
+                    // maxBeam ends as the largest corner beam and minBeam as the smallest. The
+                    // 0.01 nudges pull the h corners up and the h+1 corners down, so an edge lying
                     // exactly on a cell boundary does not claim the neighbouring cell.
                     double minBeam = -1;
                     double maxBeam = -1;
 
-                    minBeam = beams[p1] + 0.01;
-                    maxBeam = minBeam;
+                    maxBeam = beams[p1] + 0.01;
+                    minBeam = maxBeam;
                     double temp = beams[p2] - 0.01;
-                    if (temp > minBeam) minBeam = temp;
-                    if (temp < maxBeam) maxBeam = temp;
+                    if (temp > maxBeam) maxBeam = temp;
+                    if (temp < minBeam) minBeam = temp;
                     temp = beams[p3] + 0.01;
-                    if (temp > minBeam) minBeam = temp;
-                    if (temp < maxBeam) maxBeam = temp;
+                    if (temp > maxBeam) maxBeam = temp;
+                    if (temp < minBeam) minBeam = temp;
                     temp = beams[p4] - 0.01;
-                    if (temp > minBeam) minBeam = temp;
-                    if (temp < maxBeam) maxBeam = temp;
+                    if (temp > maxBeam) maxBeam = temp;
+                    if (temp < minBeam) minBeam = temp;
 
                     double r1 = ranges[p1];
                     double r2 = ranges[p2];
@@ -192,7 +191,7 @@ namespace MarineLib.Data
                     double r4 = ranges[p4];                    
 
 
-                    // As with the beams, max collects the nearest start and min the furthest end
+                    // As with the beams, min collects the nearest start and max the furthest end
                     // of this cell across the four corners. With factors 0.9 and 1.0 at r 10, the
                     // span is 9 to 10.99, which covers cells 9 and 10.
                     for (int r = 0; r < rangeCells; r++)
@@ -200,34 +199,34 @@ namespace MarineLib.Data
                         double min = 0;
                         double max = 0;
                         
-                        max = r1 * (r + 0);
-                        min = r1 * (r + 0.99);
+                        min = r1 * (r + 0);
+                        max = r1 * (r + 0.99);
 
                         double temp2 = r2 * (r + 0);
-                        if (temp2 < max) max = temp2;
+                        if (temp2 < min) min = temp2;
                         temp2 = r2 * (r + 0.99);
-                        if (temp2 > min) min = temp2;
+                        if (temp2 > max) max = temp2;
 
                         temp2 = r3 * (r + 0);
-                        if (temp2 < max) max = temp2;
+                        if (temp2 < min) min = temp2;
                         temp2 = r3 * (r + 0.99);
-                        if (temp2 > min) min = temp2;
+                        if (temp2 > max) max = temp2;
 
                         temp2 = r4 * (r + 0);
-                        if (temp2 < max) max = temp2;
+                        if (temp2 < min) min = temp2;
                         temp2 = r4 * (r + 0.99);
-                        if (temp2 > min) min = temp2;
+                        if (temp2 > max) max = temp2;
 
                         // Casting truncates toward zero. Spans never go negative, because ranges
                         // and r are both at least 0.
-                        int minR = (int)max;
-                        int maxR = (int)min;
-                        int minB = (int)Math.Floor(maxBeam);
-                        int maxB = (int)Math.Floor(minBeam);
+                        int minR = (int)min;
+                        int maxR = (int)max;
+                        int minB = (int)Math.Floor(minBeam);
+                        int maxB = (int)Math.Floor(maxBeam);
 
                         // Quads that only partly overlap the plan are trimmed to it. Quads wholly
                         // outside fail the check below and are skipped.
-                        if (minB < 0 && minBeam >= 0) minB = 0;
+                        if (minB < 0 && maxBeam >= 0) minB = 0;
                         if (maxB > hBeams-1 && minB <= hBeams-1) maxB = hBeams - 1;
                         // If minR is past the last cell, the clamped maxR is below it and the
                         // inner loop does not run.
