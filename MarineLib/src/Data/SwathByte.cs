@@ -312,7 +312,7 @@ namespace MarineLib.Data
             byte[] tempArray = new byte[Data.Length];
             int[] values = new int[9];   // to hold the values of the pixel neighbors
             int[] flags = new int[9];    // flag so we don't use the same value more than once
-            int[] medianIndex = new int[9]; // Holds the ordered values from smallest to largest in the 3 x 3 window
+            int[] sortedValues = new int[9]; // Holds the ordered values from smallest to largest in the 3 x 3 window
             int min, minIndex;
 
             for (int r = 1; r < RangeCells-1; r++)
@@ -349,11 +349,11 @@ namespace MarineLib.Data
                                 minIndex = j;
                             }
                         }
-                        medianIndex[k] = min;
+                        sortedValues[k] = min;
                         flags[minIndex] = 1;    // ensure we don't use the same value twice
                     }
                     // Fifth smallest of nine, which is the median.
-                    tempArray[r * Sectors + s] = (byte)medianIndex[4];
+                    tempArray[r * Sectors + s] = (byte)sortedValues[4];
                 }
             }
             this.Data = tempArray;
