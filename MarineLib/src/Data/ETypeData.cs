@@ -394,13 +394,10 @@ namespace MarineLib.Data
 
             var swathData = new ushort[length * 120];
 
-            ushort temp;
-
             for (int i = 0; i < swathData.Length && i < data.Length; i++)
             {
                 // Scaling by 20 maps 0..255 to 0..5100, which fits in a ushort.
-                temp = (ushort)(data[i] * 20);
-                swathData[i] = temp;
+                swathData[i] = (ushort)(data[i] * 20);
             }
 
             swath.Data = swathData;
