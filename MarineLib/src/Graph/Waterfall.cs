@@ -163,8 +163,8 @@ namespace MarineLib.Graph
 
             // Vertical step between rows. Example: height 272, range 30 and 32 rows give (272 -
             // 30) / 32 = 7.5625 px. With Skewed, each row also moves right by half that step.
-            double valueFixer = ((double)(bit.Height - (plotMaximum - plotMinimum))) / waveforms.GetLength(0);
-            double xOffset = valueFixer / 2;
+            double rowStep = ((double)(bit.Height - (plotMaximum - plotMinimum))) / waveforms.GetLength(0);
+            double xOffset = rowStep / 2;
 
             if (!skewed)
             {
@@ -173,38 +173,38 @@ namespace MarineLib.Graph
 
             long len = xAxisMax - XAxisMin;
             double baseline = 0;
-            int xoffset = 0;
+            int rowXOffset = 0;
 
             // The width is reduced by the largest skew so the most shifted row still ends inside
             // the bitmap.
             double xScale = (double)(bit.Width - (xOffset * waveforms.GetLength(0))) / len;
 
             Point[] graphpts = new Point[len];
-            Point[] graph4 = new Point[graphpts.Length + 2];
+            Point[] polygonPts = new Point[graphpts.Length + 2];
 
             double step = 255.0 / waveforms.GetLength(0);
             // Rows are drawn back to front, so with Opaque each lower row's fill hides the rows
             // behind it.
             for (int i = waveforms.GetLength(0) - 1; i >= 0; i--)	//Get each beam
             {
-                baseline = bit.Height + this.plotMinimum - (valueFixer * i);
-                xoffset = (int)(xOffset * i);
+                baseline = bit.Height + this.plotMinimum - (rowStep * i);
+                rowXOffset = (int)(xOffset * i);
 
                 for (int j = (int)this.xAxisMin; j < this.xAxisMax; j++)	//Get an entire beam (start on the right)
                 {
-                    graphpts[j - this.xAxisMin] = new Point(xoffset + (int)((j - this.xAxisMin) * xScale), (int)(baseline - (this.waveforms[i, j] / (yScale/100.0))));
+                    graphpts[j - this.xAxisMin] = new Point(rowXOffset + (int)((j - this.xAxisMin) * xScale), (int)(baseline - (this.waveforms[i, j] / (yScale/100.0))));
                 }
                 if (this.opaque)
                 {
-                    Array.Copy(graphpts, 0, graph4, 1, graphpts.Length);
+                    Array.Copy(graphpts, 0, polygonPts, 1, graphpts.Length);
     
                     // The polygon closes 50 px below the baseline so the white fill covers the
                     // area under the trace.
-                    graph4[0] = new Point(graphpts[0].X, (int)(baseline + 50));
-                    graph4[graph4.Length-1] = new Point(graphpts[graphpts.Length-1].X, (int)(baseline+50));
-                    //Graph4 contains the points for the line and needs to be filled in
+                    polygonPts[0] = new Point(graphpts[0].X, (int)(baseline + 50));
+                    polygonPts[polygonPts.Length-1] = new Point(graphpts[graphpts.Length-1].X, (int)(baseline+50));
+                    //polygonPts contains the points for the line and needs to be filled in
 
-                    gbase.FillPolygon(Brushes.White, graph4);
+                    gbase.FillPolygon(Brushes.White, polygonPts);
                 }
 
                 // Colour runs from black for row 0 toward cyan; i * step stays below 255.
