@@ -90,14 +90,14 @@ namespace MarineLib.Graph
 		/// <param name="pe"></param>
 		protected override void OnPaint(PaintEventArgs pe)
 		{
-			Graphics graphicsPanel1 = pe.Graphics;
+			Graphics graphics = pe.Graphics;
 			#region Colours and pens
 			Brush brushBackColor = new SolidBrush(BackColor);
 			Pen penForeColor = new Pen(ForeColor);
 			Brush brushForeColor = new SolidBrush(ForeColor);
 			#endregion
 						
-			graphicsPanel1.FillRectangle(brushBackColor, 0, 0, Width, Height);
+			graphics.FillRectangle(brushBackColor, 0, 0, Width, Height);
 
 			#region TVG Graph
 			Point[] points = new Point[tvgArray.Length];
@@ -112,59 +112,59 @@ namespace MarineLib.Graph
 				points[i] = new Point((int)(i * widthScale) + margin, Height - (int)(tvgArray[i] * heightScale) - margin);
 			}
 			
-			graphicsPanel1.DrawLines(Pens.Orange, points);
+			graphics.DrawLines(Pens.Orange, points);
 			#endregion
 			
 			#region Selected Points
 
 			for(int i = 0; i < this.points.Count; i++)
-				graphicsPanel1.DrawRectangle(Pens.Red, margin + this.points[i].X * widthScale - pointSize / 2, 
+				graphics.DrawRectangle(Pens.Red, margin + this.points[i].X * widthScale - pointSize / 2, 
 					Height - (this.points[i].Y * heightScale + pointSize / 2 + margin), pointSize, pointSize);
 
 			#endregion
 
 			#region Axes
-			graphicsPanel1.DrawLine(penForeColor, margin, Height - margin, Width, Height - margin);
-			graphicsPanel1.DrawLine(penForeColor, margin, Height - margin, margin, 0);
+			graphics.DrawLine(penForeColor, margin, Height - margin, Width, Height - margin);
+			graphics.DrawLine(penForeColor, margin, Height - margin, margin, 0);
 
 			#region Axes Labels			
 			Font fontLabels = new Font("Arial", 12);
-			SizeF stringSize = graphicsPanel1.MeasureString(xAxisLabel, fontLabels);
+			SizeF stringSize = graphics.MeasureString(xAxisLabel, fontLabels);
 
 			//X axis Label
-			graphicsPanel1.DrawString(xAxisLabel, fontLabels, brushForeColor, 
+			graphics.DrawString(xAxisLabel, fontLabels, brushForeColor, 
 				(Width - margin - stringSize.Width) / 2, Height - margin);
 
 			//Y Axis - minimum
-			stringSize = graphicsPanel1.MeasureString(yAxis.Min.ToString(), fontLabels);
-			graphicsPanel1.DrawString(yAxis.Min.ToString(), fontLabels, brushForeColor,
+			stringSize = graphics.MeasureString(yAxis.Min.ToString(), fontLabels);
+			graphics.DrawString(yAxis.Min.ToString(), fontLabels, brushForeColor,
 				margin - stringSize.Width, Height - stringSize.Height - margin);
 
 			//Y Axis - maximum
-			stringSize = graphicsPanel1.MeasureString(yAxis.Max.ToString(), fontLabels);
-			graphicsPanel1.DrawString(yAxis.Max.ToString(), fontLabels, brushForeColor,
+			stringSize = graphics.MeasureString(yAxis.Max.ToString(), fontLabels);
+			graphics.DrawString(yAxis.Max.ToString(), fontLabels, brushForeColor,
 				margin - stringSize.Width, 0);
 			
 
 			//X axis - minimum
-			graphicsPanel1.DrawString(xAxis.Min.ToString(), fontLabels, brushForeColor,
+			graphics.DrawString(xAxis.Min.ToString(), fontLabels, brushForeColor,
 				margin, Height - margin);
 			
 			//X axis - maximum
-			stringSize = graphicsPanel1.MeasureString(xAxis.Max.ToString(), fontLabels);
-			graphicsPanel1.DrawString(xAxis.Max.ToString(), fontLabels, brushForeColor,
+			stringSize = graphics.MeasureString(xAxis.Max.ToString(), fontLabels);
+			graphics.DrawString(xAxis.Max.ToString(), fontLabels, brushForeColor,
 				Width - stringSize.Width, Height - margin);
 						
-			stringSize = graphicsPanel1.MeasureString(yAxisLabel, fontLabels);
+			stringSize = graphics.MeasureString(yAxisLabel, fontLabels);
 			// Rotating 270° about (translateX, translateY) makes the Y label read bottom to top.
 			// The transform is not reset, but nothing else is drawn after the label.
 			float translateX = margin - stringSize.Height / 2;
 			float translateY = Height / 2 - margin;
-			graphicsPanel1.TranslateTransform(translateX, translateY);
-			graphicsPanel1.RotateTransform(270);
-			graphicsPanel1.TranslateTransform(-translateX, -translateY);
+			graphics.TranslateTransform(translateX, translateY);
+			graphics.RotateTransform(270);
+			graphics.TranslateTransform(-translateX, -translateY);
 			
-			graphicsPanel1.DrawString(yAxisLabel, fontLabels, brushForeColor, 
+			graphics.DrawString(yAxisLabel, fontLabels, brushForeColor, 
 				(margin - stringSize.Height - stringSize.Width) / 2, (Height - stringSize.Height) / 2 - margin);
 
 			fontLabels.Dispose();
