@@ -85,14 +85,14 @@ namespace MarineLib.Palette
             System.Drawing.Color[] colours = palette.Colours;
 
             float height = (float)(Height - tSz.Height) / colours.Length;
-            int row = Width / 2;
+            int barWidth = Width / 2;
 
             for (int i = 0; i < colours.Length; i++)
             {
                 System.Drawing.Brush brush = new System.Drawing.SolidBrush(colours[i]);
 
                 // Colour 0 is at the bottom, next to the min label.
-                g.FillRectangle(brush, 0, Height - (height * (i + 1) + pad), row, height);
+                g.FillRectangle(brush, 0, Height - (height * (i + 1) + pad), barWidth, height);
                 brush.Dispose();
             }
 
