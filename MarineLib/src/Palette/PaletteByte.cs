@@ -23,13 +23,13 @@ namespace MarineLib.Palette
         /// <returns>Colour array</returns>
         public Color[] GetColourArray(byte[] data)
         {
-            double startColor = startPadding;
-            double endColor = endPadding;
-            var intData = new Color[data.Length];
+            double startp = startPadding;
+            double endp = endPadding;
+            var colourData = new Color[data.Length];
             // Using colours.Length - 1 maps the top of the band to the last colour. With 256
             // colours and both paddings 0.1, colStep is 255 / 0.8 = 318.75, and a value scaled to
             // 0.5 lands on (int)(318.75 * 0.4) = 127.
-            double colStep = (colours.Length - 1) / (1.0 - (startColor + endColor));
+            double colStep = (colours.Length - 1) / (1.0 - (startp + endp));
 
             for (int i = 0; i < data.Length; i++)
             {
@@ -38,10 +38,10 @@ namespace MarineLib.Palette
                 double ColData = (double)data[i] / (double)MaximumAmplitude;
                 int colInd = 0;
 
-                if (ColData <= startColor)
+                if (ColData <= startp)
                     colInd = 0;
-                else if (ColData < 1.0 - endColor)
-                    colInd = (int)(colStep * (ColData - startColor));
+                else if (ColData < 1.0 - endp)
+                    colInd = (int)(colStep * (ColData - startp));
                 else
                     colInd = colours.Length - 1;
 
@@ -50,10 +50,10 @@ namespace MarineLib.Palette
                 if (colourStep > 1)
                     colInd -= (colInd % colourStep);
 
-                intData[i] = colours[colInd];
+                colourData[i] = colours[colInd];
             }
 
-            return intData;
+            return colourData;
         }
 
         /// <summary>
@@ -63,21 +63,21 @@ namespace MarineLib.Palette
         /// <returns>Colour array</returns>
         public int[] GetColourIntArray(byte[] data)
         {
-            double startColor = startPadding;
-            double endColor = endPadding;
+            double startp = startPadding;
+            double endp = endPadding;
             var intData = new int[data.Length];
             // Uses the same mapping as GetColourArray but returns packed ARGB values.
-            double colStep = (colours.Length - 1) / (1.0 - (startColor + endColor));
+            double colStep = (colours.Length - 1) / (1.0 - (startp + endp));
 
             for (int i = 0; i < data.Length; i++)
             {
                 double ColData = (double)data[i] / (double)MaximumAmplitude;
                 int colInd = 0;
 
-                if (ColData <= startColor)
+                if (ColData <= startp)
                     colInd = 0;
-                else if (ColData < 1.0 - endColor)
-                    colInd = (int)(colStep * (ColData - startColor));
+                else if (ColData < 1.0 - endp)
+                    colInd = (int)(colStep * (ColData - startp));
                 else
                     colInd = colours.Length - 1;
 
@@ -97,17 +97,17 @@ namespace MarineLib.Palette
         /// <returns>Colour value with the index as alpha</returns>
         public Color GetColourIndexAlpha(byte amplitude)
         {
-            double startColor = startPadding;
-            double endColor = endPadding;
-            double colStep = (colours.Length - 1) / (1.0 - (startColor + endColor));
+            double startp = startPadding;
+            double endp = endPadding;
+            double colStep = (colours.Length - 1) / (1.0 - (startp + endp));
 
             double ColData = (double)amplitude / (double)MaximumAmplitude;
             int colInd = 0;
 
-            if (ColData <= startColor)
+            if (ColData <= startp)
                 colInd = 0;
-            else if (ColData < 1.0 - endColor)
-                colInd = (int)(colStep * (ColData - startColor));
+            else if (ColData < 1.0 - endp)
+                colInd = (int)(colStep * (ColData - startp));
             else
                 colInd = colours.Length - 1;
 
@@ -130,17 +130,17 @@ namespace MarineLib.Palette
         /// <returns>Colour value with specified alpha</returns>
         public Color GetColour(byte amplitude, byte alpha)
         {
-            double startColor = startPadding;
-            double endColor = endPadding;
-            double colStep = (colours.Length - 1) / (1.0 - (startColor + endColor));
+            double startp = startPadding;
+            double endp = endPadding;
+            double colStep = (colours.Length - 1) / (1.0 - (startp + endp));
 
             double ColData = (double)amplitude / (double)MaximumAmplitude;
             int colInd = 0;
 
-            if (ColData <= startColor)
+            if (ColData <= startp)
                 colInd = 0;
-            else if (ColData < 1.0 - endColor)
-                colInd = (int)(colStep * (ColData - startColor));
+            else if (ColData < 1.0 - endp)
+                colInd = (int)(colStep * (ColData - startp));
             else
                 colInd = colours.Length - 1;
 
