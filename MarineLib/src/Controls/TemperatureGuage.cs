@@ -133,7 +133,7 @@ namespace MarineLib.Controls
             }
 
             Point[] thermoPoints = new Point[]{new Point(0, 0),
-                new Point(0, bulbOffset), new Point((int)(tickX - 1), bulbOffset + bulbHeight / 2),
+                new Point(0, bulbOffset), new Point(tickX - 1, bulbOffset + bulbHeight / 2),
                 new Point(tickX - 1, Height - 1),
                 new Point(tickX + bulbWidth, Height - 1),
                 new Point(tickX + bulbWidth, bulbOffset + bulbHeight / 2),

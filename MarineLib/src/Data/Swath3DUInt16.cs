@@ -239,7 +239,7 @@ namespace MarineLib.Data
                                 for (int ir = minR; ir <= maxR; ir++)
                                 {
                                     int point = RangeCells * ih + ir;
-                                    ushort newData = (ushort)(this.data[r, vBeams*h + v]);
+                                    ushort newData = this.data[r, vBeams*h + v];
                                     // Keeping the maximum makes the result independent of the
                                     // order in which beams are visited.
                                     if (data[point].CompareTo(newData) < 0) data[point] = newData;

@@ -157,7 +157,7 @@ namespace MarineLib.Graph
 
             // mouse pointer
             // calculate x interval
-            double xInterval = (double)xAxis.Range / (Width-(LeftMargin+RightMargin));
+            double xInterval = xAxis.Range / (Width-(LeftMargin+RightMargin));
             double xx = (mouseLocation.X - LeftMargin) * xInterval;
 
 
@@ -165,7 +165,7 @@ namespace MarineLib.Graph
 			if (dataArrays != null ) {
                 for (int i = 0; i < dataArrays.Count; i++) {
                     
-                    double scalar = (double)dataArrays[i].Length / (double)xAxis.Range;
+                    double scalar = (double)dataArrays[i].Length / xAxis.Range;
                     int arrIndex = (int)(scalar * xx);
 
                     double[] data = dataArrays[i];
@@ -174,7 +174,7 @@ namespace MarineLib.Graph
 
                     for (int index = 0; index < data.Length; index++) {
                         curvePoints[index].X = (int)(LeftMargin + ((index) * xVal));
-                        curvePoints[index].Y = (int)(((double)size.Height - 1 - BottomMargin) - ((-yAxis.Min + ((double)data[index])) * yVal));
+                        curvePoints[index].Y = (int)(((double)size.Height - 1 - BottomMargin) - ((-yAxis.Min + data[index]) * yVal));
 
                         // If invalid, clamp to boundaries
                         if (curvePoints[index].X > Width) {
@@ -215,7 +215,7 @@ namespace MarineLib.Graph
                     if (arrIndex < data.Length && arrIndex >= 0) {
 
                         int pointX = (int)(LeftMargin + ((arrIndex) * xVal));
-                        int pointY = (int)(((double)size.Height - 1 - BottomMargin) - ((-yAxis.Min + ((double)data[arrIndex])) * yVal));
+                        int pointY = (int)(((double)size.Height - 1 - BottomMargin) - ((-yAxis.Min + data[arrIndex]) * yVal));
 
                         g.DrawRectangle(Pens.Red, pointX-2, pointY-2, 5, 5);
                         string s = "(" + (xAxis.Min + (xAxis.Range / (data.Length - 1) * arrIndex)).ToString("0.###") + ", " + data[arrIndex].ToString("0.##") + ")";

@@ -163,7 +163,7 @@ namespace MarineLib.Graph
 
             // Vertical step between rows. Example: height 272, range 30 and 32 rows give (272 -
             // 30) / 32 = 7.5625 px. With Skewed, each row also moves right by half that step.
-            double rowStep = ((double)(bit.Height - (plotMaximum - plotMinimum))) / waveforms.GetLength(0);
+            double rowStep = (bit.Height - (plotMaximum - plotMinimum)) / waveforms.GetLength(0);
             double xOffset = rowStep / 2;
 
             if (!skewed)
@@ -177,7 +177,7 @@ namespace MarineLib.Graph
 
             // The width is reduced by the largest skew so the most shifted row still ends inside
             // the bitmap.
-            double xScale = (double)(bit.Width - (xOffset * waveforms.GetLength(0))) / len;
+            double xScale = (bit.Width - (xOffset * waveforms.GetLength(0))) / len;
 
             Point[] graphpts = new Point[len];
             Point[] polygonPts = new Point[graphpts.Length + 2];

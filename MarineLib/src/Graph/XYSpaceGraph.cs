@@ -66,8 +66,8 @@ namespace MarineLib.Graph {
             // 300 with depth 100 gives 3 px/m down. Both ranges must be non-zero.
             float xRatio = (float)(Width / (groundRange * 2));
             float yRatio = (float)(Height / depth);
-            float xStep = (float)(Width / (float)xGridCells);
-            float yStep = (float)(Height / (float)yGridCells);
+            float xStep = Width / (float)xGridCells;
+            float yStep = Height / (float)yGridCells;
 
             // The leftmost label is drawn here because the loop below starts at 1 and skips both
             // edge lines.

@@ -154,7 +154,7 @@ namespace MarineLib.Palette
                 else
                     index = this.colours.Length - 1;
 
-                index = (int)(index - (index % this.colourStep));
+                index = index - (index % this.colourStep);
                 colours[i] = this.colours[index];
             }
 
@@ -183,7 +183,7 @@ namespace MarineLib.Palette
                 else
                     index = this.colours.Length - 1;
 
-                index = (int)(index - (index % this.colourStep));
+                index = index - (index % this.colourStep);
                 colours[i] = this.colours[index].ToArgb();
             }
 
@@ -209,7 +209,7 @@ namespace MarineLib.Palette
             else
                 index = colours.Length - 1;
 
-            index = (int)(index - (index % this.colourStep));
+            index = index - (index % this.colourStep);
             return colours[index];
         }
 
@@ -232,8 +232,8 @@ namespace MarineLib.Palette
             else
                 index = colours.Length - 1;
 
-            index = (int)(index - (index % this.colourStep));
-            return Color.FromArgb((int)index, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
+            index = index - (index % this.colourStep);
+            return Color.FromArgb(index, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
         }
 
         public virtual Color GetColour<T>(T amplitude, byte alpha)
@@ -255,7 +255,7 @@ namespace MarineLib.Palette
             else
                 index = colours.Length - 1;
 
-            index = (int)(index - (index % this.colourStep));
+            index = index - (index % this.colourStep);
             return Color.FromArgb(alpha, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
         }
 

@@ -84,7 +84,7 @@ namespace MarineLib.Palette
 
             System.Drawing.Color[] colours = palette.Colours;
 
-            float height = (float)(Height - tSz.Height) / colours.Length;
+            float height = (Height - tSz.Height) / colours.Length;
             int barWidth = Width / 2;
 
             for (int i = 0; i < colours.Length; i++)

@@ -127,12 +127,12 @@ namespace MarineLib.Palette
 
 
             g.DrawLine(foregroundPen, initialHoriOffset, 0,
-                initialHoriOffset, (int)(Height - bottomMargin));
+                initialHoriOffset, Height - bottomMargin);
 
             // Draw horizontal label
             string horiLabel = "Number of Points";
             tSz = g.MeasureString(horiLabel, tiny);
-            g.DrawString(horiLabel, tiny, foregroundBrush, (float)(Width / 2 - tSz.Width / 2), (float)(Height - bottomMargin));
+            g.DrawString(horiLabel, tiny, foregroundBrush, Width / 2 - tSz.Width / 2, (float)(Height - bottomMargin));
 
 
             foregroundPen.Dispose();

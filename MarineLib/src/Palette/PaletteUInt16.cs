@@ -37,7 +37,7 @@ namespace MarineLib.Palette
                 else
                     index = this.colours.Length - 1;
 
-                index = (int)(index - (index % this.colourStep));
+                index = index - (index % this.colourStep);
                 colours[i] = this.colours[index];
             }
 
@@ -65,7 +65,7 @@ namespace MarineLib.Palette
                 else
                     index = this.colours.Length - 1;
 
-                index = (int)(index - (index % this.colourStep));
+                index = index - (index % this.colourStep);
                 colours[i] = this.colours[index].ToArgb();
             }
 
@@ -90,8 +90,8 @@ namespace MarineLib.Palette
             else
                 index = colours.Length - 1;
 
-            index = (int)(index - (index % this.colourStep));
-            return Color.FromArgb((int)index, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
+            index = index - (index % this.colourStep);
+            return Color.FromArgb(index, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
         }
 
         public Color GetColour(UInt16 amplitude, byte alpha)
@@ -112,7 +112,7 @@ namespace MarineLib.Palette
             else
                 index = colours.Length - 1;
 
-            index = (int)(index - (index % this.colourStep));
+            index = index - (index % this.colourStep);
             return Color.FromArgb(alpha, (int)colours[index].R, (int)colours[index].G, (int)colours[index].B);
         }
 
