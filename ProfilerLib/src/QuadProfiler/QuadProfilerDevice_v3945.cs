@@ -152,7 +152,7 @@ namespace ProfilerLib.QuadProfiler
                 {
                     // A new range is sent only when SelectedRangeIndex differs. TargetRange itself
                     // is not compared.
-                    if (this.SetReceiverOptions((int)configuration.ResolutionChoice, (int)configuration.TargetRange, (int)configuration.VOS, out int actualRange, out int actualResolution))
+                    if (this.SetReceiverOptions(configuration.ResolutionChoice, (int)configuration.TargetRange, (int)configuration.VOS, out int actualRange, out int actualResolution))
                     {
                         this.configuration.ResolutionChoice = configuration.ResolutionChoice;
                         this.configuration.SelectedRangeIndex = configuration.SelectedRangeIndex;
@@ -834,7 +834,7 @@ namespace ProfilerLib.QuadProfiler
             // Continuing: Ts = 854 × 60 / 196608000 ≈ 2.606e-4 s, MPU_r_req = round(100 / 1500 /
             // Ts) = 256, and 256 × Ts × 1500 / 2 ≈ 50.04, so RangePossible is 50.
             double Ts = ((double)(r_cell << 1) * 60.0) / 196608000;
-            int MPU_r_req = (int)System.Math.Round((double)(r_max * 2) / (double)VoS_copy / (double)Ts, 0);
+            int MPU_r_req = (int)System.Math.Round((double)(r_max * 2) / (double)VoS_copy / Ts, 0);
             double MPU_ActualRangeCalc = ((double)MPU_r_req * Ts * VoS_copy) / 2.0;
 
             // ResolutionPossible receives the cell count the MPU would use, not the requested
@@ -1479,8 +1479,8 @@ namespace ProfilerLib.QuadProfiler
                         byte microsecond0 = (byte)(pkt[11] & 0x0F);
                         int hour = (byte)((hour1 * 10) + hour0);
                         int minute = (byte)((minute1 * 10) + minute0);
-                        int second = (int)((second1 * 10) + second0);
-                        int millisecond = (int)((millisecond2 * 100) + (millisecond1 * 10) + millisecond0);
+                        int second = (second1 * 10) + second0;
+                        int millisecond = (millisecond2 * 100) + (millisecond1 * 10) + millisecond0;
                         TimeSpan captureTime = new TimeSpan(0, hour, minute, second, millisecond);
                         DateTime startOfDay = DateTime.Today.Add(captureTime);
 
