@@ -507,24 +507,24 @@ namespace ProfilerLib.QuadProfiler
                         }
 
                         //Convert time result into float value...
-                        byte t1t0 = (byte)((result[3] & 0xF0) >> 4);
+                        byte hour1 = (byte)((result[3] & 0xF0) >> 4);
                         // Bytes 3 to 7 hold ten BCD digits: hours, minutes, seconds, then four
                         // decimal places of a second.
-                        byte t0t9 = (byte)(result[3] & 0x0F);
-                        byte t7t6 = (byte)((result[4] & 0xF0) >> 4);
-                        byte t6t5 = (byte)(result[4] & 0x0F);
-                        byte t5t4 = (byte)((result[5] & 0xF0) >> 4);
-                        byte t3t2 = (byte)(result[5] & 0x0F);
-                        byte t1t0_2 = (byte)((result[6] & 0xF0) >> 4);
-                        byte t0t9_2 = (byte)(result[6] & 0x0F);
-                        byte t7t6_2 = (byte)((result[7] & 0xF0) >> 4);
-                        byte t6t5_2 = (byte)(result[7] & 0x0F);
+                        byte hour0 = (byte)(result[3] & 0x0F);
+                        byte minute1 = (byte)((result[4] & 0xF0) >> 4);
+                        byte minute0 = (byte)(result[4] & 0x0F);
+                        byte second1 = (byte)((result[5] & 0xF0) >> 4);
+                        byte second0 = (byte)(result[5] & 0x0F);
+                        byte tenths = (byte)((result[6] & 0xF0) >> 4);
+                        byte hundredths = (byte)(result[6] & 0x0F);
+                        byte thousandths = (byte)((result[7] & 0xF0) >> 4);
+                        byte tenThousandths = (byte)(result[7] & 0x0F);
 
                         // E.g. bytes 0x12 0x34 0x56 0x78 0x90 give 12 h 34 min 56.789 s, i.e.
                         // 43200 + 2040 + 56.789 = 45296.789 s.
-                        time = (double)((t1t0 * 10) + t0t9) * 60 * 60; //Hours to seconds
-                        time += (double)((t7t6 * 10) + t6t5) * 60;     //Minutes to seconds
-                        time += (double)((t5t4 * 10) + t3t2 + (t1t0_2 / 10.0) + (t0t9_2 / 100.0) +(t7t6_2/1000.0)+(t6t5_2/10000.0));  //seconds to seconds
+                        time = (double)((hour1 * 10) + hour0) * 60 * 60; //Hours to seconds
+                        time += (double)((minute1 * 10) + minute0) * 60;     //Minutes to seconds
+                        time += (double)((second1 * 10) + second0 + (tenths / 10.0) + (hundredths / 100.0) +(thousandths/1000.0)+(tenThousandths/10000.0));  //seconds to seconds
 
                         // Temperature is byte 9 as an unsigned whole number. Byte 8 is not read.
                         temperature = result[9];
@@ -1429,7 +1429,7 @@ namespace ProfilerLib.QuadProfiler
 
             data = new byte[sectors * cells];
 
-            int cellsReceived = cells;
+            int cellsExpected = cells;
             int received = 0;
             // 1012 bytes = 12 header bytes + 1000 sector bytes.
             int packetLength = sectors + 12; // 1000 bytes + 12 header bytes
@@ -1440,7 +1440,7 @@ namespace ProfilerLib.QuadProfiler
             {
                 Timer timer = new Timer();
 
-                while (received < cellsReceived)
+                while (received < cellsExpected)
                 {
                     CommResult result = CommResult.InvalidCommand;
                     byte[] pkt;
