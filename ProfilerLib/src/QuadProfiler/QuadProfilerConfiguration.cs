@@ -316,32 +316,32 @@ ICloneable
 
             // Each period is rounded to an integer before multiplying. With 1000, 2 m and 1500:
             // 131 * 2 * 4369 / 262144 = 4.37, rounds to 4, then is raised to 10.
-            int i = (int)Math.Round(((((int)Math.Round(131072d / ((double)ResChoice), 0)) * RChoice) * ((int)Math.Round(6.5536e6 / ((double)VOSChoice), 0)) / 262144d), 0);
+            int rCell = (int)Math.Round(((((int)Math.Round(131072d / ((double)ResChoice), 0)) * RChoice) * ((int)Math.Round(6.5536e6 / ((double)VOSChoice), 0)) / 262144d), 0);
 
-            if (i < 10)
+            if (rCell < 10)
             {
                 ResChoice2 = 10;
             }
-            else if (i > 512)
+            else if (rCell > 512)
             {
                 ResChoice2 = 512;
             }
             else
             {
-                ResChoice2 = i;
+                ResChoice2 = rCell;
             }
 
 
-            double num2 = (ResChoice2 * 2.0) * 60.0 / 1.96608E8;
+            double sampleTime = (ResChoice2 * 2.0) * 60.0 / 1.96608E8;
 
             // With the defaults this gives 437, and the range below comes back as 2; the ref
             // values are only written, and the result is always true.
-            int i2 = (int)Math.Round(RChoice * 2.0 / ((double)VOSChoice) / num2, 0);
+            int mpuRangeRequest = (int)Math.Round(RChoice * 2.0 / ((double)VOSChoice) / sampleTime, 0);
 
-            double num4 = ((i2 * num2) * VOSChoice) / 2.0;
+            double actualRangeCalc = ((mpuRangeRequest * sampleTime) * VOSChoice) / 2.0;
 
-            ResolutionPossible = i2;
-            RangePossible = (int)Math.Round(num4, 0);
+            ResolutionPossible = mpuRangeRequest;
+            RangePossible = (int)Math.Round(actualRangeCalc, 0);
            
             return returnVal;
 
