@@ -258,14 +258,14 @@ namespace ProfilerLib.Data
                     {
                         return false;
                     }
-                    ushort offset = br.ReadUInt16();
+                    ushort infoSize = br.ReadUInt16();
                     float cablePayout, pitch, roll;
 
                     try
                     {
                         // 68 is the cable payout position for a 24-byte info block: 16 + 24 + 28.
                         // With infoSize 32 it moves to 76.
-                        br.BaseStream.Seek(68 + (offset - 24), SeekOrigin.Begin);
+                        br.BaseStream.Seek(68 + (infoSize - 24), SeekOrigin.Begin);
                         cablePayout = br.ReadSingle();
                     }
                     catch (IOException)
@@ -277,7 +277,7 @@ namespace ProfilerLib.Data
                     {
                         // 340 is pitch for a 24-byte info block. It is the cable payout position
                         // plus 272 bytes of status, title and notes.
-                        br.BaseStream.Seek(340 + (offset - 24), SeekOrigin.Begin);
+                        br.BaseStream.Seek(340 + (infoSize - 24), SeekOrigin.Begin);
                         pitch = br.ReadSingle();
                         roll = br.ReadSingle();
                     }
@@ -350,12 +350,12 @@ namespace ProfilerLib.Data
                     {
                         return false;
                     }
-                    ushort offset = br.ReadUInt16();
+                    ushort infoSize = br.ReadUInt16();
 
                     try
                     {
                         // Same position LoadSensorData uses for cable payout.
-                        br.BaseStream.Seek(68 + (offset - 24), SeekOrigin.Begin);
+                        br.BaseStream.Seek(68 + (infoSize - 24), SeekOrigin.Begin);
                         cablePayout = br.ReadSingle();
                     }
                     catch (IOException)
