@@ -295,11 +295,11 @@ namespace ProfilerLib.Data
                         playback.LoadDataFrame(dataFrameInfo, out dataFrame);
 
                         DateTime playTime = this.startTime.AddSeconds(elapsedTimer.GetElapsedSeconds());
-                        TimeSpan tess = dataFrameInfo.Timestamp - (playTime);
+                        TimeSpan timeToFrame = dataFrameInfo.Timestamp - (playTime);
 
                         // The signed rate keeps the delay positive while rewinding. A frame the clock
                         // has already passed gives a negative delay and is sent at once.
-                        int delay = (int)(tess.TotalMilliseconds / elapsedTimer.Rate);
+                        int delay = (int)(timeToFrame.TotalMilliseconds / elapsedTimer.Rate);
 
                         // A set timeSyncEvent means the rate or state changed during the wait. The
                         // same frame is then reconsidered on the next pass rather than sent.
