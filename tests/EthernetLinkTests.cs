@@ -29,7 +29,7 @@ namespace Tests
             return dir;
         }
 
-        // T3: CommInterface over MEEthernetDevice scans every capture device of the host namespace
+        // CommInterface over MEEthernetDevice scans every capture device of the host namespace
         // (lo, any, netfilter and D-Bus devices that cannot be used, the veth pair), finds the unit
         // and reads its firmware version
         [Fact]

@@ -82,7 +82,7 @@ namespace Tests
             }
         }
 
-        // T1: the idle link is kept with MESV every 5 s and lost once the version lacks the identifier; Dispose ends the monitor thread
+        // the idle link is kept with MESV every 5 s and lost once the version lacks the identifier; Dispose ends the monitor thread
         [Fact]
         public void CommInterfaceKeepsAndLosesLink()
         {
